@@ -1,0 +1,17 @@
+namespace Garnorix.MailAi.Ai;
+
+/// <summary>
+/// What initiated an AI operation (docs/AI.md §13): an explicit user gesture or an automation rule.
+/// </summary>
+public enum AiTriggerKind
+{
+    /// <summary>
+    /// An explicit user gesture; such operations are always recorded.
+    /// </summary>
+    UserAction,
+
+    /// <summary>
+    /// Started by an automation rule; recording may be sampled.
+    /// </summary>
+    Automation,
+}

@@ -1,0 +1,8 @@
+namespace Garnorix.MailAi.Ai.Pii;
+
+/// <summary>
+/// Single result from <see cref="PlaceholderEngine.Anonymize"/>: the returned
+/// string plus the placeholder→original mapping. Treated as sensitive in its
+/// entirety; the mapping is in memory only per the blueprint privacy model.
+/// </summary>
+public sealed record PlaceholderResult(string Anonymized, IReadOnlyDictionary<string, string> Mapping);
