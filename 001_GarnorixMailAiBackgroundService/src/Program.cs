@@ -193,7 +193,7 @@ internal sealed class TrayContext : ApplicationContext
         {
             ServiceState.Running => "działa",
             ServiceState.Paused => "wstrzymana",
-            ServiceState.Faulted => "błąd",
+            ServiceState.Error => "błąd",
             _ => "zatrzymana",
         };
         // LastSyncAt is null until the first synchronisation, hence the fallback wording.

@@ -14,6 +14,8 @@ public sealed record ProviderMessageHeader
     public bool HasAttachments { get; init; }
 }
 
+public sealed record ProviderFolder(string ProviderFolderId, string Name, string? ParentProviderFolderId);
+
 public sealed record ProviderMessagePage(IReadOnlyList<ProviderMessageHeader> Messages, string? NextCursor);
 
 public sealed record ProviderMessageBody(string PlainText, bool HadHtml);

@@ -1,3 +1,4 @@
+using Dapper;
 using Garnorix.MailAi.Domain.Errors;
 using Garnorix.MailAi.Storage.Migrations;
 using Garnorix.MailAi.Storage.Repositories;
@@ -132,6 +133,23 @@ public sealed class LocalDatabase : IDisposable
     }
 
     public static void ReleaseAllConnections() => SqliteConnection.ClearAllPools();
+
+    /// <summary>Removes the copies MigrationRunner.BackupAsync took before migrations.</summary>
+    public void DeleteMigrationBackups()
+    {
+        if (!Directory.Exists(_options.BackupDirectory))
+            return;
+
+        foreach (var backup in Directory.EnumerateFiles(_options.BackupDirectory, "garnorix-v*.db"))
+            File.Delete(backup);
+    }
+
+    /// <summary>Rebuilds the file, dropping the free pages that deleted rows leave behind.</summary>
+    public async Task CompactAsync(CancellationToken cancellationToken = default)
+    {
+        await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+        await connection.ExecuteAsync(new CommandDefinition("VACUUM", cancellationToken: cancellationToken)).ConfigureAwait(false);
+    }
 
     public async Task RestoreFromBackupAsync(string backupPath, CancellationToken cancellationToken = default)
     {

@@ -182,7 +182,7 @@ public static class AppConfigLoader
         }
         catch (Exception exception) when (exception is JsonException or IOException or UnauthorizedAccessException)
         {
-            throw new DomainException("PROVIDER_NOT_CONFIGURED", $"The configuration file '{Path.GetFileName(path)}' could not be read.", innerException: exception);
+            throw new DomainException("PROVIDER_NOT_CONFIGURED", $"The configuration file '{Path.GetFileName(path)}' could not be read.", cause: exception);
         }
     }
 

@@ -2,7 +2,6 @@ using Garnorix.MailAi.Ai;
 using Garnorix.MailAi.Ai.Help;
 using Garnorix.MailAi.Ai.Providers;
 using Garnorix.MailAi.Application.Backend;
-using Garnorix.MailAi.Application.Output;
 using Garnorix.MailAi.Application.Services;
 using Garnorix.MailAi.Application.Updates;
 using Garnorix.MailAi.Domain.Errors;

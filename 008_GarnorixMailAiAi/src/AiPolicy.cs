@@ -17,7 +17,7 @@ public sealed class AiPolicy
 
     public static readonly IReadOnlySet<AiOperationType> AutomationAllowed = new HashSet<AiOperationType>
     {
-        AiOperationType.Summary,
+        AiOperationType.MessageSummary,
         AiOperationType.Classification,
         AiOperationType.ExtractTasks,
     };
@@ -31,13 +31,13 @@ public sealed class AiPolicy
     {
         ArgumentNullException.ThrowIfNull(request);
         ArgumentNullException.ThrowIfNull(settings);
-        settings.Validated();
+        settings = settings.Validated();
 
         if (!Enum.IsDefined(request.Operation))
             throw DomainException.Validation(nameof(request.Operation), "Unknown AI operation.");
 
         // Czat wymaga niepustej treści pytania.
-        var chat = request.Operation == AiOperationType.Chat;
+        var chat = request.Operation == AiOperationType.SupportAssistant;
 
         if (!settings.AiEnabled)
             throw new DomainException("AI_DISABLED", "AI features are switched off in the privacy settings.");

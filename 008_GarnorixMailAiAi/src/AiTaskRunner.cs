@@ -90,7 +90,15 @@ public sealed class AiTaskRunner
         try
         {
             reservation = await _gate.ReserveAsync(
-                new AiUsageReservation(request.Operation, idempotencyKey!, _provider.Model, preview.EstimatedInputTokens, preview.ExpectedOutputTokens),
+                new AiReservationRequest
+                {
+                    IdempotencyKey = idempotencyKey,
+                    Operation = request.Operation,
+                    Model = _provider.Model,
+                    EstimatedInputTokens = preview.EstimatedInputTokens,
+                    EstimatedCostUsd = preview.EstimatedCostUsd,
+                    IsMockProvider = _provider.IsMock,
+                },
                 cancellationToken).ConfigureAwait(false);
         }
         catch (DomainException ex) when (IsRefusal(ex.Code))
@@ -229,22 +237,26 @@ public sealed class AiTaskRunner
                 canonical = AiArtifactContent.Serialize(tasks);
                 artifact = AiArtifactType.TaskList;
                 break;
-            case AiOperationType.ToneDetection:
+            case AiOperationType.ToneIntent:
                 tone = ResultParser.ParseToneIntent(text);
                 canonical = AiArtifactContent.Serialize(tone);
-                artifact = AiArtifactType.ToneAnalysis;
+                artifact = AiArtifactType.ToneIntent;
                 break;
-            case AiOperationType.ReplyDrafting:
+            case AiOperationType.CreateDraft:
                 canonical = text.Trim();
                 artifact = AiArtifactType.ReplyDraft;
                 break;
-            case AiOperationType.RewriteText:
+            case AiOperationType.ImproveDraft:
                 canonical = text.Trim();
                 artifact = AiArtifactType.RewrittenText;
                 break;
             case AiOperationType.MessageSummary:
                 canonical = text.Trim();
                 artifact = AiArtifactType.Summary;
+                break;
+            case AiOperationType.ThreadSummary:
+                canonical = text.Trim();
+                artifact = AiArtifactType.ThreadSummary;
                 break;
             default:
                 canonical = text.Trim();

@@ -15,6 +15,12 @@ public sealed partial class MaskingSession
 
     public int Count => _originalByPlaceholder.Count;
 
+    /// <summary>The session that unmasks the answer: this one.</summary>
+    public MaskingSession Session => this;
+
+    /// <summary>What unmasking noticed, kept as codes on the operation record.</summary>
+    public MaskingWarnings Warnings { get; } = new();
+
     /// <summary>The placeholder for <paramref name="original"/>, creating one on first use.</summary>
     internal string Placeholder(string kind, string original)
     {
@@ -49,6 +55,20 @@ public sealed partial class MaskingSession
 
         // A placeholder not in the map, such as one the model invented, is left as it is.
         return PlaceholderShape().Replace(text, match =>
-            _originalByPlaceholder.TryGetValue(match.Value, out var original) ? original : match.Value);
+            _originalByPlaceholder.TryGetValue(match.Value, out var original) ? original : Warnings.Add("UNKNOWN_PLACEHOLDER", match.Value));
     }
+}
+
+public sealed class MaskingWarnings
+{
+    private readonly SortedSet<string> _codes = new(StringComparer.Ordinal);
+
+    /// <summary>Records the code and returns the text unchanged.</summary>
+    internal string Add(string code, string text)
+    {
+        _codes.Add(code);
+        return text;
+    }
+
+    public IReadOnlyList<string> Codes() => [.. _codes];
 }

@@ -24,4 +24,6 @@ public sealed record PreparedAiInput
     public IReadOnlyDictionary<string, int> MaskedCounts { get; init; } = new Dictionary<string, int>();
     public int RemovedHiddenCharacters { get; init; }
     public MaskingSession Masking { get; init; } = new();
+    /// <summary>True when something was masked, so the answer needs unmasking.</summary>
+    public bool PrivacyApplied => Masking.Count > 0;
 }

@@ -25,7 +25,7 @@ public sealed class SandboxUsageGate(IAiOperationLog log, TimeProvider clock, in
                 "LIMIT_EXCEEDED",
                 "AI usage limit has been exceeded.",
                 retryable: false,
-                context: new Dictionary<string, object?> { ["limit"] = MonthlyLimit, ["used"] = used });
+                details: new Dictionary<string, object?> { ["limit"] = MonthlyLimit, ["used"] = used });
         }
 
         // The operation is committed only when the provider call succeeds; a reservation

@@ -22,14 +22,12 @@ public static class TokenEstimator
     /// </summary>
     public static long ExpectedOutputTokens(AiOperationType operation) => operation switch
     {
-        AiOperationType.Drafting => 250,          // a polite mail reply
-        AiOperationType.Summarization => 400,     // "key points for modification" summary
+        AiOperationType.CreateDraft => 250,       // a polite mail reply
+        AiOperationType.MessageSummary => 400,    // "key points for modification" summary
         AiOperationType.Classification => 80,     // a category + confidence
-        AiOperationType.Translation => 200,       // the translated reply
-        AiOperationType.Grammar => 60,            // corrected text / "no issues"
-        AiOperationType.TaskExtraction => 450,    // a JSON array of tasks with quotes and attributions
-        AiOperationType.ToneDetection => 450,     // a JSON object: detected tone + rewrites in every needed tone
-        AiOperationType.TextSanitizationAi => 350, // the rewritten text plus a short list of changed passages
+        AiOperationType.ImproveDraft => 60,       // corrected text / "no issues"
+        AiOperationType.ExtractTasks => 450,      // a JSON array of tasks with quotes and attributions
+        AiOperationType.ToneIntent => 450,        // a JSON object: detected tone + rewrites in every needed tone
         _ => 300,
     };
 }

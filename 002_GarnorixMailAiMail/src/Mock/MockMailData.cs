@@ -162,3 +162,7 @@ internal static class MockMailData
             "Potwierdzamy przekazanie dokumentacji księgowej za rok 2024. Dziękujemy za współpracę."),
     ];
 }
+
+internal sealed record MockMessageSeed(
+    string Folder, string Id, string Thread, string FromName, string FromEmail, string Subject,
+    int MinutesBeforeAnchor, bool HasAttachments, string Body);

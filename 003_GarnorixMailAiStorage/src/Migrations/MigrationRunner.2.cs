@@ -166,7 +166,7 @@ public sealed class MigrationRunner
                 await transaction.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
                 throw new DomainException("MIGRATION_FAILED",
                     $"Migration {migration.Version} ({migration.Name}) failed and was rolled back: {SecretRedactor.Describe(exception, 300)}" +
-                    (backupPath is null ? string.Empty : " A backup taken before the migration is available."), exception: exception);
+                    (backupPath is null ? string.Empty : " A backup taken before the migration is available."), cause: exception);
             }
         }
 

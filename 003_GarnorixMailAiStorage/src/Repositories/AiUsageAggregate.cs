@@ -1,3 +1,5 @@
+using Garnorix.MailAi.Domain.Ai;
+
 namespace Garnorix.MailAi.Storage.Repositories;
 
 /// <summary>
@@ -13,3 +15,11 @@ public sealed record AiUsageAggregate(
     decimal EstimatedCostUsd,
     decimal CostUsd,
     IReadOnlyList<AiUsageByType> ByType);
+
+public sealed record AiUsageByType(
+    AiOperationType OperationType,
+    int Count,
+    long InputTokens,
+    long OutputTokens,
+    decimal CostUsd,
+    double AverageDurationMs);

@@ -45,7 +45,7 @@ public sealed class FolderRepository
         // pass even when it comes later in the batch than its child.
         foreach (MailFolder folder in incoming)
         {
-            string? existingId = await connection.ExecuteScalarAsync<string?>(
+            string? existingId = await connection.ExecuteScalarAsync<string?>(new CommandDefinition(
                     "SELECT id FROM mail_folders WHERE local_account_id = @Account AND provider_folder_id = @ProviderFolderId",
                     new
                     {
@@ -53,14 +53,14 @@ public sealed class FolderRepository
                         folder.ProviderFolderId,
                     },
                     transaction: transaction,
-                    cancellationToken: cancellationToken)
+                    cancellationToken: cancellationToken))
                 .ConfigureAwait(false);
 
             // A new pair is inserted under the caller's Id. A known pair keeps its stored id, and
             // only its name is updated here.
             if (existingId is null)
             {
-                await connection.ExecuteAsync(
+                await connection.ExecuteAsync(new CommandDefinition(
                         """
                         INSERT INTO mail_folders (id, local_account_id, provider_folder_id, name, parent_id, last_sync_at)
                         VALUES (@Id, @Account, @ProviderFolderId, @Name, NULL, @LastSyncAt)
@@ -74,18 +74,18 @@ public sealed class FolderRepository
                             LastSyncAt = SqliteMapping.Time(folder.LastSyncAt),
                         },
                         transaction: transaction,
-                        cancellationToken: cancellationToken)
+                        cancellationToken: cancellationToken))
                     .ConfigureAwait(false);
                 result.Add(folder);
             }
             else
             {
                 // An existing row keeps its last_sync_at. Only MarkSyncedAsync changes that value.
-                await connection.ExecuteAsync(
+                await connection.ExecuteAsync(new CommandDefinition(
                         "UPDATE mail_folders SET name = @Name WHERE id = @Id",
                         new { folder.Name, Id = existingId },
                         transaction: transaction,
-                        cancellationToken: cancellationToken)
+                        cancellationToken: cancellationToken))
                     .ConfigureAwait(false);
 
                 result.Add(folder with { Id = SqliteMapping.ParseId(existingId) });
@@ -115,7 +115,7 @@ public sealed class FolderRepository
                     // A parent outside the batch is kept only if it already exists under the same
                     // account. Otherwise the link is dropped to null and the folder is still
                     // saved.
-                    bool exists = await connection.ExecuteScalarAsync<long>(
+                    bool exists = await connection.ExecuteScalarAsync<long>(new CommandDefinition(
                             "SELECT COUNT(*) FROM mail_folders WHERE id = @Id AND local_account_id = @Account",
                             new
                             {
@@ -123,7 +123,7 @@ public sealed class FolderRepository
                                 Account = SqliteMapping.Id(add.LocalAccountId),
                             },
                             transaction: transaction,
-                            cancellationToken: cancellationToken)
+                            cancellationToken: cancellationToken))
                         .ConfigureAwait(false) > 0;
                     parentLocalId = exists ? requestedParent : null;
                 }
@@ -131,11 +131,11 @@ public sealed class FolderRepository
 
             // Runs for every folder, so a folder whose parent is missing or unknown ends up with a
             // null parent_id.
-            await connection.ExecuteAsync(
+            await connection.ExecuteAsync(new CommandDefinition(
                     "UPDATE mail_folders SET parent_id = @Parent WHERE id = @Id",
                     new { Parent = SqliteMapping.Id(parentLocalId), Id = SqliteMapping.Id(folder.Id) },
                     transaction: transaction,
-                    cancellationToken: cancellationToken)
+                    cancellationToken: cancellationToken))
                 .ConfigureAwait(false);
             resolved.Add(folder with { ParentId = parentLocalId });
         }
@@ -151,10 +151,10 @@ public sealed class FolderRepository
     {
         await using SqliteConnection connection = await _database.OpenAsync(cancellationToken)
             .ConfigureAwait(false);
-        IEnumerable<Row> rows = await connection.QueryAsync<Row>(
+        IEnumerable<Row> rows = await connection.QueryAsync<Row>(new CommandDefinition(
                 $"SELECT {SelectColumns} FROM mail_folders WHERE local_account_id = @Account ORDER BY name COLLATE NOCASE",
                 new { Account = SqliteMapping.Id(accountId) },
-                cancellationToken: cancellationToken)
+                cancellationToken: cancellationToken))
             .ConfigureAwait(false);
         return rows.Select(r => r.ToDomain()).ToList();
     }
@@ -169,7 +169,7 @@ public sealed class FolderRepository
     {
         await using SqliteConnection connection = await _database.OpenAsync(cancellationToken)
             .ConfigureAwait(false);
-        IEnumerable<CountRow> rows = await connection.QueryAsync<CountRow>(
+        IEnumerable<CountRow> rows = await connection.QueryAsync<CountRow>(new CommandDefinition(
                 """
                 SELECT f.id, f.local_account_id, f.provider_folder_id, f.name, f.parent_id, f.last_sync_at,
                        (SELECT COUNT(*) FROM mail_messages m WHERE m.folder_id = f.id
@@ -179,7 +179,7 @@ public sealed class FolderRepository
                  ORDER BY f.name COLLATE NOCASE
                 """,
                 new { Account = SqliteMapping.Id(accountId) },
-                cancellationToken: cancellationToken)
+                cancellationToken: cancellationToken))
             .ConfigureAwait(false);
         // COUNT(*) returns a 64-bit value, which is narrowed to int here.
         return rows.Select(r => new FolderWithCount(r.ToDomain(), (int)r.MessageCount)).ToList();
@@ -194,10 +194,10 @@ public sealed class FolderRepository
     {
         await using SqliteConnection connection = await _database.OpenAsync(cancellationToken)
             .ConfigureAwait(false);
-        Row? row = await connection.QuerySingleOrDefaultAsync<Row>(
+        Row? row = await connection.QuerySingleOrDefaultAsync<Row>(new CommandDefinition(
                 $"SELECT {SelectColumns} FROM mail_folders WHERE id = @Id",
                 new { Id = SqliteMapping.Id(id) },
-                cancellationToken: cancellationToken)
+                cancellationToken: cancellationToken))
             .ConfigureAwait(false);
         return row?.ToDomain();
     }
@@ -212,10 +212,10 @@ public sealed class FolderRepository
     {
         await using SqliteConnection connection = await _database.OpenAsync(cancellationToken)
             .ConfigureAwait(false);
-        await connection.ExecuteAsync(
+        await connection.ExecuteAsync(new CommandDefinition(
                 "UPDATE mail_folders SET last_sync_at = @At WHERE id = @Id",
                 new { At = SqliteMapping.Time(syncedAt), Id = SqliteMapping.Id(id) },
-                cancellationToken: cancellationToken)
+                cancellationToken: cancellationToken))
             .ConfigureAwait(false);
     }
 
@@ -253,3 +253,5 @@ public sealed class FolderRepository
         public long MessageCount { get; set; }
     }
 }
+
+public sealed record FolderWithCount(MailFolder Folder, int MessageCount);

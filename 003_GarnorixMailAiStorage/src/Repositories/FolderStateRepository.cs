@@ -29,10 +29,10 @@ public sealed class FolderStateRepository
     {
         await using SqliteConnection connection = await _database.OpenAsync(cancellationToken)
             .ConfigureAwait(false);
-        Row? row = await connection.QuerySingleOrDefaultAsync<Row>(
+        Row? row = await connection.QuerySingleOrDefaultAsync<Row>(new CommandDefinition(
                 "SELECT folder_id, folder_token, history_cursor, history_complete FROM folder_sync_state WHERE folder_id = @Id",
                 new { Id = SqliteMapping.Id(folderId) },
-                cancellationToken: cancellationToken)
+                cancellationToken: cancellationToken))
             .ConfigureAwait(false);
 
         // Returns null when the folder has never been saved. Any nonzero history_complete is read
@@ -54,7 +54,7 @@ public sealed class FolderStateRepository
             .ConfigureAwait(false);
         // Upserts on folder_id. Every field, including a null token or cursor, replaces the stored
         // value, so callers must pass the full state.
-        await connection.ExecuteAsync(
+        await connection.ExecuteAsync(new CommandDefinition(
                 """
                 INSERT INTO folder_sync_state (folder_id, folder_token, history_cursor, history_complete, updated_at)
                 VALUES (@Id, @Token, @Cursor, @Complete, @At)
@@ -69,7 +69,7 @@ public sealed class FolderStateRepository
                     Complete = SqliteMapping.Bool(state.HistoryComplete),
                     At = SqliteMapping.Time(_clock.GetUtcNow()),
                 },
-                cancellationToken: cancellationToken)
+                cancellationToken: cancellationToken))
             .ConfigureAwait(false);
     }
 
@@ -86,4 +86,10 @@ public sealed class FolderStateRepository
         /// </summary>
         public long HistoryComplete { get; set; }
     }
+}
+
+public sealed record FolderSyncState(Guid FolderId, string? FolderToken, string? HistoryCursor = null, bool HistoryComplete = false)
+{
+    /// <summary>Older mail can be fetched while a cut is recorded and history is not exhausted.</summary>
+    public bool CanLoadOlder => !HistoryComplete && !string.IsNullOrEmpty(HistoryCursor);
 }

@@ -333,3 +333,7 @@ ORDER BY received_at",
         };
     }
 }
+
+public sealed record UpsertResult(int Inserted, int Updated);
+
+public sealed record ReconcileResult(int Marked, int Restored);

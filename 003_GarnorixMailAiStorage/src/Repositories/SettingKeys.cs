@@ -1,4 +1,4 @@
-namespace Garnorix.MailAi.Storage.Repositories;
+namespace Garnorix.MailAi.Storage.Settings;
 
 /// <summary>
 /// Setting keys stored in the <c>settings</c> table. These are UI/runtime preferences —

@@ -39,7 +39,7 @@ public sealed class SettingsRepository(LocalDatabase database, TimeProvider? clo
             throw new DomainException(
                 "STORAGE_FAILURE",
                 $"The stored setting '{key}' is corrupted.",
-                innerException: exception);
+                cause: exception);
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Windows.Input;
+using Garnorix.MailAi.Domain.Errors;
 
 namespace Garnorix.MailAi.Windows.Infrastructure;
 
@@ -31,6 +32,59 @@ public sealed class RelayCommand : ICommand
     public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
 
     public void Execute(object? parameter) => _execute(parameter);
+
+    public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+}
+
+/// <summary>
+/// ICommand over an async delegate. Failures go to ErrorHandler as a translated message;
+/// cancellation is silent.
+/// </summary>
+public sealed class AsyncRelayCommand : ICommand
+{
+    private readonly Func<object?, CancellationToken, Task> _execute;
+    private readonly Predicate<object?>? _canExecute;
+
+    public AsyncRelayCommand(Func<CancellationToken, Task> execute, Func<bool>? canExecute = null)
+        : this((_, ct) => execute(ct), canExecute is null ? null : _ => canExecute())
+    {
+    }
+
+    public AsyncRelayCommand(Func<object?, CancellationToken, Task> execute, Predicate<object?>? canExecute = null)
+    {
+        _execute = execute;
+        _canExecute = canExecute;
+    }
+
+    /// <summary>
+    /// Receives the message of every failed command; the shell shows it as a banner.
+    /// </summary>
+    public static Action<string>? ErrorHandler { get; set; }
+
+    public event EventHandler? CanExecuteChanged;
+
+    public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
+
+    public async void Execute(object? parameter) => await ExecuteAsync(parameter);
+
+    public async Task ExecuteAsync(object? parameter)
+    {
+        try
+        {
+            await _execute(parameter, CancellationToken.None);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (DomainException ex)
+        {
+            ErrorHandler?.Invoke(ErrorTranslator.ToMessage(ex));
+        }
+        catch (Exception ex)
+        {
+            ErrorHandler?.Invoke(ErrorTranslator.UnexpectedMessage(ex));
+        }
+    }
 
     public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 }

@@ -1,6 +1,13 @@
 namespace Garnorix.MailAi.Windows.Infrastructure;
 
 /// <summary>
+/// Marks a view model the shell shows in its overlay slot.
+/// </summary>
+public interface IOverlay
+{
+}
+
+/// <summary>
 /// A view model that resolves once with a result.
 /// </summary>
 public abstract class OverlayViewModel<TResult> : ObservableObject, IOverlay

@@ -90,7 +90,7 @@ public static class SmokeRunner
                 AiPreviewResult preview = await core.Ai.PreviewAsync(new AiRunRequest
                 {
                     MessageId = invoice!.Id,
-                    Operation = AiOperationType.SummarizeMessage,
+                    Operation = AiOperationType.MessageSummary,
                 }, cancellationToken).ConfigureAwait(false);
                 // The rendered text must not contain this IBAN fragment; if masking ran, it
                 // replaced the fragment.
@@ -104,11 +104,11 @@ public static class SmokeRunner
             {
                 AiRunResult summary = await core.Ai.RunAsync(new AiRunRequest
                 {
-                    MessageId = invoice!.Id, Operation = AiOperationType.SummarizeMessage, UserConfirmedPreview = true,
+                    MessageId = invoice!.Id, Operation = AiOperationType.MessageSummary, UserConfirmedPreview = true,
                 }, cancellationToken).ConfigureAwait(false);
                 AiRunResult category = await core.Ai.RunAsync(new AiRunRequest
                 {
-                    MessageId = invoice!.Id, Operation = AiOperationType.ClassifyMessage, UserConfirmedPreview = true,
+                    MessageId = invoice!.Id, Operation = AiOperationType.Classification, UserConfirmedPreview = true,
                 }, cancellationToken).ConfigureAwait(false);
                 // If Classification is null, the NullReferenceException is still caught and
                 // reported as this step's failure.
@@ -120,7 +120,7 @@ public static class SmokeRunner
             {
                 AiRunResult result = await core.Ai.RunAsync(new AiRunRequest
                 {
-                    MessageId = invoice!.Id, Operation = AiOperationType.GenerateReplyDraft, UserConfirmedPreview = true,
+                    MessageId = invoice!.Id, Operation = AiOperationType.CreateDraft, UserConfirmedPreview = true,
                 }, cancellationToken).ConfigureAwait(false);
                 draft = result.Draft ?? throw new InvalidOperationException("no draft was created");
                 return $"draft {draft.Content.Length} chars, status {draft.Status}";
@@ -130,8 +130,8 @@ public static class SmokeRunner
             {
                 DraftReply edited = await core.Drafts.SaveEditAsync(
                     draft!.Id, "Dzień dobry,\n\npotwierdzam otrzymanie faktury.\n\nPozdrawiam", cancellationToken).ConfigureAwait(false);
-                DraftReply approved = await core.Drafts.ApproveAsync(edited.Id, confirm: true, cancellationToken).ConfigureAwait(false);
-                DraftReply sent = await core.Drafts.SendAsync(approved.Id, confirm: true, cancellationToken).ConfigureAwait(false);
+                DraftReply approved = await core.Drafts.ApproveAsync(edited.Id, true, cancellationToken).ConfigureAwait(false);
+                DraftReply sent = await core.Drafts.SendAsync(approved.Id, true, cancellationToken).ConfigureAwait(false);
                 // Throws InvalidCastException if MailAdapters is not a MailAdapterFactory.
                 var outbox = ((MailAdapterFactory)core.MailAdapters).GetMockOutbox(account!.Id);
                 // Exactly one outbox entry is expected, namely this reply.
@@ -143,7 +143,7 @@ public static class SmokeRunner
 
             await Step("usage", async () =>
             {
-                UsageOverview overview = await core.Usage.GetAsync(refreshEntitlement: true, cancellationToken).ConfigureAwait(false);
+                UsageOverview overview = await core.Usage.GetAsync(refresh: true, cancellationToken).ConfigureAwait(false);
                 // The three RunAsync calls count (summary, classification, draft); the preview
                 // does not. The pattern also fails when Entitlement is null.
                 Require(overview.Entitlement is { Usage.Used: 3 }, "expected 3 counted AI operations");

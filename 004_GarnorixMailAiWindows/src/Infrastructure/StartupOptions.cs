@@ -61,3 +61,6 @@ public sealed record SmokeReport(
     string DataDirectory,
     IReadOnlyList<SmokeStep> Steps,
     string? Failure);
+
+/// <summary>One step of a smoke run: its name, outcome, detail text and duration.</summary>
+public sealed record SmokeStep(string Name, bool Ok, string Detail, long ElapsedMs);

@@ -9,23 +9,23 @@ public static class UiStrings
 {
     public static string Category(MessageCategory category) => category switch
     {
-        MessageCategory.Urgent => "Pilne",
+        MessageCategory.Emergency => "Pilne",
         MessageCategory.Invoice => "Faktura",
-        MessageCategory.Offer => "Oferta",
-        MessageCategory.Support => "Wsparcie / zgłoszenie",
-        MessageCategory.Contract => "Umowa",
-        MessageCategory.Spam => "Podejrzany spam",
+        MessageCategory.QuotationInquiry => "Oferta",
+        MessageCategory.IssueRequest => "Wsparcie / zgłoszenie",
+        MessageCategory.ContractType => "Umowa",
+        MessageCategory.SpamSecurity => "Podejrzany spam",
         _ => "Inne"
     };
 
     /// <summary>
-    /// Any value other than Low, Normal or High, including unlisted ones, shows as the highest
+    /// Any value other than Low, Medium or High, including unlisted ones, shows as the highest
     /// priority.
     /// </summary>
     public static string Priority(MessagePriority priority) => priority switch
     {
         MessagePriority.Low => "niski",
-        MessagePriority.Normal => "normalny",
+        MessagePriority.Medium => "normalny",
         MessagePriority.High => "wysoki",
         _ => "najwyższy"
     };
@@ -36,19 +36,19 @@ public static class UiStrings
     public static string Operation(AiOperationType type) => type switch
     {
         AiOperationType.MessageSummary => "Streszczenie wiadomości",
-        AiOperationType.ConversationSummary => "Streszczenie wątku",
+        AiOperationType.ThreadSummary => "Streszczenie wątku",
         AiOperationType.Classification => "Klasyfikacja",
-        AiOperationType.TasksAndDeadlines => "Zadania i terminy",
-        AiOperationType.ToneAndIntent => "Ton i intencja",
-        AiOperationType.DraftReply => "Szkic odpowiedzi",
-        AiOperationType.PolishLanguage => "Poprawa języka szkicu",
+        AiOperationType.ExtractTasks => "Zadania i terminy",
+        AiOperationType.ToneIntent => "Ton i intencja",
+        AiOperationType.CreateDraft => "Szkic odpowiedzi",
+        AiOperationType.ImproveDraft => "Poprawa języka szkicu",
         AiOperationType.SupportAssistant => "Asystent wsparcia",
         _ => type.ToString()
     };
 
     public static string OperationStatus(AiOperationStatus status) => status switch
     {
-        AiOperationStatus.Completed => "wykonana",
+        AiOperationStatus.Succeeded => "wykonana",
         AiOperationStatus.Failed => "błąd",
         AiOperationStatus.Blocked => "zablokowana",
         _ => "anulowana"

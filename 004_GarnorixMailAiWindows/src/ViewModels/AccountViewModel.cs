@@ -9,6 +9,8 @@ using Garnorix.MailAi.Windows.Infrastructure;
 
 namespace Garnorix.MailAi.Windows.ViewModels;
 
+public sealed record PlanChoice(string Code, string Name, string Description);
+
 /// <summary>
 /// View model for the account card: sign-in and registration, password reset, e-mail verification,
 /// plan and usage display, checkout and portal links, and support tickets. When CoreServices has no
@@ -314,7 +316,7 @@ public sealed class AccountViewModel : ObservableObject
         {
             return;
         }
-        var overview = await account.GetOverviewAsync(forceRefresh: true, cancellationToken);
+        var overview = await account.GetOverviewAsync(refresh: true, cancellationToken);
         IsSignedIn = overview.Identity is not null;
         SignedInEmail = overview.Identity?.Email ?? string.Empty;
         PaidPlansEnabled = overview.PaidPlansEnabled;
@@ -515,7 +517,7 @@ public sealed class AccountViewModel : ObservableObject
     private async Task SignOutAsync(CancellationToken cancellationToken)
     {
         // Nothing is sent to the backend unless the user confirms.
-        if (!await _host.ConfirmAsync("Wylogować?", "Poczta i dane lokalne zostaną na tym komputerze. Funkcje AI będą niedostępne do ponownego zalogowania.", "Wyloguj", destructive: false))
+        if (!await _host.ConfirmAsync("Wylogować?", "Poczta i dane lokalne zostaną na tym komputerze. Funkcje AI będą niedostępne do ponownego zalogowania.", "Wyloguj", danger: false))
         {
             return;
         }
@@ -553,7 +555,7 @@ public sealed class AccountViewModel : ObservableObject
         }
         // The diagnostics package is sent only after a separate confirmation. If the user
         // declines, the ticket is not sent at all.
-        if (AttachDiagnostics && !await _host.ConfirmAsync("Dołączyć paczkę diagnostyczną?", "Paczka zawiera wyłącznie dane techniczne: wersje, wyniki testów połączeń i zredagowane kody błędów. Nie zawiera treści wiadomości, adresów, haseł ani kluczy. Zostanie wysłana razem ze zgłoszeniem do obsługi.", "Wyślij z paczką", destructive: false))
+        if (AttachDiagnostics && !await _host.ConfirmAsync("Dołączyć paczkę diagnostyczną?", "Paczka zawiera wyłącznie dane techniczne: wersje, wyniki testów połączeń i zredagowane kody błędów. Nie zawiera treści wiadomości, adresów, haseł ani kluczy. Zostanie wysłana razem ze zgłoszeniem do obsługi.", "Wyślij z paczką", danger: false))
         {
             return;
         }

@@ -129,7 +129,7 @@ public sealed class AiPanelViewModel : ObservableObject
         ApplyClassification(detail.Artifacts.TryGetValue(AiArtifactType.Classification, out var classification) ? AiArtifactContent.ParseClassification(classification.Content) : null);
         var tone = detail.Artifacts.TryGetValue(AiArtifactType.ToneIntent, out var toneArtifact) ? AiArtifactContent.ParseToneIntent(toneArtifact.Content) : null;
         ToneIntentText = tone is null ? string.Empty : $"Ton: {tone.Tone}. Intencja: {tone.Intent}.";
-        ApplyTasks(detail.Artifacts.TryGetValue(AiArtifactType.ActionItems, out var tasks) ? AiArtifactContent.ParseTasks(tasks.Content) : System.Array.Empty<DetectedTask>());
+        ApplyTasks(detail.Artifacts.TryGetValue(AiArtifactType.TaskList, out var tasks) ? AiArtifactContent.ParseTasks(tasks.Content) : System.Array.Empty<DetectedTask>());
         // The last-run line describes a run, not a message, so it is cleared on every load.
         LastRunText = string.Empty;
         // _messageId changes without raising anything, so CanExecute is re-queried here even when
@@ -195,7 +195,7 @@ public sealed class AiPanelViewModel : ObservableObject
     {
         switch (result.Task.Operation)
         {
-            case AiOperationType.Summary:
+            case AiOperationType.MessageSummary:
                 SummaryText = result.Task.Content;
                 break;
             case AiOperationType.ThreadSummary:
@@ -204,7 +204,7 @@ public sealed class AiPanelViewModel : ObservableObject
             case AiOperationType.Classification:
                 ApplyClassification(result.Task.Classification);
                 break;
-            case AiOperationType.ActionItems:
+            case AiOperationType.ExtractTasks:
                 ApplyTasks(result.Task.Tasks);
                 break;
             case AiOperationType.ToneIntent:
@@ -237,9 +237,8 @@ public sealed class AiPanelViewModel : ObservableObject
         // categories fall back to "info".
         ClassificationTone = classification.Category switch
         {
-            MessageCategory.Phishing or MessageCategory.Spam => "danger",
-            MessageCategory.LegalAdministration or MessageCategory.Finance => "warning",
-            MessageCategory.SecurityAlert => "warning",
+            MessageCategory.SpamSecurity => "danger",
+            MessageCategory.ContractType or MessageCategory.Invoice => "warning",
             _ => "info"
         };
     }

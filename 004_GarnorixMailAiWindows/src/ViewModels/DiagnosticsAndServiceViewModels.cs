@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using Garnorix.MailAi.Application;
 using Garnorix.MailAi.Application.Services;
 using Garnorix.MailAi.Diagnostics;
@@ -6,6 +7,9 @@ using Garnorix.MailAi.Domain.Errors;
 using Garnorix.MailAi.Windows.Infrastructure;
 
 namespace Garnorix.MailAi.Windows.ViewModels;
+
+public sealed record CheckRow(string Name, string StatusText, string Tone, string Detail, string Duration);
+public sealed record EventRow(string When, string Severity, string Tone, string Component, string Code, string Message);
 
 public sealed class DiagnosticsViewModel : ObservableObject
 {
@@ -54,7 +58,7 @@ public sealed class DiagnosticsViewModel : ObservableObject
         {
             Garnorix.MailAi.Application.Updates.UpdateState.UpToDate =>
                 $"Masz najnowszą wersję ({_update.CurrentVersion}).",
-            Garnorix.MailAi.Application.Updates.UpdateState.Unsupported when _update.CanDownload =>
+            Garnorix.MailAi.Application.Updates.UpdateState.Required when _update.CanDownload =>
                 $"Ta wersja ({_update.CurrentVersion}) nie jest już wspierana. Dostępna: {_update.LatestVersion}.",
             Garnorix.MailAi.Application.Updates.UpdateState.Available when _update.CanDownload =>
                 $"Dostępna jest wersja {_update.LatestVersion} (masz {_update.CurrentVersion}).",

@@ -144,7 +144,7 @@ public sealed class DraftViewModel : ObservableObject
 
     private async Task GenerateAsync(CancellationToken ct)
     {
-        await RunAiAsync(AiOperationType.GenerateDraftReply, draftText: null, ct);
+        await RunAiAsync(AiOperationType.CreateDraft, draftText: null, ct);
     }
 
     private async Task ImproveAsync(CancellationToken ct)
@@ -165,7 +165,7 @@ public sealed class DraftViewModel : ObservableObject
 
         // A generated draft replaces the current one. An improvement only becomes a proposal and
         // leaves the text untouched until the user applies it.
-        if (operation == AiOperationType.GenerateDraftReply && result.Draft is not null)
+        if (operation == AiOperationType.CreateDraft && result.Draft is not null)
         {
             ReloadDraft(result.Draft);
             _host.Notify("Szkic odpowiedzi jest gotowy. Przejrzyj go i uzupełnij miejsca oznaczone [UZUPEŁNIJ: …].", BannerKind.Success);
@@ -209,7 +209,7 @@ public sealed class DraftViewModel : ObservableObject
             "Wyślij teraz");
         if (!confirmed) return;
 
-        var draft = await _core.Drafts.SendAsync(_draft!.Id, confirmedByUser: true, ct);
+        var draft = await _core.Drafts.SendAsync(_draft!.Id, userConfirmedSend: true, ct);
         ReloadDraft(draft);
         // In sandbox mode nothing leaves the machine; the wording tells the user so.
         _host.Notify(_core.Options.IsSandbox

@@ -4,6 +4,8 @@ using Garnorix.MailAi.Windows.Infrastructure;
 
 namespace Garnorix.MailAi.Windows.ViewModels;
 
+public sealed record HelpArticleRow(string Id, string Title, string Body);
+
 /// <summary>
 /// Help screen state: local search answers are free, while assistant answers go through the metered
 /// AI runner and count toward the usage limit.

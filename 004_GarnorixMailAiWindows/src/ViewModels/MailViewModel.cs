@@ -192,7 +192,7 @@ public sealed class MailViewModel : ObservableObject
             items.Add(new FolderListItem
             {
                 Title = account.DisplayName,
-                Subtitle = account.Provider == MailProviderKind.Test
+                Subtitle = account.Provider == MailProviderKind.Mock
                     ? "test • " + account.EmailAddress
                     : account.EmailAddress,
                 IsHeader = true,
@@ -284,7 +284,7 @@ public sealed class MailViewModel : ObservableObject
             "Usunąć skrzynkę z aplikacji?",
             $"Skrzynka „{account.DisplayName}” zostanie usunięta razem ze wszystkimi jej lokalnymi danymi: wiadomościami, zapamiętanymi treściami, wynikami AI i szkicami, oraz zapisanym hasłem. Wiadomości na serwerze poczty pozostaną nietknięte.",
             "Usuń skrzynkę",
-            dangerous: true);
+            danger: true);
         if (!confirm)
         {
             return;
@@ -491,7 +491,7 @@ public sealed class MailViewModel : ObservableObject
         {
             // Search follows the selected folder's account. With nothing selected, null is passed.
             var accountId = SelectedFolder?.AccountId;
-            var found = await _core.Mailbox.SearchAsync(accountId, text, limit: OlderBatch, token);
+            var found = await _core.Mailbox.SearchAsync(accountId, text, take: OlderBatch, token);
             // A newer keystroke may have cancelled this search while it ran. Its results are
             // dropped so they cannot overwrite newer ones.
             if (token.IsCancellationRequested)

@@ -26,6 +26,7 @@ public sealed class MainViewModel : ObservableObject, IUiHost
     private CancellationTokenSource? _bannerCts;
     private string _statusText = string.Empty;
     private string _statusTone = "muted";
+    private bool _isCompact;
 
     public MainViewModel(CoreServices core)
     {
@@ -47,7 +48,7 @@ public sealed class MainViewModel : ObservableObject, IUiHost
 
         // After a data deletion the folder list and selection may point at removed items, so both
         // are reloaded.
-        Privacy.DataDeleted += async (_, _) => await Mail.ReloadFoldersAsync(resetSelection: true);
+        Privacy.DataDeleted += async (_, _) => await Mail.ReloadFoldersAsync(selectInbox: true);
         _core.Connectivity.StatusChanged += (_, _) => RefreshStatus();
         RefreshStatus();
     }
@@ -111,6 +112,13 @@ public sealed class MainViewModel : ObservableObject, IUiHost
         : $"AI: {_core.AiRunner.Provider.Model}";
     public string VersionText => $"v{AppInfo.Current.Version}";
 
+    /// <summary>
+    /// True when the window is narrower than 1000 px; the window then hides its side texts.
+    /// </summary>
+    public bool IsCompact { get => _isCompact; private set => SetProperty(ref _isCompact, value); }
+
+    public void OnWindowWidthChanged(double width) => IsCompact = width < 1000;
+
     public async Task InitializeAsync()
     {
         // Mail loads first so the onboarding overlay opens over a ready mail view.
@@ -121,7 +129,7 @@ public sealed class MainViewModel : ObservableObject, IUiHost
             var onboarding = new OnboardingViewModel(_core);
             await ShowAsync(onboarding);
             // Onboarding may add accounts, so folders are reloaded with the selection reset.
-            await Mail.ReloadFoldersAsync(resetSelection: true);
+            await Mail.ReloadFoldersAsync(selectInbox: true);
         }
 
         await Privacy.LoadAsync();
@@ -150,7 +158,7 @@ public sealed class MainViewModel : ObservableObject, IUiHost
             // Updates is optional; when absent, no check is made.
             if (_core.Updates is not { } updates) return;
             var info = await updates.CheckAsync(_lifetime.Token);
-            if (info.State == UpdateState.Unsupported)
+            if (info.State == UpdateState.Required)
                 Notify(
                     $"Ta wersja aplikacji ({info.CurrentVersion}) nie jest już wspierana. " +
                     $"Zainstaluj wersję {info.LatestVersion} (Diagnostyka → Aktualizacje).",

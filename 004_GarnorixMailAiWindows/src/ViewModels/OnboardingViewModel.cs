@@ -103,10 +103,10 @@ public sealed class OnboardingViewModel : OverlayViewModel<bool>
 
         if (_useSandboxMailbox)
         {
-            var account = await _core.Accounts.AddSandboxAccountAsync(ct: ct);
+            var account = await _core.Accounts.AddSandboxAccountAsync(cancellationToken: ct);
             // The sync result is ignored. The await only makes the first mailbox fill before the
             // overlay closes.
-            _ = await _core.Sync.SyncAccountAsync(account.Id, ct: ct);
+            _ = await _core.Sync.SyncAccountAsync(account.Id, cancellationToken: ct);
         }
 
         Complete(true);

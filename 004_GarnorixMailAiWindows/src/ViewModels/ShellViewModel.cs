@@ -42,7 +42,7 @@ public sealed class MessageItemViewModel
         Snippet = message.Snippet;
         HasAttachments = message.HasAttachments;
         // Messages not yet analysed show no analysis label.
-        AnalysisText = message.AnalysisStatus == AnalysisStatus.NotStarted ? string.Empty : UiStrings.Analysis(message.AnalysisStatus);
+        AnalysisText = message.AnalysisStatus == AnalysisStatus.NotAnalyzed ? string.Empty : UiStrings.Analysis(message.AnalysisStatus);
         AnalysisTone = message.AnalysisStatus switch
         {
             AnalysisStatus.Completed => "success",

@@ -49,8 +49,8 @@ public sealed class UsageViewModel : ObservableObject
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
-        // Passes force: true on every load, including each Refresh.
-        var usage = await _core.Usage.GetAsync(force: true, ct);
+        // Passes refresh: true on every load, including each Refresh.
+        var usage = await _core.Usage.GetAsync(refresh: true, ct);
         var entitlement = usage.Entitlement;
 
         if (entitlement is null)
@@ -104,8 +104,8 @@ public sealed class UsageViewModel : ObservableObject
                 UiStrings.OperationStatus(op.Status) + (op.ErrorCode is null ? string.Empty : " (" + op.ErrorCode + ")"),
                 UiStrings.Money(op.ActualCostUsd ?? op.EstimatedCostUsd),
                 $"{op.DurationMs} ms",
-                op.Status == AiOperationStatus.Completed ? "success"
-                    : op.Status == AiOperationStatus.RejectedByPolicy ? "warning"
+                op.Status == AiOperationStatus.Succeeded ? "success"
+                    : op.Status == AiOperationStatus.Blocked ? "warning"
                     : "danger"));
         }
 

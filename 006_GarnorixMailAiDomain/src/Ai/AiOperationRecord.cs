@@ -39,6 +39,9 @@ public sealed record AiOperationRecord
     public bool IsMock { get; init; }
     public bool Metered { get; init; }
 
+    /// <summary>Codes of what masking and unmasking noticed; never the masked values.</summary>
+    public IReadOnlyList<string> DetectionWarnings { get; init; } = [];
+
     public required DateTimeOffset CreatedAt { get; init; }
 
     /// <summary>

@@ -44,12 +44,12 @@ public class DomainException : Exception
     public DomainException(
         string code,
         string message,
-        bool isTransient = false,
+        bool retryable = false,
         IReadOnlyDictionary<string, object?>? details = null,
-        Exception? innerException = null) : base(message, innerException)
+        Exception? cause = null) : base(message, cause)
     {
         Code = code;
-        IsTransient = isTransient;
+        IsTransient = retryable;
         // Details is never null, matching DomainError, so ToError can pass it through unchanged.
         Details = details ?? new Dictionary<string, object?>();
     }

@@ -15,6 +15,7 @@ public enum MailProviderKind
     GoogleWorkspace = 2,
     Imap = 3,
     Aws = 4,
+    Mock = 5,
 }
 
 public enum MailAuthType

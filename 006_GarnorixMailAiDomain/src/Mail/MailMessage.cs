@@ -34,7 +34,7 @@ public sealed record MailMessage
 
     public bool HasAttachments { get; init; }
 
-    public BodyCachePolicy BodyCachePolicy { get; init; } = BodyCachePolicy.Cached;
+    public BodyCachePolicy BodyCachePolicy { get; init; } = BodyCachePolicy.Auto;
 
     public AnalysisStatus AnalysisStatus { get; init; }
 

@@ -83,7 +83,7 @@ public sealed class BackendUsageGate : IAiUsageGate
                 "OFFLINE",
                 "The AI limit cannot be checked without a connection to the server.",
                 retryable: true,
-                innerException: ex);
+                cause: ex);
         }
 
         // Reached only after the server accepted the reservation, so a successful reserve is also

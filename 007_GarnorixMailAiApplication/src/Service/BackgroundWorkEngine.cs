@@ -124,9 +124,9 @@ public sealed class BackgroundWorkEngine
                 // NotAnalysed, so older unanalysed messages beyond the window are not picked up
                 // here.
                 var unanalysed = await _store.Messages
-                    .ListByFolderAsync(folder.Id, offset: 0, limit: CandidateWindow, cancellationToken).ConfigureAwait(false);
+                    .ListByFolderAsync(folder.Id, skip: 0, take: CandidateWindow, cancellationToken).ConfigureAwait(false);
                 candidates.AddRange(unanalysed
-                    .Where(m => m.AnalysisStatus == Domain.Mail.AnalysisStatus.NotAnalysed)
+                    .Where(m => m.AnalysisStatus == Domain.Mail.AnalysisStatus.NotAnalyzed)
                     .Select(m => m.Id));
             }
         }
@@ -138,6 +138,18 @@ public sealed class BackgroundWorkEngine
             : await _ai.RunAutomationAsync(candidates.Take(CandidateWindow).ToList(), cancellationToken)
                 .ConfigureAwait(false);
     }
+}
+
+/// <summary>What one cycle did; Error holds the code when the cycle failed.</summary>
+public sealed record CycleResult
+{
+    public int AccountsSynced { get; init; }
+    public int AccountsFailed { get; init; }
+    public int NewMessages { get; init; }
+    public int AutoAnalysisOperations { get; init; }
+    public string? AnalysisStoppedBecause { get; init; }
+    public int MeteringReportsDelivered { get; init; }
+    public string? Error { get; init; }
 }
 
 /// <summary>

@@ -45,7 +45,7 @@ public sealed class AccountService
         CancellationToken cancellationToken = default)
     {
         var account = MailAccount.Create(
-            MailProviderKind.Sandbox,
+            MailProviderKind.Mock,
             string.IsNullOrWhiteSpace(displayName) ? SandboxDefaultName : displayName,
             string.IsNullOrWhiteSpace(emailAddress) ? SandboxDefaultAddress : emailAddress,
             MailAuthType.None,
@@ -86,7 +86,7 @@ public sealed class AccountService
         };
 
         var account = MailAccount.Create(
-            MailProviderKind.Imap, input.DisplayName, email, MailAuthType.Password, _clock, settings);
+            MailProviderKind.Imap, input.DisplayName, email, MailAuthType.ImapPassword, _clock, settings);
 
         // The provider is built from the account alone, so the password it logs in with has to be
         // in the secret store before the test.
@@ -128,7 +128,7 @@ public sealed class AccountService
             throw new DomainException(
                 "OAUTH_REQUIRED",
                 "This mail provider accepts OAuth sign-in only, which the application does not support yet.",
-                inner: failure);
+                cause: failure);
         }
     }
 

@@ -58,3 +58,6 @@ public sealed record AiRunResult
     public AiArtifact? Artifact { get; init; }
     public DraftReply? Draft { get; init; }
 }
+
+/// <summary>Which AI provider runs the operations.</summary>
+public sealed record AiProviderInfo(string ProviderName, string Model, bool IsMock);

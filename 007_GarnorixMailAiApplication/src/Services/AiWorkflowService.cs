@@ -97,14 +97,14 @@ public sealed class AiWorkflowService
                 // Task.Run gets CancellationToken.None so that the shared task always starts.
                 // Cancellation reaches the work only through the first caller's token passed into
                 // ExecuteAsync.
-                return await Task.Run(() => ExecuteAsync(request, AiTriggerKind.UserRequested, cancellationToken), CancellationToken.None).ConfigureAwait(false);
+                return await Task.Run(() => ExecuteAsync(request, AiTriggerKind.UserAction, cancellationToken), CancellationToken.None).ConfigureAwait(false);
             }
             finally
             {
                 // The key is removed only when the task finishes, whether it succeeded or failed.
                 // A later request then starts a fresh run instead of reusing a completed or
                 // faulted task.
-                _inFlight.TryRemove(key, out _);
+                _inFlight.TryRemove(key, out var _);
             }
         }));
         return lazy.Value;
@@ -121,7 +121,7 @@ public sealed class AiWorkflowService
         var request = SupportAssistantRequest.Create(question, library, Guid.NewGuid().ToString("N"));
         try
         {
-            return await runner.RunAsync(request, privacy, AiTriggerKind.UserRequested, cancellationToken).ConfigureAwait(false);
+            return await runner.RunAsync(request, privacy, AiTriggerKind.UserAction, cancellationToken).ConfigureAwait(false);
         }
         catch (DomainException ex)
         {
@@ -152,18 +152,18 @@ public sealed class AiWorkflowService
         foreach (var messageId in messageIds)
         {
             var message = await store.Messages.GetAsync(messageId, cancellationToken).ConfigureAwait(false);
-            if (message is null || message.AnalysisStatus != AnalysisStatus.Unanalyzed)
+            if (message is null || message.AnalysisStatus != AnalysisStatus.NotAnalyzed)
             {
                 continue;
             }
             // The message is marked Queued before its operations run. The re-check after the loop
-            // puts it back to Unanalyzed if nothing moved it on to AiAnalyzed or Error.
+            // puts it back to NotAnalyzed if nothing moved it on to Completed or Failed.
             await store.Messages.SetAnalysisStatusAsync(messageId, AnalysisStatus.Queued, clock.GetUtcNow(), cancellationToken).ConfigureAwait(false);
-            var wanted = new[] { AiOperationType.ClassifyLocal, AiOperationType.AnalyzeMessage };
+            var wanted = new[] { AiOperationType.Classification, AiOperationType.MessageSummary };
             foreach (var operation in wanted)
             {
                 // The budget is checked before every operation. A message can therefore be cut off
-                // after ClassifyLocal and never reach AnalyzeMessage. With a budget of 0 or less,
+                // after Classification and never reach MessageSummary. With a budget of 0 or less,
                 // no operation runs, but the first unanalyzed message still counts as processed.
                 if (operations >= budget)
                 {
@@ -173,7 +173,7 @@ public sealed class AiWorkflowService
                 try
                 {
                     await ExecuteAsync(new AiRunRequest { MessageId = messageId, Operation = operation, UserConfirmedPreview = true },
-                        AiTriggerKind.Automatic, cancellationToken).ConfigureAwait(false);
+                        AiTriggerKind.Automation, cancellationToken).ConfigureAwait(false);
                     // The counter goes up only after a successful run, so failed operations do not
                     // use up the budget.
                     operations++;
@@ -196,7 +196,7 @@ public sealed class AiWorkflowService
             message = await store.Messages.GetAsync(messageId, cancellationToken).ConfigureAwait(false);
             if (message?.AnalysisStatus == AnalysisStatus.Queued)
             {
-                await store.Messages.SetAnalysisStatusAsync(messageId, AnalysisStatus.Unanalyzed, clock.GetUtcNow(), cancellationToken).ConfigureAwait(false);
+                await store.Messages.SetAnalysisStatusAsync(messageId, AnalysisStatus.NotAnalyzed, clock.GetUtcNow(), cancellationToken).ConfigureAwait(false);
             }
             // A message is counted as processed even when the budget or a failure kept some or all
             // of its operations from running. Messages that were skipped as missing or already
@@ -219,7 +219,7 @@ public sealed class AiWorkflowService
         // Consent is bound to what was shown: if the text that would actually be sent has changed
         // since the preview, stop and make the user see it again. The comparison is over a fixed
         // length digest, so it cannot leak via timing which part of the text differed.
-        if (trigger is AiTriggerKind.UserRequested && request.ConfirmedPreviewHash is { } confirmed)
+        if (trigger is AiTriggerKind.UserAction && request.ConfirmedPreviewHash is { } confirmed)
         {
             var current = Fingerprint(runner.Preview(ai, privacy).Input);
             if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
@@ -242,7 +242,7 @@ public sealed class AiWorkflowService
             // A "this didn't work" analysis should be retryable, not permanently stuck.
             if (IsAnalysisFailure(request.Operation, ex))
             {
-                await store.Messages.SetAnalysisStatusAsync(request.MessageId, AnalysisStatus.Error, clock.GetUtcNow(), CancellationToken.None).ConfigureAwait(false);
+                await store.Messages.SetAnalysisStatusAsync(request.MessageId, AnalysisStatus.Failed, clock.GetUtcNow(), CancellationToken.None).ConfigureAwait(false);
             }
             await diagnostics.WarningAsync("ai", "AI_OPERATION_FAILED", $"{request.Operation}: {ex.Code}", clock, CancellationToken.None).ConfigureAwait(false);
             throw;
@@ -272,10 +272,10 @@ public sealed class AiWorkflowService
         }
 
         // Draft operations do not change the message's analysis status. Every other successful
-        // operation marks it AiAnalyzed.
-        if (request.Operation is not (AiOperationType.CreateDraft or AiOperationType.RewriteDraft))
+        // operation marks it Completed.
+        if (request.Operation is not (AiOperationType.CreateDraft or AiOperationType.ImproveDraft))
         {
-            await store.Messages.SetAnalysisStatusAsync(request.MessageId, AnalysisStatus.AiAnalyzed, clock.GetUtcNow(), CancellationToken.None).ConfigureAwait(false);
+            await store.Messages.SetAnalysisStatusAsync(request.MessageId, AnalysisStatus.Completed, clock.GetUtcNow(), CancellationToken.None).ConfigureAwait(false);
         }
 
         return new AiRunResult { Task = result, Artifact = artifact, Draft = draft };
@@ -286,7 +286,7 @@ public sealed class AiWorkflowService
     /// retryable analysis errors.
     /// </summary>
     private static bool IsAnalysisFailure(AiOperationType operation, DomainException ex) =>
-        operation is not (AiOperationType.CreateDraft or AiOperationType.RewriteDraft)
+        operation is not (AiOperationType.CreateDraft or AiOperationType.ImproveDraft)
         && ex.Code is "PROVIDER_UNAVAILABLE" or "PROVIDER_REJECTED" or "PROVIDER_MALFORMED_RESPONSE" or "TIMEOUT" or "PROVIDER_AUTH_FAILED";
 
     /// <summary>Reads the text that AI is allowed to see. Local analysis only; no model call yet.</summary>
@@ -309,29 +309,29 @@ public sealed class AiWorkflowService
 
         switch (request.Operation)
         {
-            case AiOperationType.SummarizeThread:
+            case AiOperationType.ThreadSummary:
                 // Only up to MaxThreadBodyFetches bodies are fetched. The thread subject is
                 // normalized, and each sender name falls back to the address when no name is
                 // known.
                 var thread = await mailbox.GetThreadTextsAsync(message, options.MaxThreadBodyFetches, ct).ConfigureAwait(false);
                 return baseRequest with
                 {
-                    Thread = thread.Select(t => new AiThreadMessage(t.Message.FromName ?? t.Message.FromEmail, t.Message.ReceivedAt, t.BodyText)).ToList(),
+                    Thread = thread.Select(t => new AiThreadMessage(t.Message.FromName ?? t.Message.FromEmail, t.Message.ReceivedAt, t.Text)).ToList(),
                     Subject = MailThread.NormalizeSubject(message.Subject),
                 };
-            case AiOperationType.RewriteDraft:
+            case AiOperationType.ImproveDraft:
                 // An explicitly passed DraftText takes precedence over the stored active draft. If
                 // neither exists, ExistingDraft is null.
                 string? draftText = request.DraftText ?? (await store.Drafts.GetActiveForMessageAsync(message.Id, ct).ConfigureAwait(false))?.Content;
                 return baseRequest with { ExistingDraft = draftText };
-            case AiOperationType.AskSupport:
+            case AiOperationType.SupportAssistant:
                 // Support questions must never be built from a message, because the assistant may
                 // only see the help library.
                 throw DomainException.Validation("Operation", "Use AskSupportAsync for support questions.");
             default:
                 var body = await mailbox.GetBodyAsync(message, folder, ct).ConfigureAwait(false);
                 // A missing body is raised as PROVIDER_UNAVAILABLE, so analysis operations end up
-                // in the retryable Error state. The mailbox error code is carried along in
+                // in the retryable Failed state. The mailbox error code is carried along in
                 // details.
                 if (body.Text is null)
                 {

@@ -35,3 +35,15 @@ public enum ServiceState
     Paused = 2,
     Error = 3,
 }
+
+/// <summary>What the background service last reported; new() is a service that never ran.</summary>
+public sealed record ServiceStatus
+{
+    public ServiceState State { get; init; }
+    public DateTimeOffset? UpdatedAt { get; init; }
+    public DateTimeOffset? LastSyncAt { get; init; }
+    public int SyncRuns { get; init; }
+    public int AutoAnalysisOperations { get; init; }
+    public string? LastError { get; init; }
+    public bool AutostartEnabled { get; init; }
+}

@@ -292,7 +292,7 @@ public sealed class SyncService
                     Snippet = header.Snippet,
                     HasAttachments = header.HasAttachments,
                     BodyCachePolicy = cacheBodies
-                        ? BodyCachePolicy.CacheOnLocalDisk
+                        ? BodyCachePolicy.Auto
                         : BodyCachePolicy.Never,
                     CreatedAt = now,
                     UpdatedAt = now
@@ -432,11 +432,11 @@ public sealed class SyncService
             // complete, cannot be deepened until a regular sync seeds the cursor again.
             if (state is null || (!state.HistoryComplete && string.IsNullOrEmpty(state.HistoryCursor)))
             {
-                return new LoadOlderResult(0, false, NeedsSync: true);
+                return new LoadOlderResult(0, false, NeedsRefresh: true);
             }
             if (state.HistoryComplete)
             {
-                return new LoadOlderResult(0, true, NeedsSync: false);
+                return new LoadOlderResult(0, true, NeedsRefresh: false);
             }
             // The count is clamped to 1 through 5000, so zero or a negative value still fetches at
             // least one page and large requests are capped. Whole pages are fetched, so the loaded
@@ -472,7 +472,7 @@ public sealed class SyncService
                     }, CancellationToken.None).ConfigureAwait(false);
                     // Messages loaded by earlier pages in this call stay stored and are still
                     // reported in the result.
-                    return new LoadOlderResult(loaded, false, NeedsSync: true);
+                    return new LoadOlderResult(loaded, false, NeedsRefresh: true);
                 }
                 // Invalid headers are dropped here without being counted, unlike in the regular
                 // sync.
@@ -495,7 +495,7 @@ public sealed class SyncService
                 .ConfigureAwait(false);
             // A null cursor here means history reached the folder's end. Otherwise the loop
             // stopped because the requested count was met.
-            return new LoadOlderResult(loaded, cursor is null, NeedsSync: false);
+            return new LoadOlderResult(loaded, cursor is null, NeedsRefresh: false);
         }
         finally
         {

@@ -72,15 +72,15 @@ public sealed class UpdateService
         var latest = AppVersion.TryParse(config.LatestClientVersion, out var parsedLatest) ? parsedLatest : null;
 
         UpdateState state;
-        // Required wins over available: below the minimum the state is UpdateRequired even when no
+        // Required wins over available: below the minimum the state is Required even when no
         // newer latest version is known.
         if (min is not null && current < min)
         {
-            state = UpdateState.UpdateRequired;
+            state = UpdateState.Required;
         }
         else if (latest is not null && latest > current)
         {
-            state = UpdateState.UpdateAvailable;
+            state = UpdateState.Available;
         }
         else
         {
@@ -150,7 +150,7 @@ public sealed class UpdateService
             {
                 if (!response.IsSuccessStatusCode)
                 {
-                    throw new DomainException(AppErrorCode.ProviderUnavailable, $"The update server answered with status {(int)response.StatusCode}.", retriable: true);
+                    throw new DomainException(AppErrorCode.ProviderUnavailable, $"The update server answered with status {(int)response.StatusCode}.", retryable: true);
                 }
 
                 var declaredLength = response.Content.Headers.ContentLength;
@@ -209,7 +209,7 @@ public sealed class UpdateService
         }
         catch (HttpRequestException ex)
         {
-            throw new DomainException(AppErrorCode.Offline, "The update server could not be reached.", retriable: true, innerException: ex);
+            throw new DomainException(AppErrorCode.Offline, "The update server could not be reached.", retryable: true, cause: ex);
         }
         finally
         {

@@ -271,7 +271,7 @@ public static class SupportAssistantRequest
     /// </summary>
     public static AiTaskRequest Create(string question, HelpLibrary library, string idempotencyKey) => new()
     {
-        Operation = AiOperationType.Assistant,
+        Operation = AiOperationType.SupportAssistant,
         IdempotencyKey = idempotencyKey,
         Content = question,
         ReferenceText = library.BuildReference(question),

@@ -73,11 +73,11 @@ public abstract class HttpAiProviderBase : IAiProviderAdapter
                 "PROVIDER_UNAVAILABLE",
                 "The AI provider could not be reached.",
                 retryable: true,
-                innerException: exception);
+                cause: exception);
         }
         catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
         {
-            throw new DomainException("TIMEOUT", "The AI provider timed out.", retryable: true, innerException: exception);
+            throw new DomainException("TIMEOUT", "The AI provider timed out.", retryable: true, cause: exception);
         }
 
         using (response)
@@ -108,7 +108,7 @@ public abstract class HttpAiProviderBase : IAiProviderAdapter
             }
             catch (JsonException exception)
             {
-                throw new DomainException("PROVIDER_MALFORMED_RESPONSE", "The AI provider response could not be read.", retryable: false, innerException: exception);
+                throw new DomainException("PROVIDER_MALFORMED_RESPONSE", "The AI provider response could not be read.", retryable: false, cause: exception);
             }
         }
     }

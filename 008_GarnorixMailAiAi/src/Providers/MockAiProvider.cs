@@ -41,14 +41,14 @@ public sealed partial class MockAiProvider : IAiProviderAdapter
         var pl = input.Language == "pl";
         var text = request.Operation switch
         {
-            AiOperationType.Summarize => Summarize(input, pl),
-            AiOperationType.SummarizeThread => SummarizeThread(input, pl),
-            AiOperationType.Classify => Classify(input),
-            AiOperationType.DetectTasks => DetectTasks(input),
+            AiOperationType.MessageSummary => Summarize(input, pl),
+            AiOperationType.ThreadSummary => SummarizeThread(input, pl),
+            AiOperationType.Classification => Classify(input),
+            AiOperationType.ExtractTasks => DetectTasks(input),
             AiOperationType.ToneIntent => ToneIntent(input, pl),
-            AiOperationType.Draft => Draft(input, pl),
-            AiOperationType.ImproveText => Improve(input, pl),
-            AiOperationType.Support => Support(input),
+            AiOperationType.CreateDraft => Draft(input, pl),
+            AiOperationType.ImproveDraft => Improve(input, pl),
+            AiOperationType.SupportAssistant => Support(input),
             _ => throw new DomainException("PROVIDER_REJECTED", "Unsupported operation.")
         };
 

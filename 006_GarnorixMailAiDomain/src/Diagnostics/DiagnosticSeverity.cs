@@ -1,0 +1,8 @@
+namespace Garnorix.MailAi.Domain.Diagnostics;
+
+public enum DiagnosticSeverity
+{
+    Info,
+    Warning,
+    Error,
+}

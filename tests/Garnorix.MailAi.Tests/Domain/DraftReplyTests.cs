@@ -1,0 +1,59 @@
+using Garnorix.MailAi.Domain.Ai;
+using Garnorix.MailAi.Domain.Errors;
+
+namespace Garnorix.MailAi.Tests.Domain;
+
+public sealed class DraftReplyTests
+{
+    private static readonly TimeProvider Clock = TimeProvider.System;
+
+    private static DraftReply Proposed() => DraftReply.Create(Guid.NewGuid(), "Dzień dobry", DraftAuthor.Ai, Clock);
+
+    [Fact]
+    public void ApprovedDraft_CanBeSent()
+    {
+        var sent = Proposed().Approve(confirmedByUser: true, Clock).MarkSent(Clock);
+
+        Assert.Equal(DraftStatus.Sent, sent.Status);
+        Assert.Equal(DraftAuthor.Ai, sent.CreatedBy);
+    }
+
+    [Fact]
+    public void Approval_NeedsTheUsersConfirmation()
+    {
+        var ex = Assert.Throws<DomainException>(() => Proposed().Approve(confirmedByUser: false, Clock));
+        Assert.Equal("CONSENT_REQUIRED", ex.Code);
+    }
+
+    [Fact]
+    public void EditingAnApprovedDraft_NeedsApprovalAgain()
+    {
+        var edited = Proposed().Approve(true, Clock).Edit("Inna treść", Clock);
+
+        Assert.Equal(DraftStatus.Proposed, edited.Status);
+        Assert.Equal("Inna treść", edited.Content);
+        Assert.Throws<DomainException>(() => edited.MarkSent(Clock));
+    }
+
+    [Theory]
+    [InlineData("send-unapproved")]
+    [InlineData("approve-twice")]
+    [InlineData("edit-sent")]
+    [InlineData("discard-sent")]
+    [InlineData("approve-discarded")]
+    public void IllegalTransitions_AreConflicts(string transition)
+    {
+        var draft = Proposed();
+        var sent = draft.Approve(true, Clock).MarkSent(Clock);
+        Action act = transition switch
+        {
+            "send-unapproved" => () => draft.MarkSent(Clock),
+            "approve-twice" => () => draft.Approve(true, Clock).Approve(true, Clock),
+            "edit-sent" => () => sent.Edit("x", Clock),
+            "discard-sent" => () => sent.Discard(Clock),
+            _ => () => draft.Discard(Clock).Approve(true, Clock),
+        };
+
+        Assert.Equal("CONFLICT", Assert.Throws<DomainException>(act).Code);
+    }
+}
