@@ -40,6 +40,7 @@ public sealed class LocalStoreTests
         Assert.True(File.Exists(result.BackupPath));
         var backup = new LocalDatabase(new LocalDatabaseOptions(result.BackupPath!, temp.Paths.BackupDirectory), new MigrationRunner([first]));
         Assert.True((await backup.GetStatusAsync()).IsUpToDate);
+        backup.ReleaseConnections(); // the backup opened in WAL mode leaves -wal/-shm beside it until closed
 
         var database = new LocalDatabase(options, new MigrationRunner([first, second, broken]));
         var error = await Assert.ThrowsAsync<DomainException>(() => database.MigrateAsync());
