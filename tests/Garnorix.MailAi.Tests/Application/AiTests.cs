@@ -1,3 +1,4 @@
+using Garnorix.MailAi.Application.Service;
 using Garnorix.MailAi.Application.Services;
 using Garnorix.MailAi.Domain.Ai;
 using Garnorix.MailAi.Domain.Errors;
@@ -69,10 +70,28 @@ public sealed class AiTests
 
         Assert.Contains("[UZUPEŁNIJ", draft.Content);
         Assert.Equal((DraftAuthor.Ai, DraftStatus.Proposed), (draft.CreatedBy, draft.Status));
-        Assert.Equal("VALIDATION", refused.Code);
+        Assert.Equal("VALIDATION_FAILED", refused.Code);
         Assert.Equal(DraftStatus.Sent, sent.Status);
         var mail = Assert.Single(outbox);
         Assert.Equal((invoice.FromEmail, "Re: " + invoice.Subject, edited.Content), (mail.To[0], mail.Subject, mail.PlainTextBody));
+    }
+
+    [Fact]
+    public async Task Reply_is_not_sent_unapproved_or_unconfirmed_and_a_discarded_draft_is_not_active()
+    {
+        using var test = await TestCore.CreateAsync();
+        var account = await test.AddSandboxMailboxAsync();
+        var invoice = await test.InboxMessageAsync(account.Id, "Faktura");
+        var draft = await test.Core.Drafts.CreateManualAsync(invoice.Id, "Dziękuję, faktura przyjęta.");
+
+        var unapproved = await Assert.ThrowsAsync<DomainException>(() => test.Core.Drafts.SendAsync(draft.Id, userConfirmedSend: true));
+        await test.Core.Drafts.ApproveAsync(draft.Id, confirmedByUser: true);
+        var unconfirmed = await Assert.ThrowsAsync<DomainException>(() => test.Core.Drafts.SendAsync(draft.Id, userConfirmedSend: false));
+        await test.Core.Drafts.DiscardAsync(draft.Id);
+
+        Assert.Equal(("CONFLICT", "CONSENT_REQUIRED"), (unapproved.Code, unconfirmed.Code));
+        Assert.Null(await test.Core.Drafts.GetActiveAsync(invoice.Id));
+        Assert.Empty(((MailAdapterFactory)test.Core.MailAdapters).GetMockOutbox(account.Id));
     }
 
     [Fact]
@@ -95,5 +114,51 @@ public sealed class AiTests
         Assert.True(preview.LimitReached);
         Assert.Equal(("LIMIT_EXCEEDED", "LIMIT_EXCEEDED"), (refused.Code, help.Code));
         Assert.Equal(2, records.Count(r => r.Status == AiOperationStatus.Blocked && r.ErrorCode == "LIMIT_EXCEEDED"));
+    }
+
+    [Fact]
+    public async Task Help_is_searched_locally_and_the_assistant_answers_from_the_articles()
+    {
+        using var test = await TestCore.CreateAsync();
+        var disabled = await Assert.ThrowsAsync<DomainException>(() => test.Core.Help.AskAssistantAsync("Jak dodać skrzynkę?"));
+        await test.Core.Onboarding.CompleteAsync(new OnboardingChoices { EnableAi = true });
+
+        var found = test.Core.Help.Search("Jak dodać skrzynkę IMAP?");
+        var nothing = test.Core.Help.AnswerLocally("zzzz qqqq");
+        var answer = await test.Core.Help.AskAssistantAsync("Czy usunięcie skrzynki kasuje pocztę na serwerze?");
+        var record = await test.Core.Store.Operations.GetByKeyAsync(answer.AiResult!.Record.IdempotencyKey);
+
+        Assert.Equal("AI_DISABLED", disabled.Code);
+        Assert.Equal("Skrzynki pocztowe", found[0].Article.Title);
+        Assert.Equal((false, true), (nothing.UsedAi, nothing.Text.StartsWith("Nie znalazłem", StringComparison.Ordinal)));
+        Assert.True(answer.UsedAi);
+        Assert.Contains("Poczta na serwerze zostaje nietknięta", answer.Text);
+        Assert.Equal((AiOperationType.SupportAssistant, AiOperationStatus.Succeeded), (record!.OperationType, record.Status));
+    }
+
+    [Fact]
+    public async Task Work_engine_cycle_syncs_every_mailbox_and_auto_analyses_new_inbox_mail_within_its_budget()
+    {
+        using var test = await TestCore.CreateAsync();
+        var core = test.Core;
+        await core.Onboarding.CompleteAsync(new OnboardingChoices { EnableAi = true });
+        var account = await core.Accounts.AddSandboxAccountAsync();
+        await core.Accounts.AddSandboxAccountAsync("Zepsuta", "fail-auth@zepsuta.example");
+        var engine = new BackgroundWorkEngine(core.Sync, core.Ai, core.MeteringSync!, core.Connectivity, core.Store, core.Clock, core.Store.Events);
+
+        var first = await engine.RunCycleAsync(CancellationToken.None);
+        await core.Privacy.SaveAsync((await core.Privacy.GetAsync()) with { AutoAnalysisEnabled = true });
+        var second = await engine.RunCycleAsync(CancellationToken.None);
+        var inbox = (await core.Mailbox.ListFoldersAsync(account.Id)).First(f => f.Folder.Kind == FolderKind.Inbox).Folder;
+        var analysed = (await core.Mailbox.ListMessagesAsync(inbox.Id)).Where(m => m.AnalysisStatus == AnalysisStatus.Completed).ToList();
+
+        Assert.Equal((1, 1, 19, 0), (first.AccountsSynced, first.AccountsFailed, first.NewMessages, first.AutoAnalysisOperations));
+        Assert.Equal((0, 10, "BUDGET_REACHED"), (second.NewMessages, second.AutoAnalysisOperations, second.AnalysisStoppedBecause));
+        Assert.Equal(5, analysed.Count);
+        foreach (var message in analysed)
+        {
+            Assert.Equal([AiArtifactType.Summary, AiArtifactType.Classification],
+                (await core.Store.Artifacts.ListForMessageAsync(message.Id)).Select(a => a.ArtifactType).Order());
+        }
     }
 }

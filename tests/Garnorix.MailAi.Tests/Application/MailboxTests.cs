@@ -44,7 +44,27 @@ public sealed class MailboxTests(MailServerFixture server)
     }
 
     [Fact]
-    public async Task Imap_mailbox_is_added_synced_and_answered_over_smtp()
+    public async Task Older_mail_is_loaded_beyond_the_sync_window_until_history_is_complete()
+    {
+        using var test = await TestCore.CreateAsync();
+        var account = await test.Core.Accounts.AddSandboxAccountAsync("Duża", "big@firma.example");
+        await test.Core.Sync.SyncAccountAsync(account.Id);
+        var inbox = (await test.Core.Mailbox.ListFoldersAsync(account.Id)).First(f => f.Folder.Kind == FolderKind.Inbox);
+
+        var older = await test.Core.Sync.LoadOlderAsync(inbox.Folder.Id, 200);
+        var rest = await test.Core.Sync.LoadOlderAsync(inbox.Folder.Id, 1000);
+        var after = await test.Core.Sync.LoadOlderAsync(inbox.Folder.Id, 200);
+        var resynced = await test.Core.Sync.SyncAccountAsync(account.Id);
+
+        Assert.Equal(300, inbox.MessageCount);
+        Assert.Equal((new LoadOlderResult(200, false, false), new LoadOlderResult(150, true, false)), (older, rest));
+        Assert.Equal(new LoadOlderResult(0, true, false), after);
+        Assert.Equal((0, 0), (resynced.MessagesInserted, resynced.MessagesMissingOnServer));
+        Assert.Equal(650, (await test.Core.Mailbox.ListFoldersAsync(account.Id)).Single(f => f.Folder.Id == inbox.Folder.Id).MessageCount);
+    }
+
+    [Fact]
+    public async Task Imap_mailbox_is_added_synced_answered_over_smtp_and_removed()
     {
         using var test = await TestCore.CreateAsync();
         var account = await test.Core.Accounts.AddImapAccountAsync(Input(server.Password));
@@ -60,6 +80,9 @@ public sealed class MailboxTests(MailServerFixture server)
         Assert.Equal((0, true), (sync.FoldersFailed, sync.MessagesInserted >= 7));
         Assert.Equal(MailServerFixture.BodyOf(invoice.Subject), (await test.Core.Mailbox.GetDetailAsync(invoice.Id)).Body.Text);
         Assert.Equal(("Re: Faktura FV/2026/10/001", "inv-001@example.test"), (reply.Subject, reply.InReplyTo));
+        await test.Core.Accounts.RemoveAsync(account.Id);
+        Assert.Empty(await test.Core.Accounts.ListAsync());
+        Assert.Null(await test.Core.Secrets.GetAsync(account.SecretRef!));
     }
 
     [Fact]
