@@ -58,7 +58,7 @@ public sealed class AiPolicy
         // Every field goes through here, so hidden-character and masking counts add up across
         // subject, instruction, body, thread and draft. The same masking session is used for all
         // of them.
-        string Sanitize(string value)
+        string Sanitize(string? value)
         {
             var cleaned = HiddenCharacters.Remove(value ?? string.Empty, out var removed);
             hiddenRemoved += removed;

@@ -69,7 +69,7 @@ public static class AiProviderStub
         });
     }
 
-    private static string Answer(string? model, string user, int maxTokens)
+    internal static string Answer(string? model, string user, int maxTokens)
     {
         var answer = $"{model}: {user.ReplaceLineEndings("\n").Split('\n')[0]}";
         return answer.Length > maxTokens ? answer[..maxTokens] : answer;

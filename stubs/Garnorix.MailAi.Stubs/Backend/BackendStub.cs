@@ -1,7 +1,8 @@
 // Stand-in for the vendor's backend HTTP API (sign-in and billing service): answers unpaid.
 // Accounts, tokens, devices, tickets and usage are kept in memory from what clients send. Every account has the
 // free plan (AI not allowed, reservations refused with LIMIT_EXCEEDED, checkout refused); only a test's own
-// in-process call (BackendStubState.SetPaidPlan) gives one a paid plan. No update is offered unless a test calls OfferUpdate.
+// in-process call (BackendStubState.SetPaidPlan) gives one a paid plan. No update is offered unless a test calls OfferUpdate;
+// usage reports are refused only while a test sets UsageReportsUnavailable.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -44,6 +45,7 @@ public static class BackendStub
                     "UNAUTHORIZED" or "INVALID_CREDENTIALS" or "INVALID_REFRESH_TOKEN" => 401,
                     "LIMIT_EXCEEDED" or "PAID_PLANS_DISABLED" or "DEVICE_NOT_ACTIVE" => 403,
                     "EMAIL_ALREADY_REGISTERED" => 409,
+                    "SERVICE_UNAVAILABLE" => 503,
                     _ => 400,
                 };
                 return Results.Json(ex.ToError(), JsonDefaults.Options, statusCode: status);
@@ -205,6 +207,8 @@ public static class BackendStub
             {
                 var account = s.User(r);
                 s.ActiveDevice(account, req.DeviceId);
+                if (s.UsageReportsUnavailable)
+                    throw new DomainException("SERVICE_UNAVAILABLE", "Usage reports cannot be taken now.");
                 // A replay under the same key replaces the report; it is never counted twice.
                 s.UsageRecords[Key(r)] = req;
                 return Json(new UsageEventResponse());
@@ -217,7 +221,7 @@ public static class BackendStub
             lock (s)
             {
                 var replayed = s.Reserve(s.User(r), req.DeviceId, key);
-                var text = $"Stand-in answer ({req.OperationType}).";
+                var text = AiProviderStub.Answer("stand-in-proxy", req.UserPrompt, req.MaxOutputTokens);
                 return Json(new AiCompletionResponse
                 {
                     Text = text, Model = "stand-in-proxy", InputTokens = (req.SystemPrompt.Length + req.UserPrompt.Length) / 4,
@@ -302,6 +306,8 @@ public sealed class BackendStubState
     public Dictionary<string, RecordUsageRequest> UsageRecords { get; } = [];
     public List<(TicketResponse Ticket, byte[]? Package)> Tickets { get; } = [];
     public StubUpdate? Update { get; private set; }
+    /// <summary>Test only: while true, usage reports are refused with SERVICE_UNAVAILABLE (503).</summary>
+    public bool UsageReportsUnavailable { get; set; }
 
     /// <summary>Test only: the account pays for a plan from now on.</summary>
     public void SetPaidPlan(string email, int monthlyAiOperations)

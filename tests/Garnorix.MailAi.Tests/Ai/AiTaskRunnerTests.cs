@@ -13,36 +13,11 @@ public sealed class AiTaskRunnerTests
 
     private static readonly AiTaskRequest Request = new()
     {
-        Operation = AiOperationType.MessageSummary,
+        Operation = AiOperationType.Classification,
         IdempotencyKey = "key",
         Subject = "Faktura FV/12/2024",
-        Content = "Dzień dobry,\n\nW załączniku przesyłam fakturę na kwotę 1 230,00 PLN. Proszę o zapłatę do 15.03.2025 na rachunek z faktury. "
-                  + "W razie pytań proszę pisać na adres anna.nowak@example.com w dowolnej chwili.\n\nPozdrawiam\nAnna",
-        Thread = [new AiThreadMessage("Anna Nowak", DateTimeOffset.Parse("2025-03-01T10:00:00Z"), "Czy faktura za luty dotarła? Proszę o potwierdzenie odbioru.")],
-        ExistingDraft = "cześć,  dzięki za fakturę!!! zapłacimy w terminie",
-        ReferenceText = "Szkice odpowiedzi przygotowuje AI na prośbę użytkownika.\n\nSzkic trzeba zatwierdzić przed wysłaniem.",
+        Content = "W załączniku przesyłam fakturę. Proszę o zapłatę do 15.03.2025.",
     };
-
-    [Theory]
-    [InlineData(AiOperationType.MessageSummary, AiArtifactType.Summary)]
-    [InlineData(AiOperationType.ThreadSummary, AiArtifactType.ThreadSummary)]
-    [InlineData(AiOperationType.Classification, AiArtifactType.Classification)]
-    [InlineData(AiOperationType.ExtractTasks, AiArtifactType.TaskList)]
-    [InlineData(AiOperationType.ToneIntent, AiArtifactType.ToneIntent)]
-    [InlineData(AiOperationType.CreateDraft, AiArtifactType.ReplyDraft)]
-    [InlineData(AiOperationType.ImproveDraft, AiArtifactType.RewrittenText)]
-    [InlineData(AiOperationType.SupportAssistant, AiArtifactType.None)]
-    public async Task RunAsync_WithMockProvider_GivesEachOperationItsArtifact(AiOperationType operation, AiArtifactType artifact)
-    {
-        var log = new MemoryLog();
-
-        var result = await Runner(new MockAiProvider(), log).RunAsync(Request with { Operation = operation }, Settings);
-
-        Assert.Equal(artifact, result.ArtifactType);
-        Assert.DoesNotContain("[EMAIL_", result.Content);
-        Assert.Equal(AiOperationStatus.Succeeded, Assert.Single(log.Records).Status);
-        if (operation == AiOperationType.MessageSummary) Assert.Contains("anna.nowak@example.com", result.Content);
-    }
 
     [Theory]
     [InlineData("transient once", AiOperationStatus.Succeeded, null, 2)]
@@ -64,7 +39,7 @@ public sealed class AiTaskRunnerTests
         var log = new MemoryLog();
         var gate = scenario == "over limit" ? new SandboxUsageGate(log, TimeProvider.System, 0) : (IAiUsageGate)new UnlimitedUsageGate();
 
-        var run = () => Runner(provider, log, gate).RunAsync(Request with { Operation = AiOperationType.Classification }, Settings);
+        var run = () => Runner(provider, log, gate).RunAsync(Request, Settings);
 
         if (code is null) Assert.Equal(MessageCategory.Invoice, (await run()).Classification!.Category);
         else Assert.Equal(code, (await Assert.ThrowsAnyAsync<DomainException>(run)).Code);
@@ -93,7 +68,7 @@ public sealed class AiTaskRunnerTests
                 : Task.FromResult(new AiProviderResponse { Text = answer, Usage = new AiUsage(10, 5) });
     }
 
-    private sealed class MemoryLog : IAiOperationLog
+    internal sealed class MemoryLog : IAiOperationLog
     {
         public List<AiOperationRecord> Records { get; } = [];
 

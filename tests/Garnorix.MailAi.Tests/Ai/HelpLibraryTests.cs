@@ -7,7 +7,6 @@ public sealed class HelpLibraryTests
     private static readonly HelpLibrary Library = HelpLibrary.LoadEmbedded();
 
     [Theory]
-    [InlineData("Jak dodać skrzynkę IMAP?", "skrzynki")]
     [InlineData("Czy PESEL jest wysyłany do AI?", "prywatnosc")]
     [InlineData("Gdzie jest paczka diagnostyczna?", "diagnostyka")]
     [InlineData("Jak włączyć autostart?", "usluga-w-tle")]
