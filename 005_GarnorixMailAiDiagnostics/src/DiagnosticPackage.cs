@@ -21,7 +21,6 @@ public static class DiagnosticPackage
 
     public static byte[] Build(DiagnosticSnapshot snapshot, TimeProvider clock)
     {
-        ArgumentNullException.ThrowIfNull(snapshot);
         string json = SecretRedactor.Redact(JsonSerializer.Serialize(snapshot, JsonOptions));
 
         using var buffer = new MemoryStream();

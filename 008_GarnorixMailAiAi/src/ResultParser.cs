@@ -44,7 +44,7 @@ public static class ResultParser
         try
         {
             if (start < 0 || end < start) throw new JsonException("No JSON object in the answer.");
-            using var document = JsonDocument.Parse(text[start..(end + 1)], new JsonDocumentOptions { MaxDepth = 32 });
+            using var document = JsonDocument.Parse(text[start..(end + 1)]);
             return read(document.RootElement);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

@@ -36,7 +36,6 @@ public sealed class BackendAiProvider : IAiProviderAdapter
 
     public async Task<AiProviderResponse> CompleteAsync(AiProviderRequest request, CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(request);
         AiCompletionResponse response;
         try
         {

@@ -121,7 +121,7 @@ public sealed class BackgroundWorkEngine
             foreach (var folder in folders.Where(f => f.Kind == Domain.Mail.FolderKind.Inbox))
             {
                 // Only the first CandidateWindow messages of each Inbox are read, then filtered to
-                // NotAnalysed, so older unanalysed messages beyond the window are not picked up
+                // NotAnalyzed, so older unanalysed messages beyond the window are not picked up
                 // here.
                 var unanalysed = await _store.Messages
                     .ListByFolderAsync(folder.Id, skip: 0, take: CandidateWindow, cancellationToken).ConfigureAwait(false);

@@ -22,13 +22,16 @@ public sealed class ServicePipeServer
     /// <summary>Serves until cancelled, then returns without throwing.</summary>
     public async Task RunAsync(CancellationToken cancellationToken)
     {
+        var next = Listen();
         while (!cancellationToken.IsCancellationRequested)
         {
-            await using var pipe = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            await using var pipe = next;
             try
             {
                 await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
+                // The next instance listens before this one closes, so a client that connects
+                // meanwhile is never dropped with the closing one.
+                next = Listen();
                 using var reader = new StreamReader(pipe, leaveOpen: true);
                 await using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
                 var command = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
@@ -41,14 +44,18 @@ public sealed class ServicePipeServer
             }
             catch (OperationCanceledException)
             {
-                return;
+                break;
             }
             catch (IOException)
             {
                 // The client went away mid-request; serve the next one.
             }
         }
+        await next.DisposeAsync().ConfigureAwait(false);
     }
+
+    private NamedPipeServerStream Listen() => new(_pipeName, PipeDirection.InOut, 2,
+        PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private string Handle(string command)
     {

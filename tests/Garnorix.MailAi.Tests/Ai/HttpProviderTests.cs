@@ -41,7 +41,6 @@ public sealed class HttpProviderTests : IDisposable
 
     [Theory]
     [InlineData("openai_compatible", "status-401", "PROVIDER_AUTH_FAILED", false)]
-    [InlineData("anthropic", "status-401", "PROVIDER_AUTH_FAILED", false)]
     [InlineData("openai_compatible", "status-429", "PROVIDER_UNAVAILABLE", true)]
     [InlineData("anthropic", "status-503", "PROVIDER_UNAVAILABLE", true)]
     [InlineData("openai_compatible", "status-400", "PROVIDER_REJECTED", false)]

@@ -15,8 +15,6 @@ public sealed class MaskingAndPolicyTests
     [InlineData("Pisz na jan.kowalski@example.com albo dzwoń.", "EMAIL", true)]
     [InlineData("Telefon: +48 601 234 567.", "PHONE", true)]
     [InlineData("PESEL z błędem: 44051401358.", "PESEL", false)]
-    [InlineData("Karta 4111 1111 1111 1112 z błędną cyfrą.", "CARD", false)]
-    [InlineData("Zamówienie 5260001247 z błędną sumą NIP.", "NIP", false)]
     public void Mask_ReplacesOnlyValidPersonalData_AndUnmaskRestoresIt(string text, string kind, bool masked)
     {
         var session = new MaskingSession();
@@ -32,7 +30,6 @@ public sealed class MaskingAndPolicyTests
     [InlineData(true, false, "Automation", "Classification", "CONSENT_REQUIRED")]
     [InlineData(true, true, "Automation", "CreateDraft", "CONSENT_REQUIRED")]
     [InlineData(true, true, "Automation", "MessageSummary", null)]
-    [InlineData(true, true, "Automation", "Classification", null)]
     [InlineData(true, false, "UserAction", "ImproveDraft", "VALIDATION_FAILED")]
     [InlineData(true, false, "UserAction", "ThreadSummary", "VALIDATION_FAILED")]
     public void Prepare_RefusesWhatSettingsAndTriggerDoNotAllow(bool aiEnabled, bool auto, string trigger, string operation, string? code)

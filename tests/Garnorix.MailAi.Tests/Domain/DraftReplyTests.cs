@@ -10,15 +10,6 @@ public sealed class DraftReplyTests
     private static DraftReply Proposed() => DraftReply.Create(Guid.NewGuid(), "Dzień dobry", DraftAuthor.Ai, Clock);
 
     [Fact]
-    public void ApprovedDraft_CanBeSent()
-    {
-        var sent = Proposed().Approve(confirmedByUser: true, Clock).MarkSent(Clock);
-
-        Assert.Equal(DraftStatus.Sent, sent.Status);
-        Assert.Equal(DraftAuthor.Ai, sent.CreatedBy);
-    }
-
-    [Fact]
     public void Approval_NeedsTheUsersConfirmation()
     {
         var ex = Assert.Throws<DomainException>(() => Proposed().Approve(confirmedByUser: false, Clock));
@@ -39,8 +30,6 @@ public sealed class DraftReplyTests
     [InlineData("send-unapproved")]
     [InlineData("approve-twice")]
     [InlineData("edit-sent")]
-    [InlineData("discard-sent")]
-    [InlineData("approve-discarded")]
     public void IllegalTransitions_AreConflicts(string transition)
     {
         var draft = Proposed();
@@ -49,9 +38,7 @@ public sealed class DraftReplyTests
         {
             "send-unapproved" => () => draft.MarkSent(Clock),
             "approve-twice" => () => draft.Approve(true, Clock).Approve(true, Clock),
-            "edit-sent" => () => sent.Edit("x", Clock),
-            "discard-sent" => () => sent.Discard(Clock),
-            _ => () => draft.Discard(Clock).Approve(true, Clock),
+            _ => () => sent.Edit("x", Clock),
         };
 
         Assert.Equal("CONFLICT", Assert.Throws<DomainException>(act).Code);

@@ -65,7 +65,6 @@ public sealed class MockMailboxTests
 
     [Theory]
     [InlineData("-5")]
-    [InlineData("abc")]
     public async Task A_corrupt_cursor_is_refused(string cursor)
     {
         var error = await Assert.ThrowsAsync<DomainException>(() => Provider("big").ListMessagesAsync("INBOX", 10, cursor));

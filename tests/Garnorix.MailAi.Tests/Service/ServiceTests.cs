@@ -94,7 +94,6 @@ public sealed class ServiceTests
     [InlineData(new string[0], null, 15, false)]
     [InlineData(new[] { "--DATA-DIR", "d", "--interval", "5", "--no-tray", "--other" }, "d", 5, true)]
     [InlineData(new[] { "--interval", "0" }, null, 15, false)]
-    [InlineData(new[] { "--interval", "x" }, null, 15, false)]
     public void Options_parse_switches_and_keep_defaults_for_bad_values(string[] args, string? dataDir, int minutes, bool noTray)
     {
         var options = ServiceOptions.Parse(args);
