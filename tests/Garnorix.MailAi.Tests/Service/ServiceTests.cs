@@ -102,7 +102,7 @@ public sealed class ServiceTests
     }
 
     /// <summary>A sandbox core with one sandbox mailbox; runtime and pipe started as Program starts them.</summary>
-    private sealed class ServiceHost : IAsyncDisposable
+    internal sealed class ServiceHost : IAsyncDisposable
     {
         private readonly CancellationTokenSource _shutdown = new();
         private ServiceRuntime _runtime = null!;

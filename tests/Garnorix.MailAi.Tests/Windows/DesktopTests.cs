@@ -1,13 +1,12 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Garnorix.MailAi.Application.Service;
 using Garnorix.MailAi.Application.Services;
 using Garnorix.MailAi.Diagnostics;
 using Garnorix.MailAi.Domain.Ai;
 using Garnorix.MailAi.Domain.Mail;
 using Garnorix.MailAi.Mail;
-using Garnorix.MailAi.Storage;
 using Garnorix.MailAi.Tests.Application;
+using Garnorix.MailAi.Tests.Service;
 using Garnorix.MailAi.Windows.Infrastructure;
 using Garnorix.MailAi.Windows.ViewModels;
 
@@ -198,33 +197,17 @@ public sealed class DesktopTests
     [Fact]
     public Task Service_section_shows_the_running_service_and_pauses_it() => OnUiThread(async () =>
     {
-        using var service = await TestCore.CreateAsync();
-        var core = service.Core;
-        var runtime = new ServiceRuntime(new BackgroundWorkEngine(core.Sync, core.Ai, core.MeteringSync, core.Connectivity, core.Store, core.Clock, core.Store.Events),
-            service.Paths, core.Clock, TimeSpan.FromHours(1), "test", Environment.ProcessId);
-        using var stop = new CancellationTokenSource();
-        var serving = new ServicePipeServer(runtime, ServiceNaming.PipeName(service.Paths)).RunAsync(stop.Token);
-        var running = Task.Run(() => runtime.RunAsync(stop.Token));
-        using var test = await TestCore.CreateAsync(service: new WindowsServiceController(service.Paths, TimeProvider.System, new NoLauncher(), new NoAutostart()));
+        await using var service = await ServiceTests.ServiceHost.StartAsync();
+        using var test = await TestCore.CreateAsync(service: service.Controller);
         var main = new MainViewModel(test.Core);
-        try
-        {
-            main.Navigate(Section.Service);
-            await Until(() => main.Service.StatusText == "Działa", "the running service");
-            Assert.True(main.Service.PauseCommand.CanExecute(null));
-            Assert.False(main.Service.StartCommand.CanExecute(null));
-            await main.Service.PauseCommand.ExecuteAsync(null);
+        main.Navigate(Section.Service);
+        await Until(() => main.Service.StatusText == "Działa", "the running service");
+        Assert.True(main.Service.PauseCommand.CanExecute(null));
+        Assert.False(main.Service.StartCommand.CanExecute(null));
+        await main.Service.PauseCommand.ExecuteAsync(null);
 
-            Assert.Equal(("Wstrzymana", "warning"), (main.Service.StatusText, main.Service.StatusTone));
-            Assert.True(main.Service.ResumeCommand.CanExecute(null));
-        }
-        finally
-        {
-            runtime.RequestStop();
-            await running.WaitAsync(TimeSpan.FromSeconds(10));
-            await stop.CancelAsync();
-            await serving.WaitAsync(TimeSpan.FromSeconds(10));
-        }
+        Assert.Equal(("Wstrzymana", "warning"), (main.Service.StatusText, main.Service.StatusTone));
+        Assert.True(main.Service.ResumeCommand.CanExecute(null));
     });
 
     [Fact]
@@ -325,19 +308,5 @@ public sealed class DesktopTests
         }
 
         public override SynchronizationContext CreateCopy() => this;
-    }
-
-    private sealed class NoLauncher : IServiceProcessLauncher
-    {
-        public string? FindExecutable() => null;
-
-        public void Start(string executable, AppPaths paths) => throw new InvalidOperationException();
-    }
-
-    private sealed class NoAutostart : IAutostartRegistry
-    {
-        public bool IsEnabled() => false;
-
-        public void Set(bool enabled, string command) => throw new InvalidOperationException();
     }
 }
