@@ -180,7 +180,7 @@ public sealed class MailViewModel : ObservableObject
         await ReloadFoldersAsync(selectInbox: true);
     }
 
-    public async Task ReloadFoldersAsync(bool selectInbox = false, Guid? keepFolderId = null)
+    public async Task ReloadFoldersAsync(bool selectInbox = false, Guid? keepFolderId = null, bool keepMessages = false)
     {
         var items = new List<FolderListItem>();
         var accounts = await _core.Accounts.ListAsync();
@@ -234,9 +234,14 @@ public sealed class MailViewModel : ObservableObject
             : Folders.FirstOrDefault(f => f.Folder?.Id == keep);
 
         // Cleared without notification so that reselecting the same folder still counts as a
-        // change in SetProperty and reloads its messages from the first page.
-        _selectedFolder = null;
-        if (current is not null)
+        // change in SetProperty and reloads its messages from the first page. keepMessages keeps
+        // the shown list and only points the selection at the rebuilt item.
+        _selectedFolder = keepMessages ? current : null;
+        if (current is not null && keepMessages)
+        {
+            OnPropertyChanged(nameof(SelectedFolder));
+        }
+        else if (current is not null)
         {
             SelectedFolder = current;
         }
@@ -324,6 +329,13 @@ public sealed class MailViewModel : ObservableObject
         {
             var progress = new Progress<SyncProgress>(p =>
             {
+                // Reports are posted to the UI thread and may run after the result below is
+                // written; those are dropped.
+                if (!IsSyncing)
+                {
+                    return;
+                }
+
                 // FoldersDone counts finished folders, so adding 1 shows the folder being
                 // processed. For example, 0 done of 3 shows folder 1 of 3.
                 SyncText = p.Stage == "messages"
@@ -421,12 +433,18 @@ public sealed class MailViewModel : ObservableObject
         OlderText = "Wczytywanie starszych wiadomości…";
         try
         {
+            var done = false;
             var progress = new Progress<int>(n =>
             {
-                OlderText = $"Wczytano {n} starszych wiadomości…";
+                // Reports posted to the UI thread after the outcome below is written are dropped.
+                if (IsSyncing && !done)
+                {
+                    OlderText = $"Wczytano {n} starszych wiadomości…";
+                }
             });
 
             var result = await _core.Sync.LoadOlderAsync(folder.Id, OlderBatch, progress, ct);
+            done = true;
             OlderText = result.NeedsRefresh
                 ? "Najpierw użyj „Odśwież” — folder wymaga ponownego pobrania."
                 : result.HistoryComplete
@@ -434,12 +452,17 @@ public sealed class MailViewModel : ObservableObject
                     : $"Wczytano {result.Loaded} starszych wiadomości.";
 
             // Odśwież liczniki folderów, a jeśli ten folder pozostał wybrany, pokaż poszerzoną listę.
-            await ReloadFoldersAsync(selectInbox: false, keepFolderId: folder.Id);
-            // The reload above may have switched away from this folder. reset: false appends from
-            // the current _loaded offset, so only newly stored messages are added.
+            var target = _loaded + result.Loaded;
+            await ReloadFoldersAsync(selectInbox: false, keepFolderId: folder.Id, keepMessages: true);
+            // The reload above may have dropped this folder. reset: false appends from the current
+            // _loaded offset, so only newly stored messages are added, page by page up to the batch.
             if (SelectedFolder?.Folder?.Id == folder.Id)
             {
-                await LoadMessagesAsync(reset: false);
+                do
+                {
+                    await LoadMessagesAsync(reset: false);
+                }
+                while (CanLoadMore && _loaded < target);
             }
         }
         catch (OperationCanceledException)

@@ -4,6 +4,7 @@ using Garnorix.MailAi.Application.Services;
 using Garnorix.MailAi.Diagnostics;
 using Garnorix.MailAi.Domain.Ai;
 using Garnorix.MailAi.Domain.Mail;
+using Garnorix.MailAi.Domain.Settings;
 using Garnorix.MailAi.Mail;
 using Garnorix.MailAi.Tests.Application;
 using Garnorix.MailAi.Tests.Service;
@@ -80,6 +81,7 @@ public sealed class DesktopTests
         add.DisplayName = "Skrzynka próbna";
         await add.SaveCommand.ExecuteAsync(null);
         await adding;
+        await Task.Yield();
         NoError(main);
         Assert.Equal(("Skrzynka próbna", true), (mail.Folders[0].Title, mail.Folders[0].IsHeader));
         Assert.StartsWith("Zsynchronizowano: 19 nowych", mail.SyncText);
@@ -103,6 +105,28 @@ public sealed class DesktopTests
         Assert.Contains(mail.Messages, m => m.Subject.StartsWith(Invoice, StringComparison.Ordinal));
         mail.SearchText = "";
         await Until(() => mail.Messages.Count == inboxCount, "the folder again");
+    });
+
+    [Fact]
+    public Task Mail_loads_older_messages_below_the_shown_ones() => OnUiThread(async () =>
+    {
+        using var test = await TestCore.CreateAsync();
+        await test.Core.Onboarding.CompleteAsync(new OnboardingChoices());
+        await test.Core.Store.Settings.SetMailboxAsync(new MailboxSettings { MessagesPerFolder = 100 });
+        await test.Core.Accounts.AddSandboxAccountAsync(emailAddress: "big@example.test");
+        var main = new MainViewModel(test.Core);
+        var mail = main.Mail;
+        await main.InitializeAsync();
+        await mail.SyncCommand.ExecuteAsync(null);
+        await Until(() => mail.LoadMoreCommand.CanExecute(null), "the first page");
+        await mail.LoadMoreCommand.ExecuteAsync(null);
+        Assert.True(mail.LoadOlderCommand.CanExecute(null));
+
+        await mail.LoadOlderCommand.ExecuteAsync(null);
+        await Task.Yield();
+
+        NoError(main);
+        Assert.Equal((300, "Wczytano 200 starszych wiadomości."), (mail.Messages.Count, mail.OlderText));
     });
 
     [Fact]
@@ -264,7 +288,10 @@ public sealed class DesktopTests
     /// <summary>Failed commands end as an error banner, not as an exception.</summary>
     private static void NoError(MainViewModel main) => Assert.True(main.BannerTone != "danger", main.BannerText);
 
-    /// <summary>Runs the body on one thread that works off what is posted to its context, as a UI thread does.</summary>
+    /// <summary>
+    /// Runs the body on one thread that works off what is posted to its context, as a UI thread does.
+    /// An <c>await Task.Yield()</c> in the body lets what was posted before it run.
+    /// </summary>
     private static Task OnUiThread(Func<Task> body)
     {
         var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
