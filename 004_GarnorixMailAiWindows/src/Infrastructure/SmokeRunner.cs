@@ -213,7 +213,7 @@ public static class SmokeRunner
         await File.WriteAllTextAsync(path, JsonSerializer.Serialize(report, JsonOptions)).ConfigureAwait(false);
     }
 
-    private static void Require(bool condition, string message)
+    internal static void Require(bool condition, string message)
     {
         if (!condition)
         {

@@ -45,6 +45,8 @@ public sealed class UiSmokeRunner(MainWindow window, MainViewModel main, CoreSer
 
                     // Lets the section load and render before the screenshot.
                     await Task.Delay(700);
+                    // A section whose load failed shows an error banner; its text is the step's failure.
+                    SmokeRunner.Require(main.BannerTone != "danger", main.BannerText);
                     return Capture(section.ToString().ToLowerInvariant());
                 });
             }

@@ -56,13 +56,13 @@ public sealed class WindowsServiceController : IBackgroundServiceController
     }
 
     private string FindExecutable() => _launcher.FindExecutable()
-        ?? throw new DomainException("NOT_FOUND", "Nie znaleziono programu usługi w tle obok aplikacji.");
+        ?? throw new DomainException("NOT_FOUND", "The background service program was not found beside the app.");
 
     private async Task CommandAsync(string command, CancellationToken cancellationToken)
     {
         if (await SendAsync(command, cancellationToken) is null)
         {
-            throw new DomainException("SERVICE_UNAVAILABLE", "Usługa w tle nie działa.");
+            throw new DomainException("SERVICE_UNAVAILABLE", "The background service is not running.");
         }
     }
 

@@ -98,6 +98,8 @@ public sealed class BackendHttpClient
         return error is null
             ? new DomainException((int)status >= 500 ? "SERVICE_UNAVAILABLE" : "PROVIDER_MALFORMED_RESPONSE",
                                   $"The server answered with status {(int)status}.", retryable)
-            : new DomainException(error.Code, error.Message, retryable, error.Details);
+            // A string detail, such as the rejected "field", is handed on as the string it is.
+            : new DomainException(error.Code, error.Message, retryable, error.Details.ToDictionary(
+                d => d.Key, d => d.Value is JsonElement { ValueKind: JsonValueKind.String } text ? text.GetString() : d.Value));
     }
 }

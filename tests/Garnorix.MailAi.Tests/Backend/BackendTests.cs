@@ -9,6 +9,7 @@ using Garnorix.MailAi.Domain.Ai;
 using Garnorix.MailAi.Domain.Errors;
 using Garnorix.MailAi.Stubs;
 using Garnorix.MailAi.Tests.Application;
+using Garnorix.MailAi.Windows.ViewModels;
 
 namespace Garnorix.MailAi.Tests.Backend;
 
@@ -56,6 +57,9 @@ public sealed class BackendTests
         using var test = await ProductionAsync(stub);
         var state = BackendStub.For(stub);
         var account = test.Core.BackendAccount!;
+        var form = new MainViewModel(test.Core).Account;
+        (form.Email, form.Password) = ("jan", Password);
+        await form.RegisterCommand.ExecuteAsync(null);
 
         var registered = await account.RegisterAsync(Email, Password);
         var device = Assert.Single(state.Devices.Values);
@@ -65,6 +69,7 @@ public sealed class BackendTests
         var again = await account.SignInAsync(Email, Password);
         var overview = await account.GetOverviewAsync(refresh: true);
 
+        Assert.Equal("Sprawdź wprowadzone dane. Pole: adres e-mail. (kod: VALIDATION_FAILED)", form.FormError);
         Assert.Equal(registered.UserId, device.UserId);
         Assert.Null(signedOut);
         Assert.Equal("INVALID_CREDENTIALS", wrong.Code);
