@@ -91,7 +91,7 @@ public sealed class WindowsServiceController : IBackgroundServiceController
             return new ServiceStatus();
         }
 
-        var file = JsonSerializer.Deserialize<StatusFile>(File.ReadAllText(_paths.ServiceStatusFile), JsonDefaults.Options)!;
+        var file = JsonSerializer.Deserialize<ServiceStatusFile>(File.ReadAllText(_paths.ServiceStatusFile), JsonDefaults.Options)!;
         return new ServiceStatus
         {
             State = file.Status == "error" ? ServiceState.Error : ServiceState.Stopped,
@@ -102,7 +102,4 @@ public sealed class WindowsServiceController : IBackgroundServiceController
             LastError = file.Code,
         };
     }
-
-    /// <summary>What ServiceRuntime writes, and a failed start (Status, At, Code only).</summary>
-    private sealed record StatusFile(string? Status, DateTimeOffset? At, string? Code, DateTimeOffset? LastSyncAt, int SyncRuns, int AutoAnalysisOperations);
 }

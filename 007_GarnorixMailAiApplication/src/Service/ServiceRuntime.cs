@@ -129,19 +129,18 @@ public sealed class ServiceRuntime
         {
             change();
             _updatedAt = _clock.GetUtcNow();
-            File.WriteAllText(_paths.ServiceStatusFile, JsonSerializer.Serialize(new
-            {
-                Status = _state.ToString().ToLowerInvariant(),
-                At = _updatedAt,
-                Code = _lastError,
-                ProcessId = _processId,
-                Version = _version,
-                LastSyncAt = _lastSyncAt,
-                SyncRuns = _syncRuns,
-                AutoAnalysisOperations = _autoAnalysisOperations,
-            }, JsonDefaults.Options));
+            File.WriteAllText(_paths.ServiceStatusFile, JsonSerializer.Serialize(new ServiceStatusFile(
+                _state.ToString().ToLowerInvariant(), _updatedAt, _lastError, _processId, _version,
+                _lastSyncAt, _syncRuns, _autoAnalysisOperations), JsonDefaults.Options));
         }
 
         StatusChanged?.Invoke(this, EventArgs.Empty);
     }
 }
+
+/// <summary>
+/// The status file: what ServiceRuntime writes, and what a failed start writes (Status, At, Code only).
+/// </summary>
+public sealed record ServiceStatusFile(
+    string? Status, DateTimeOffset? At, string? Code, int ProcessId, string? Version,
+    DateTimeOffset? LastSyncAt, int SyncRuns, int AutoAnalysisOperations);

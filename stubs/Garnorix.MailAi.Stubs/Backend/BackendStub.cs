@@ -163,6 +163,7 @@ public static class BackendStub
             {
                 var account = s.User(r);
                 var now = DateTimeOffset.UtcNow;
+                var periodStart = new DateTimeOffset(now.Year, now.Month, 1, 0, 0, 0, TimeSpan.Zero);
                 var limit = account.PaidPlan?.MonthlyAiOperations ?? 0;
                 return Json(new EntitlementResponse
                 {
@@ -172,8 +173,8 @@ public static class BackendStub
                     Usage = new UsageDto
                     {
                         Limit = limit, Used = account.Reserved.Count, Remaining = Math.Max(0, limit - account.Reserved.Count),
-                        PeriodStart = new DateTimeOffset(now.Year, now.Month, 1, 0, 0, 0, TimeSpan.Zero),
-                        PeriodEnd = new DateTimeOffset(now.Year, now.Month, 1, 0, 0, 0, TimeSpan.Zero).AddMonths(1),
+                        PeriodStart = periodStart,
+                        PeriodEnd = periodStart.AddMonths(1),
                     },
                     MaxDevices = account.PaidPlan?.MaxDevices ?? 1,
                     AiAllowed = account.PaidPlan is not null,
