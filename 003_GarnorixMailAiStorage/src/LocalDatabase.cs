@@ -67,6 +67,11 @@ public sealed class LocalDatabase : IDisposable
             await connection.DisposeAsync().ConfigureAwait(false);
             throw new DomainException("STORAGE_FAILURE", "The local database could not be opened.", cause: ex);
         }
+        catch (OperationCanceledException)
+        {
+            await connection.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
     }
 
     private static string BuildConnectionString(string databasePath) =>

@@ -353,7 +353,7 @@ public sealed class AiTaskRunner
             EstimatedCostUsd = preview.EstimatedCostUsd,
             ActualCostUsd = actual,
             DurationMs = durationMs,
-            Status = outcome == AiOutcome.Cancelled ? AiOperationStatus.Cancelled : AiOperationStatus.Failed,
+            Status = outcome == AiOutcome.Cancelled ? AiOperationStatus.Cancelled : outcome == AiOutcome.Refused ? AiOperationStatus.Refused : AiOperationStatus.Failed,
             ErrorCode = errorCode,
             IsMock = _provider.IsMock,
             Metered = reported,

@@ -42,7 +42,7 @@ internal static class HiddenCharacters
                     continue;
                 }
             }
-            else if (IsHidden(c))
+            else if (IsHidden(c) && !(c == '\u200D' && i > 0 && i + 1 < text.Length && IsEmojiPart(text[i - 1]) && IsEmojiPart(text[i + 1])))
             {
                 builder ??= new StringBuilder(text.Length).Append(text, 0, i);
                 removed++;
@@ -55,6 +55,10 @@ internal static class HiddenCharacters
 
         return builder?.ToString() ?? text;
     }
+
+    // A zero-width joiner between emoji halves, symbols or the emoji presentation selector joins one glyph.
+    private static bool IsEmojiPart(char c) =>
+        char.IsSurrogate(c) || c == '\uFE0F' || char.GetUnicodeCategory(c) == System.Globalization.UnicodeCategory.OtherSymbol;
 
     private static bool IsHidden(char c) => c switch
     {

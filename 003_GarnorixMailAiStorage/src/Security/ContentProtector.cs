@@ -49,7 +49,7 @@ public sealed class DpapiContentProtector : IContentProtector
         // A valid blob needs the version byte plus at least one encrypted byte, so anything
         // shorter is rejected before DPAPI is called.
         if (protectedData.Length < 2 || protectedData[0] != FormatVersion)
-            throw new DomainException("STORAGE_FAILURE", "Stored content has an unknown format.");
+            throw new DomainException("PROTECTED_CONTENT", "Stored content has an unknown format.");
 
         try
         {
@@ -66,7 +66,7 @@ public sealed class DpapiContentProtector : IContentProtector
         }
         catch (CryptographicException ex)
         {
-            throw new DomainException("STORAGE_FAILURE", "Stored content could not be decrypted for this Windows user.", cause: ex);
+            throw new DomainException("PROTECTED_CONTENT", "Stored content could not be decrypted for this Windows user.", cause: ex);
         }
     }
 }

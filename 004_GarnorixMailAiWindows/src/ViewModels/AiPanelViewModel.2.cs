@@ -112,7 +112,10 @@ public sealed class AiPanelViewModel : ObservableObject
             // true; a cancelled overlay returns before IsRunning is set, so nothing is sent and no
             // spinner appears.
             var result = await _core.Ai.RunAsync(request with { UserConfirmedPreview = true }, cancellationToken);
-            Apply(result);
+            // A run for a message that is no longer shown leaves the panel alone; its results are
+            // stored and appear when that message is opened again.
+            var stillShown = _messageId == request.MessageId;
+            if (stillShown) Apply(result);
             // Shows total tokens as input plus output, e.g. 1200 + 300 gives "1500 tokenów"; the
             // mock suffix marks that no real model was used.
             LastRunText = $"{UiStrings.Operation(operation)}: {result.Task.Usage.InputTokens + result.Task.Usage.OutputTokens} tokenów, koszt {UiStrings.Money(result.Task.ActualCostUsd)}"
@@ -120,7 +123,7 @@ public sealed class AiPanelViewModel : ObservableObject
             _host.Notify($"{UiStrings.Operation(operation)} — gotowe.", BannerKind.Success);
             // Only the signal is raised; the draft itself is opened by the composer, not held by
             // this panel.
-            if (result.Draft is not null) DraftGenerated?.Invoke(this, EventArgs.Empty);
+            if (result.Draft is not null && stillShown) DraftGenerated?.Invoke(this, EventArgs.Empty);
         }
         finally
         {

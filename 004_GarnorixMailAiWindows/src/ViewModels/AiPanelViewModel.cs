@@ -164,7 +164,14 @@ public sealed class AiPanelViewModel : ObservableObject
                 UserConfirmedPreview = true,
                 ConfirmedPreviewHash = preview.PreviewHash
             }, cancellationToken);
-            Apply(result);
+            // A run for a message that is no longer shown leaves the panel alone; its results are
+            // stored and appear when that message is opened again.
+            var stillShown = _messageId == request.MessageId;
+            if (stillShown)
+            {
+                Apply(result);
+            }
+
             // Input plus output tokens; for example 1200 + 300 shows "1500 tokenów". The mock
             // provider adds a simulation suffix.
             LastRunText = $"{UiStrings.Operation(operation)}: {result.Task.Usage.InputTokens + result.Task.Usage.OutputTokens} tokenów, koszt {UiStrings.Money(result.Task.ActualCostUsd)}"
@@ -172,7 +179,7 @@ public sealed class AiPanelViewModel : ObservableObject
             _host.Notify($"{UiStrings.Operation(operation)} — gotowe.", BannerKind.Success);
 
             // The event carries no data; subscribers must fetch the draft themselves.
-            if (result.Draft is not null)
+            if (result.Draft is not null && stillShown)
             {
                 DraftGenerated?.Invoke(this, System.EventArgs.Empty);
             }

@@ -162,6 +162,8 @@ public sealed class DraftViewModel : ObservableObject
         if (!consented) return;
 
         var result = await _core.Ai.RunAsync(request with { UserConfirmedPreview = true }, ct);
+        // Another message opened meanwhile keeps its own draft; this one is stored with its message.
+        if (_message?.Id != request.MessageId) return;
 
         // A generated draft replaces the current one. An improvement only becomes a proposal and
         // leaves the text untouched until the user applies it.

@@ -25,6 +25,7 @@ public sealed class MailViewModel : ObservableObject
     private const int PageSize = 100;
     private const int OlderBatch = 200;
     private int _loaded;
+    private int _listVersion;
     private string _searchText = string.Empty;
     private string _syncText = string.Empty;
     private string _emptyText = string.Empty;
@@ -134,6 +135,8 @@ public sealed class MailViewModel : ObservableObject
             if (SetProperty(ref _selectedFolder, value))
             {
                 RemoveMailboxCommand.RaiseCanExecuteChanged();
+                // A search still waiting for its delay would replace the new folder's messages.
+                _searchCts?.Cancel();
                 SearchTextCore = string.Empty;
                 // Bypasses the SearchText setter so clearing the box does not start a debounced
                 // search that would reload the folder a second time.
@@ -250,6 +253,7 @@ public sealed class MailViewModel : ObservableObject
             Messages.Clear();
             Detail = null;
             OnPropertyChanged(nameof(SelectedFolder));
+            RemoveMailboxCommand.RaiseCanExecuteChanged();
             EmptyText = HasAccounts
                 ? "Wybierz folder."
                 : "Nie masz jeszcze skrzynki. Dodaj skrzynkę testową lub IMAP, aby zobaczyć wiadomości.";
@@ -376,9 +380,17 @@ public sealed class MailViewModel : ObservableObject
                 Messages.Clear();
                 Detail = null;
                 _loaded = 0;
+                _listVersion++;
             }
 
+            var version = _listVersion;
             var page = await _core.Mailbox.ListMessagesAsync(folder.Id, _loaded, PageSize);
+            // A list started again meanwhile (another folder selected) drops this page.
+            if (version != _listVersion)
+            {
+                return;
+            }
+
             // One clock reading per batch keeps the relative times of all items in it consistent.
             var now = _core.Clock.GetUtcNow();
             foreach (var message in page)

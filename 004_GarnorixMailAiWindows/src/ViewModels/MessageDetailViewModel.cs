@@ -29,8 +29,7 @@ public sealed class MessageDetailViewModel : ObservableObject
         Ai = new AiPanelViewModel(core, host);
         Draft = new DraftViewModel(core, host);
 
-        // The handler reads _message when the draft arrives; if another message was loaded
-        // meanwhile, that message's draft is shown.
+        // The panel raises this only while the message the draft was generated for is still shown.
         Ai.DraftGenerated += async (_, _) =>
         {
             if (_message is not null)

@@ -155,48 +155,53 @@ public sealed class AiWorkflowService
             await _store.Messages.SetAnalysisStatusAsync(messageId, AnalysisStatus.Analyzing, _clock.GetUtcNow(), cancellationToken)
                 .ConfigureAwait(false);
 
-            foreach (var operation in new[] { AiOperationType.Classify, AiOperationType.QuickSummary })
+            try
             {
-                // The budget counts successful operations across all messages, not per message.
-                // With the default of 30, at most 15 messages get both steps.
-                if (operationsRun >= budget)
+                foreach (var operation in new[] { AiOperationType.Classify, AiOperationType.QuickSummary })
                 {
-                    stoppedBecause = "BUDGET_REACHED";
-                    break;
-                }
-
-                try
-                {
-                    // This calls ExecuteAsync directly and bypasses the in-flight map.
-                    // UserConfirmedPreview is set only to satisfy the request shape; the consent
-                    // that actually applies here is the auto-analysis check above.
-                    await ExecuteAsync(new AiRunRequest
+                    // The budget counts successful operations across all messages, not per message.
+                    // With the default of 30, at most 15 messages get both steps.
+                    if (operationsRun >= budget)
                     {
-                        MessageId = messageId,
-                        Operation = operation,
-                        UserConfirmedPreview = true,
-                    }, AiTriggerKind.Automatic, cancellationToken).ConfigureAwait(false);
-                    operationsRun++;
-                }
-                catch (DomainException ex)
-                {
-                    failures++;
-                    if (StopAutomationCodes.Contains(ex.Code))
-                        stoppedBecause = ex.Code;
-                    // Any failure skips QuickSummary for this message, because a failed Classify
-                    // leaves nothing useful to summarise.
-                    break;
+                        stoppedBecause = "BUDGET_REACHED";
+                        break;
+                    }
+
+                    try
+                    {
+                        // This calls ExecuteAsync directly and bypasses the in-flight map.
+                        // UserConfirmedPreview is set only to satisfy the request shape; the consent
+                        // that actually applies here is the auto-analysis check above.
+                        await ExecuteAsync(new AiRunRequest
+                        {
+                            MessageId = messageId,
+                            Operation = operation,
+                            UserConfirmedPreview = true,
+                        }, AiTriggerKind.Automatic, cancellationToken).ConfigureAwait(false);
+                        operationsRun++;
+                    }
+                    catch (DomainException ex)
+                    {
+                        failures++;
+                        if (StopAutomationCodes.Contains(ex.Code))
+                            stoppedBecause = ex.Code;
+                        // Any failure skips QuickSummary for this message, because a failed Classify
+                        // leaves nothing useful to summarise.
+                        break;
+                    }
                 }
             }
-
-            var current = await _store.Messages.GetAsync(messageId, cancellationToken).ConfigureAwait(false);
-            // This puts a message back to Pending if it is still Analyzing, for example when the
-            // budget ran out first. Statuses already set to Analyzed or Failed by ExecuteAsync are
-            // left alone.
-            if (current is not null && current.AnalysisStatus == AnalysisStatus.Analyzing)
+            finally
             {
-                await _store.Messages.SetAnalysisStatusAsync(messageId, AnalysisStatus.Pending, _clock.GetUtcNow(), cancellationToken)
-                    .ConfigureAwait(false);
+                var current = await _store.Messages.GetAsync(messageId, CancellationToken.None).ConfigureAwait(false);
+                // This puts a message back to Pending if it is still Analyzing, for example when the
+                // budget ran out first or the run was cancelled or failed. Statuses already set to Analyzed
+                // or Failed by ExecuteAsync are left alone.
+                if (current is not null && current.AnalysisStatus == AnalysisStatus.Analyzing)
+                {
+                    await _store.Messages.SetAnalysisStatusAsync(messageId, AnalysisStatus.Pending, _clock.GetUtcNow(), CancellationToken.None)
+                        .ConfigureAwait(false);
+                }
             }
 
             // A message counts as processed even when its steps were cut off by the budget or a

@@ -159,44 +159,50 @@ public sealed class AiWorkflowService
             // The message is marked Queued before its operations run. The re-check after the loop
             // puts it back to NotAnalyzed if nothing moved it on to Completed or Failed.
             await store.Messages.SetAnalysisStatusAsync(messageId, AnalysisStatus.Queued, clock.GetUtcNow(), cancellationToken).ConfigureAwait(false);
-            var wanted = new[] { AiOperationType.Classification, AiOperationType.MessageSummary };
-            foreach (var operation in wanted)
+            try
             {
-                // The budget is checked before every operation. A message can therefore be cut off
-                // after Classification and never reach MessageSummary. With a budget of 0 or less,
-                // no operation runs, but the first unanalyzed message still counts as processed.
-                if (operations >= budget)
+                var wanted = new[] { AiOperationType.Classification, AiOperationType.MessageSummary };
+                foreach (var operation in wanted)
                 {
-                    stopped = "BUDGET_REACHED";
-                    break;
-                }
-                try
-                {
-                    await ExecuteAsync(new AiRunRequest { MessageId = messageId, Operation = operation, UserConfirmedPreview = true },
-                        AiTriggerKind.Automation, cancellationToken).ConfigureAwait(false);
-                    // The counter goes up only after a successful run, so failed operations do not
-                    // use up the budget.
-                    operations++;
-                }
-                catch (DomainException ex)
-                {
-                    failures++;
-                    // Any failure ends this message's remaining operations. Only the codes in
-                    // StopAutomationCodes also end the whole run; other failures move on to the
-                    // next message.
-                    if (StopAutomationCodes.Contains(ex.Code))
+                    // The budget is checked before every operation. A message can therefore be cut off
+                    // after Classification and never reach MessageSummary. With a budget of 0 or less,
+                    // no operation runs, but the first unanalyzed message still counts as processed.
+                    if (operations >= budget)
                     {
-                        stopped = ex.Code;
+                        stopped = "BUDGET_REACHED";
+                        break;
                     }
-                    break;
+                    try
+                    {
+                        await ExecuteAsync(new AiRunRequest { MessageId = messageId, Operation = operation, UserConfirmedPreview = true },
+                            AiTriggerKind.Automation, cancellationToken).ConfigureAwait(false);
+                        // The counter goes up only after a successful run, so failed operations do not
+                        // use up the budget.
+                        operations++;
+                    }
+                    catch (DomainException ex)
+                    {
+                        failures++;
+                        // Any failure ends this message's remaining operations. Only the codes in
+                        // StopAutomationCodes also end the whole run; other failures move on to the
+                        // next message.
+                        if (StopAutomationCodes.Contains(ex.Code))
+                        {
+                            stopped = ex.Code;
+                        }
+                        break;
+                    }
                 }
             }
-
-            // A message whose operations did not run must not stay "queued" without a way to retry it.
-            message = await store.Messages.GetAsync(messageId, cancellationToken).ConfigureAwait(false);
-            if (message?.AnalysisStatus == AnalysisStatus.Queued)
+            finally
             {
-                await store.Messages.SetAnalysisStatusAsync(messageId, AnalysisStatus.NotAnalyzed, clock.GetUtcNow(), cancellationToken).ConfigureAwait(false);
+                // A message whose operations did not run, were cancelled or failed must not stay "queued"
+                // without a way to retry it.
+                message = await store.Messages.GetAsync(messageId, CancellationToken.None).ConfigureAwait(false);
+                if (message?.AnalysisStatus == AnalysisStatus.Queued)
+                {
+                    await store.Messages.SetAnalysisStatusAsync(messageId, AnalysisStatus.NotAnalyzed, clock.GetUtcNow(), CancellationToken.None).ConfigureAwait(false);
+                }
             }
             // A message is counted as processed even when the budget or a failure kept some or all
             // of its operations from running. Messages that were skipped as missing or already

@@ -124,10 +124,10 @@ public sealed class UpdateService
         }
 
         // This repeats the version check against the installed version, so a stale UpdateInfo
-        // can't download an older or equal package.
+        // can't download an older or equal package. As in CheckAsync, an unparsable installed
+        // version counts as 0.0.0.
         if (!AppVersion.TryParse(update.LatestVersion, out var latest)
-            || !AppVersion.TryParse(_currentVersion, out var current)
-            || latest <= current)
+            || latest <= (AppVersion.TryParse(_currentVersion, out var current) ? current : AppVersion.Parse("0.0.0")))
         {
             throw new DomainException(AppErrorCode.UpdateVerificationFailed, "The published version is not newer than the installed one.");
         }

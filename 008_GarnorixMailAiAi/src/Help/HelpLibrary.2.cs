@@ -165,7 +165,7 @@ public sealed class HelpLibrary
     {
         // Length is checked after stemming; stopwords are stored folded because tokens are folded
         // first.
-        return Tokens(text).Where(w => w.Length >= 3 && !Stopwords.Contains(w)).Distinct();
+        return Tokens(text).Where(w => w.Length >= 3 && !Stopwords.Select(Stem).Contains(w)).Distinct();
     }
 
     private static IEnumerable<string> Tokens(string? text)

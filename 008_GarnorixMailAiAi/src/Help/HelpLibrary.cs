@@ -186,7 +186,7 @@ public sealed class HelpLibrary
     }
 
     internal static IEnumerable<string> SignificantWords(string text) =>
-        Tokens(text).Where(w => w.Length >= 3 && !Stopwords.Contains(w)).Distinct();
+        Tokens(text).Where(w => w.Length >= 3 && !Stopwords.Select(Stem).Contains(w)).Distinct();
 
     private static IEnumerable<string> Tokens(string text)
     {

@@ -31,13 +31,13 @@ public static partial class PlaceholderEngine
 
         // Order matters — more specific patterns first so they "win" when overlapping.
         AddMatches(input, hits, PathTokenRegex(),       "URL");
-        AddMatches(input, hits, PhoneRegex(),           "PHONE");
         AddMatches(input, hits, EmailRegex(),           "EMAIL");
         AddMatches(input, hits, IbanRegex(),            "IBAN");
         AddMatches(input, hits, CardRegex(),            "CARD");
         AddMatches(input, hits, PeselRegex(),           "PESEL");
         AddMatches(input, hits, NipRegex(),             "NIP");
         AddMatches(input, hits, RegonRegex(),           "REGON");
+        AddMatches(input, hits, PhoneRegex(),           "PHONE");
         AddMatches(input, hits, IpV4Regex(),            "IP");
         AddMatches(input, hits, IdDocRegex(),           "IDDOC");
         AddMatches(input, hits, AmountRegex(),          "MONEY");
@@ -226,13 +226,13 @@ public static partial class PlaceholderEngine
     [GeneratedRegex(@"https?://[^\s<>""'\)\]]+", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, 500)]
     private static partial Regex UrlRegex();
 
-    [GeneratedRegex(@"(?<=/)[A-Za-z0-9_\-]{28,}(?=[/?#]|$)", RegexOptions.CultureInvariant, 500)]
+    [GeneratedRegex(@"(?<=/)[A-Za-z0-9_\-]{28,}(?=[/?#\s]|$)", RegexOptions.CultureInvariant, 500)]
     private static partial Regex PathTokenRegex();
 
     [GeneratedRegex(@"\[(?<kind>EMAIL|PHONE|IBAN|CARD|PESEL|NIP|REGON|IDDOC|IP|SECRET)_(?<n>\d+)\]", RegexOptions.CultureInvariant, 500)]
     private static partial Regex PlaceholderRegex();
 
-    [GeneratedRegex(@"\b\d{1,3}(?:[ \u00A0]\d{3})*(?:[,.]\d{2})?\s?(?:PLN|zł|EUR|USD|GBP|€|\$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, 500)]
+    [GeneratedRegex(@"\b\d{1,3}(?:[ \u00A0]?\d{3})*(?:[,.]\d{2})?\s?(?:PLN|zł|EUR|USD|GBP|€|\$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, 500)]
     private static partial Regex AmountRegex();
 
     [GeneratedRegex(@"\b\d{1,2}\.\d{1,2}\.\d{4}\b", RegexOptions.CultureInvariant, 500)]
@@ -262,7 +262,7 @@ public static partial class PlaceholderEngine
             @"\+?\d{2,4}[ \-]\d{1,4}(?:[ \-]\d{2,5}){2,8}" +
         @"|" +
             // XX-XXX-XX-XX / XXX-XXX-XXX / XXX XXX-X-XXXX.
-            @"\d{2,5}[ \-](?:PLN)?\d{2,5}(?:[ \-]PLN)?(?:[ \-]\d{2,5})?(?:[ \-]\d{2,5})?" +
+            @"\d{2,5}[ \-](?:PLN)?\d{2,5}(?:[ \-]PLN)?[ \-]\d{1,5}(?:[ \-]\d{2,5})?" +
         @"|" +
             // Leading + combined with any of the above.
             @"\+\d{2,4}(?:[ \-]\d{1,4}){1,8}" +
@@ -309,7 +309,7 @@ public static partial class PlaceholderEngine
     private static Regex? s_idDocRegex;
 
     private static Regex IdDocRegex() => s_idDocRegex ??= new Regex(
-        @"(?<![\w])(?:(?:DOW[ÓO]D|ID|PASSWORD|PASZPORT|PW|PESEL|NIP|REGON|RACHUNEK)[:\s-]+)?([A-Z]{2}\s?\d{6})(?![\w])",
+        @"(?<![\w])(?:(?:DOW[ÓO]D|ID|PASSWORD|PASZPORT|PW|PESEL|NIP|REGON|RACHUNEK)[:\s-]+)?([A-Z]{3}\s?\d{6}|[A-Z]{2}\s?\d{7})(?![\w])",
         RegexOptions.Compiled | RegexOptions.CultureInvariant, MatchTimeout());
 
     /// <summary>

@@ -211,9 +211,9 @@ public sealed partial class MockAiProvider : IAiProviderAdapter
     {
         var category = Decide(input).Category;
         var recipient_hint = FirstName(input.Text);
-        // Instruction keywords are matched as substrings. "krót" matches "krótko" and "krótki",
-        // and "formal" also matches "informal".
-        var formal = input.Instruction is not null && ContainsAny(input.Instruction.ToLowerInvariant(), "formal", "oficjaln");
+        // Instruction keywords are matched as substrings. "krót" matches "krótko" and "krótki";
+        // the formal keywords must start a word, so "informal" and "nieoficjalny" do not count.
+        var formal = input.Instruction is not null && Regex.IsMatch(input.Instruction.ToLowerInvariant(), @"\b(?:formal|oficjaln)", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(500));
         var short_mode = input.Instruction is not null && ContainsAny(input.Instruction.ToLowerInvariant(), "short", "krót", "zwięzł");
         var sb = new StringBuilder();
         if (pl)
@@ -316,12 +316,13 @@ public sealed partial class MockAiProvider : IAiProviderAdapter
             "hello", "dear ", "kind regards", "best regards", "pozdrawiamy", "tel.", "dane do przelewu"];
         // RFC 3676 format=flowed soft wraps (a single newline mid-sentence) are layout, not sentence boundaries,
         // so the text is unwrapped first — otherwise a wrapped sentence is split in two, the second half is
-        // discarded as "tiny", and question marks inside a wrapped sentence are miscounted.
-        var joined = Regex.Replace(text.ReplaceLineEndings("\n"), @"(?<!\n)\n(?!\n)", " ", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(500));
-        // The input is split after sentence-ending punctuation and at blank lines. Fragments
+        // discarded as "tiny", and question marks inside a wrapped sentence are miscounted. A greeting line is
+        // not joined, so it is not merged into (and dropped with) the first content sentence.
+        var joined = Regex.Replace(text.ReplaceLineEndings("\n"), @"(?<!\n)(?<!^(?:dzień dobry|szanown|cześć|witam|hello|dear )[^\n]*)\n(?!\n)", " ", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase | RegexOptions.Multiline, TimeSpan.FromMilliseconds(500));
+        // The input is split after sentence-ending punctuation, at blank lines and after a greeting line. Fragments
         // shorter than 25 characters, greeting or sign-off lines, and "---" separators are then
         // dropped, so short messages can end up with no sentences at all.
-        return Regex.Split(joined, @"(?<=[.!?])\s+|\n{2,}", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(500))
+        return Regex.Split(joined, @"(?<=[.!?])\s+|\n+", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(500))
             .Select(s => s.Trim()).Where(s => s.Length >= 25 && !skip.Any(k => s.StartsWith(k, StringComparison.OrdinalIgnoreCase)) && !s.StartsWith("---", StringComparison.Ordinal));
     }
 
@@ -354,7 +355,7 @@ public sealed partial class MockAiProvider : IAiProviderAdapter
 
     /// <summary>A market amount: the currency MARKER is required, because "10-latka" is NOT "10 PLN" — without
     /// it the mock counted a company's age as a monthly bill.</summary>
-    [GeneratedRegex(@"\b\d{1,3}(?:[ \u00A0]\d{3})*(?:[,.]\d{2})?\s?(?:PLN|zł|EUR|USD|GBP|€|\$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, matchTimeoutMilliseconds: 500)]
+    [GeneratedRegex(@"\b\d{1,3}(?:[ \u00A0]?\d{3})*(?:[,.]\d{2})?\s?(?:PLN|zł|EUR|USD|GBP|€|\$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, matchTimeoutMilliseconds: 500)]
     private static partial Regex AmountPattern();
 
     /// <summary>A dotted date, day.month.year.</summary>

@@ -40,7 +40,7 @@ public sealed class AesContentProtector : IContentProtector
     {
         ArgumentNullException.ThrowIfNull(protectedData);
         if (protectedData.Length < NonceSize + TagSize)
-            throw new DomainException("STORAGE_FAILURE", "Stored content has an unknown format.");
+            throw new DomainException("PROTECTED_CONTENT", "Stored content has an unknown format.");
 
         var plain = new byte[protectedData.Length - NonceSize - TagSize];
         try
@@ -50,7 +50,7 @@ public sealed class AesContentProtector : IContentProtector
         }
         catch (CryptographicException ex)
         {
-            throw new DomainException("STORAGE_FAILURE", "Stored content could not be decrypted with this key.", cause: ex);
+            throw new DomainException("PROTECTED_CONTENT", "Stored content could not be decrypted with this key.", cause: ex);
         }
 
         return Encoding.UTF8.GetString(plain);

@@ -1,4 +1,5 @@
 using Garnorix.MailAi.Ai;
+using Garnorix.MailAi.Ai.Pii;
 using Garnorix.MailAi.Domain.Ai;
 using Garnorix.MailAi.Domain.Errors;
 using Garnorix.MailAi.Domain.Settings;
@@ -23,6 +24,21 @@ public sealed class MaskingAndPolicyTests
         Assert.Equal(masked, result.Text.Contains($"[{kind}_1]"));
         Assert.Equal(masked ? 1 : 0, result.Counts.GetValueOrDefault(kind));
         Assert.Equal(text, session.Unmask(result.Text));
+    }
+
+    [Theory]
+    [InlineData("Link https://example.com/reset/AbCdEfGhIjKlMnOpQrStUvWxYz012345 wygasa.", "URL")]
+    [InlineData("Link https://example.com/reset/AbCdEfGhIjKlMnOpQrStUvWxYz012345\nPozdrawiam", "URL")]
+    [InlineData("Dowód osobisty ABC123456.", "IDDOC")]
+    [InlineData("Paszport AB 1234567.", "IDDOC")]
+    [InlineData("Telefon 22-123-45-67.", "PHONE")]
+    [InlineData("Spotkanie o 12 30, kod 00-950, lata 2019-2020, pokoje 10-20.", null)]
+    public void Anonymize_MasksLinkTokensAndIdentityDocuments_ButNotOrdinaryNumbers(string text, string? kind)
+    {
+        var result = PlaceholderEngine.Anonymize(text);
+
+        Assert.Equal(kind is null ? [] : new[] { $"[{kind}_1]" }, result.Mapping.Keys);
+        Assert.Equal(text, PlaceholderEngine.Deanonymize(result.Anonymized, result.Mapping));
     }
 
     [Theory]

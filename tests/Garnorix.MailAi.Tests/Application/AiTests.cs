@@ -161,4 +161,38 @@ public sealed class AiTests
                 (await core.Store.Artifacts.ListForMessageAsync(message.Id)).Select(a => a.ArtifactType).Order());
         }
     }
+
+    [Fact]
+    public async Task Automation_cancelled_during_a_message_leaves_it_for_the_next_run()
+    {
+        using var cancel = new CancellationTokenSource();
+        var clock = new CancellingClock(cancel);
+        using var test = await TestCore.CreateAsync(clock: clock);
+        var account = await test.AddSandboxMailboxAsync();
+        await test.Core.Privacy.SaveAsync((await test.Core.Privacy.GetAsync()) with { AutoAnalysisEnabled = true });
+        var message = await test.InboxMessageAsync(account.Id, "Faktura");
+
+        clock.Armed = true;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => test.Core.Ai.RunAutomationAsync([message.Id], cancel.Token));
+
+        Assert.Equal(AnalysisStatus.NotAnalyzed, (await test.Core.Store.Messages.GetAsync(message.Id))!.AnalysisStatus);
+    }
+
+    /// <summary>Cancels at the second reading once armed: after the one that stamps the message Queued.</summary>
+    private sealed class CancellingClock(CancellationTokenSource cancel) : TimeProvider
+    {
+        private int _readings;
+
+        public bool Armed { get; set; }
+
+        public override DateTimeOffset GetUtcNow()
+        {
+            if (Armed && ++_readings == 2)
+            {
+                cancel.Cancel();
+            }
+
+            return base.GetUtcNow();
+        }
+    }
 }

@@ -152,6 +152,15 @@ public sealed class DesktopTests
         Assert.True(detail.Ai.HasAnyResult);
         Assert.StartsWith("Wykorzystano 1 z", main.Usage.UsageText);
         Assert.Equal("success", Assert.Single(main.Usage.Recent).Tone);
+
+        var summarizing = detail.Ai.RunCommand.ExecuteAsync(AiOperationType.MessageSummary);
+        var summaryConsent = await OverlayAsync<ConsentViewModel>(main);
+        var other = main.Mail.Messages.First(m => m.Id != detail.MessageId);
+        main.Mail.SelectedMessage = other;
+        await Until(() => detail.MessageId == other.Id, "another message");
+        summaryConsent.ConfirmCommand.Execute(null);
+        await summarizing;
+        Assert.Equal("", detail.Ai.SummaryText);
     });
 
     [Fact]
