@@ -165,7 +165,7 @@ public sealed class HelpLibrary
     {
         // Length is checked after stemming; stopwords are stored folded because tokens are folded
         // first.
-        return Tokens(text).Where(w => w.Length >= 3 && !Stopwords.Select(Stem).Contains(w)).Distinct();
+        return Tokens(text).Where(w => w.Length >= 3 && !StemmedStopwords.Contains(w)).Distinct();
     }
 
     private static IEnumerable<string> Tokens(string? text)
@@ -224,4 +224,7 @@ public sealed class HelpLibrary
         "tez", "aplikacja", "aplikacji", "aplikacje", "program", "programu", "mnie", "moja", "moje",
         "moj", "the", "how", "can", "what", "does", "and", "for",
     };
+
+    // Stemmed once, as the tokens are, so a stopword longer than five letters still matches.
+    private static readonly HashSet<string> StemmedStopwords = Stopwords.Select(Stem).ToHashSet(StringComparer.Ordinal);
 }

@@ -186,7 +186,7 @@ public sealed class HelpLibrary
     }
 
     internal static IEnumerable<string> SignificantWords(string text) =>
-        Tokens(text).Where(w => w.Length >= 3 && !Stopwords.Select(Stem).Contains(w)).Distinct();
+        Tokens(text).Where(w => w.Length >= 3 && !StemmedStopwords.Contains(w)).Distinct();
 
     private static IEnumerable<string> Tokens(string text)
     {
@@ -257,6 +257,9 @@ public sealed class HelpLibrary
         "tez", "aplikacja", "aplikacji", "aplikacje", "program", "programu", "mnie", "moja", "moje",
         "moj", "the", "how", "can", "what", "does", "and", "for"
     };
+
+    // Stemmed once, as the tokens are, so a stopword longer than five letters still matches.
+    private static readonly HashSet<string> StemmedStopwords = Stopwords.Select(Stem).ToHashSet(StringComparer.Ordinal);
 }
 
 /// <summary>
