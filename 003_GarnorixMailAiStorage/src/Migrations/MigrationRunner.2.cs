@@ -12,7 +12,7 @@ namespace Garnorix.MailAi.Storage.Migrations;
 /// <summary>
 /// Versioned local-database migrations. Migrations are embedded SQL resources named
 /// <c>migrations/NNNN_description.sql</c>; they are applied in order inside one
-/// transaction each, and the version table records what has been applied. §10.1.
+/// transaction each, and the version table records what has been applied.
 /// </summary>
 public sealed class MigrationRunner
 {
@@ -70,7 +70,7 @@ public sealed class MigrationRunner
         return found.OrderBy(m => m.Version).ToList();
     }
 
-    /// <summary>SHA-256 over the normalized SQL (§10.1.1).</summary>
+    /// <summary>SHA-256 over the normalized SQL.</summary>
     public static string ComputeChecksum(string sql)
     {
         // Line endings are unified and outer whitespace trimmed so a checkout that converts CRLF
@@ -90,8 +90,8 @@ public sealed class MigrationRunner
     /// <summary>
     /// Applies pending migrations in order. If the database already has a version, a backup
     /// is taken before the first pending migration runs; if a migration fails it is rolled
-    /// back and the failure reported (§10.1.3). If the database version is newer than this
-    /// build understands, nothing is touched and a specific error is raised (§10.1.4).
+    /// back and the failure reported. If the database version is newer than this
+    /// build understands, nothing is touched and a specific error is raised.
     /// </summary>
     public async Task<MigrationResult> MigrateAsync(SqliteConnection connection, string databasePath, string backupDirectory, int maxBackups = 5, CancellationToken cancellationToken = default)
     {
@@ -176,7 +176,7 @@ public sealed class MigrationRunner
     }
 
     /// <summary>
-    /// Creates a backup of the database before migration (§10.1.3). Uses
+    /// Creates a backup of the database before migration. Uses
     /// SQLite's online backup via <c>VACUUM INTO</c>, which produces a consistent copy
     /// even while other connections are open, then prunes old backups down to
     /// <paramref name="maxBackups"/>.

@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Garnorix.MailAi.Storage.Repositories;
 
-/// <summary>ai_operations 표 저장소 — 페이로드는 기록하지 않는다(규칙 14).</summary>
+/// <summary>ai_operations 표 저장소 — 페이로드는 기록하지 않는다.</summary>
 public sealed class AiOperationRepository
 {
     private readonly LocalDatabase _database;
@@ -28,7 +28,7 @@ public sealed class AiOperationRepository
     {
         // Validation runs before a connection opens, so an invalid record never reaches the
         // database.
-        var row = record.Validated();
+        var valid = record.Validated();
         await using var connection = await _database.OpenAsync(cancellationToken)
             .ConfigureAwait(false);
         try
@@ -41,15 +41,15 @@ public sealed class AiOperationRepository
                 """,
                 new
                 {
-                    Id = SqliteMapping.Id(row.Id), row.IdempotencyKey,
-                    OperationType = SqliteMapping.Code(row.OperationType), row.Model,
-                    MessageId = SqliteMapping.Id(row.MessageId),
-                    row.InputChars, row.OutputChars, row.InputTokens, row.OutputTokens,
-                    EstimatedCostUsd = SqliteMapping.Money(row.EstimatedCostUsd),
-                    ActualCostUsd = SqliteMapping.Money(row.ActualCostUsd), row.DurationMs,
-                    Status = SqliteMapping.Code(row.Status), row.ErrorCode,
-                    IsMock = SqliteMapping.Bool(row.IsMock), Metered = SqliteMapping.Bool(row.Metered),
-                    CreatedAt = SqliteMapping.Time(row.CreatedAt),
+                    Id = SqliteMapping.Id(valid.Id), valid.IdempotencyKey,
+                    OperationType = SqliteMapping.Code(valid.OperationType), valid.Model,
+                    MessageId = SqliteMapping.Id(valid.MessageId),
+                    valid.InputChars, valid.OutputChars, valid.InputTokens, valid.OutputTokens,
+                    EstimatedCostUsd = SqliteMapping.Money(valid.EstimatedCostUsd),
+                    ActualCostUsd = SqliteMapping.Money(valid.ActualCostUsd), valid.DurationMs,
+                    Status = SqliteMapping.Code(valid.Status), valid.ErrorCode,
+                    IsMock = SqliteMapping.Bool(valid.IsMock), Metered = SqliteMapping.Bool(valid.Metered),
+                    CreatedAt = SqliteMapping.Time(valid.CreatedAt),
                 },
                 cancellationToken: cancellationToken)).ConfigureAwait(false);
             return true;

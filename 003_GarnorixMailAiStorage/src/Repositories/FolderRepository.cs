@@ -98,10 +98,10 @@ public sealed class FolderRepository
         List<MailFolder> resolved = new(result.Count);
         // incoming and result have the same length and order, so the Zip pairs each caller folder
         // with its stored form.
-        foreach ((MailFolder add, MailFolder folder) in incoming.Zip(result))
+        foreach ((MailFolder incomingFolder, MailFolder folder) in incoming.Zip(result))
         {
             Guid? parentLocalId = null;
-            if (add.ParentId is Guid requestedParent)
+            if (incomingFolder.ParentId is Guid requestedParent)
             {
                 // ParentId refers to a caller-side Id. If the parent was already stored, its
                 // stored id can differ from that Id, so it is mapped through ProviderFolderId.
@@ -120,7 +120,7 @@ public sealed class FolderRepository
                             new
                             {
                                 Id = SqliteMapping.Id(requestedParent),
-                                Account = SqliteMapping.Id(add.LocalAccountId),
+                                Account = SqliteMapping.Id(incomingFolder.LocalAccountId),
                             },
                             transaction: transaction,
                             cancellationToken: cancellationToken))

@@ -4,7 +4,7 @@ namespace Garnorix.MailAi.Storage.Settings;
 /// Setting keys stored in the <c>settings</c> table. These are UI/runtime preferences —
 /// business configuration (account, rules, policies) is written by the backend sync
 /// client into its own tables. The human-approval boundary is a fixed constant, not a
-/// setting (§23.2 safeguards 4–5), so it has no key here.
+/// setting, so it has no key here.
 /// </summary>
 public static class SettingKeys
 {
@@ -24,14 +24,14 @@ public static class SettingKeys
     public const string EntitlementSnapshot = "entitlement_snapshot";
     /// <summary>Non-secret session state (subject id, expiry) for the backend; tokens are protected.</summary>
     public const string BackendSession = "backend_session";
-    /// <summary>Exact application mode key (§11.2): local_only | cloud_ai.</summary>
+    /// <summary>Exact application mode key: local_only | cloud_ai.</summary>
     public const string Mode = "mode";
     /// <summary>Cached update result (last checked version, channel) — no tokens or credentials.</summary>
     public const string UpdateCheck = "update_check";
     /// <summary>Non-secret summary of the last synchronization (counts, time, failures).</summary>
     public const string LastSyncSummary = "last_sync_summary";
-    /// <summary>Background-service enabled flag (§9.2 step 12).</summary>
+    /// <summary>Background-service enabled flag.</summary>
     public const string ServiceEnabled = "service_enabled";
-    /// <summary>Whether the background service starts at login (stored locally, §9.2).</summary>
+    /// <summary>Whether the background service starts at login (stored locally).</summary>
     public const string ServiceAutostart = "service_autostart";
 }
