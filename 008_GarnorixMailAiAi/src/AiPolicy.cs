@@ -109,9 +109,9 @@ public sealed class AiPolicy
         string? existingDraft = null;
         if (request.ExistingDraft is not null)
         {
-            var (d, dt) = Truncate(Sanitize(request.ExistingDraft), Math.Min(budget, MaxDraftChars));
-            existingDraft = d;
-            truncated |= dt;
+            var (draftText, draftTruncated) = Truncate(Sanitize(request.ExistingDraft), Math.Min(budget, MaxDraftChars));
+            existingDraft = draftText;
+            truncated |= draftTruncated;
         }
 
         // Whitespace-only content is already rejected above. This catches content that becomes

@@ -116,7 +116,7 @@ public sealed class AiTaskRunner
         var providerRequest = BuildProviderRequest(input, idempotencyKey);
 
         // --- Call the provider, under the bounded retry policy. ------------------------------------
-        var clock = Stopwatch.StartNew();
+        var stopwatch = Stopwatch.StartNew();
         // The delegate captures a single request, so every attempt the retry policy makes sends
         // the same prompts and the same key.
         Func<CancellationToken, Task<AiProviderResponse>> call = ct => _provider.CompleteAsync(providerRequest, ct);
@@ -132,18 +132,18 @@ public sealed class AiTaskRunner
         catch (Exception ex) when (ex is not OperationCanceledException and not AiProviderException)
         {
             // No usage is passed, so this failure is recorded with zero tokens and no actual cost.
-            await FinishFailureAsync(request, idempotencyKey!, reservation, input, preview, AiOutcome.Failed, DomainErrorCodes.ServiceUnavailable, clock.ElapsedMilliseconds).ConfigureAwait(false);
+            await FinishFailureAsync(request, idempotencyKey, reservation, input, preview, AiOutcome.Failed, DomainErrorCodes.ServiceUnavailable, stopwatch.ElapsedMilliseconds).ConfigureAwait(false);
             throw new AiProviderException(DomainErrorCodes.ServiceUnavailable, AppMessages.ServiceUnavailable, retryable: false, inner: ex);
         }
         catch (OperationCanceledException)
         {
             // Cancelled, not failed: the call is abandoned and the reservation released.
-            await FinishFailureAsync(request, idempotencyKey!, reservation, input, preview, AiOutcome.Cancelled, DomainErrorCodes.Cancelled, clock.ElapsedMilliseconds).ConfigureAwait(false);
+            await FinishFailureAsync(request, idempotencyKey, reservation, input, preview, AiOutcome.Cancelled, DomainErrorCodes.Cancelled, stopwatch.ElapsedMilliseconds).ConfigureAwait(false);
             throw;
         }
         catch (AiProviderException ex)
         {
-            await FinishFailureAsync(request, idempotencyKey!, reservation, input, preview, AiOutcome.Failed, ex.Code, clock.ElapsedMilliseconds).ConfigureAwait(false);
+            await FinishFailureAsync(request, idempotencyKey, reservation, input, preview, AiOutcome.Failed, ex.Code, stopwatch.ElapsedMilliseconds).ConfigureAwait(false);
             throw;
         }
 
@@ -156,11 +156,11 @@ public sealed class AiTaskRunner
             // Build throws AiResultException when the answer cannot be parsed for its operation.
             // The tokens were already spent, so the provider's usage is passed on and priced in
             // the failure record.
-            result = Build(request, unmasked, response, preview, clock.ElapsedMilliseconds, idempotencyKey!);
+            result = Build(request, unmasked, response, preview, stopwatch.ElapsedMilliseconds, idempotencyKey);
         }
         catch (AiResultException ex)
         {
-            await FinishFailureAsync(request, idempotencyKey!, reservation, input, preview, AiOutcome.Failed, ex.Code, clock.ElapsedMilliseconds, response.Usage).ConfigureAwait(false);
+            await FinishFailureAsync(request, idempotencyKey, reservation, input, preview, AiOutcome.Failed, ex.Code, stopwatch.ElapsedMilliseconds, response.Usage).ConfigureAwait(false);
             throw new AiProviderException(ex.Code, AppMessages.OperationFailed, retryable: false, inner: ex);
         }
 
@@ -176,13 +176,12 @@ public sealed class AiTaskRunner
             OutputTokens = response.Usage.OutputTokens,
             EstimatedCostUsd = preview.EstimatedCostUsd,
             ActualCostUsd = response.ReportedCostUsd ?? _provider.Pricing.Cost(response.Usage.InputTokens, response.Usage.OutputTokens),
-            DurationMs = clock.ElapsedMilliseconds,
+            DurationMs = stopwatch.ElapsedMilliseconds,
             IsMockProvider = _provider.IsMock,
         }, CancellationToken.None).ConfigureAwait(false);
 
-        // Build always sets Record, so the ! holds. Metered and the detection warnings are only
-        // known here, after accounting.
-        var record = result.Record! with
+        // Metered and the detection warnings are only known here, after accounting.
+        var record = result.Record with
         {
             Metered = metered,
             DetectionWarnings = input.Masking.Warnings.Codes(),

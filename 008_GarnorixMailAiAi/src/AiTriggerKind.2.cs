@@ -1,7 +1,7 @@
 namespace Garnorix.MailAi.Ai;
 
 /// <summary>
-/// What initiated an AI operation (docs/AI.md §13): an explicit user gesture or an automation rule.
+/// What initiated an AI operation: an explicit user gesture or an automation rule.
 /// </summary>
 public enum AiTriggerKind
 {

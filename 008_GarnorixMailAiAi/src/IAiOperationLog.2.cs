@@ -6,7 +6,7 @@ namespace Garnorix.MailAi.Ai;
 /// The slice of the AI histories store the gateway needs: record one finished operation (user
 /// actions always, automations sampled) and count the successful ones. Implemented by
 /// <c>AiHistoriesStore</c> in Garnorix.MailAi.Data — kept as an interface here so the AI
-/// layer stays independent of storage (docs/AI.md §13). The store honours
+/// layer stays independent of storage. The store honours
 /// <see cref="AiOperationRecord.IdempotencyKey"/>: two concurrent attempts at one operation
 /// write one record, and the second is reported back through the return value.
 /// </summary>

@@ -5,7 +5,7 @@ using System.Text;
 namespace Garnorix.MailAi.Ai.Help;
 
 /// <summary>
-/// Local user manuals (docs/ROADMAP.md §6.5): plain Markdown articles deciding on nothing,
+/// Local user manuals: plain Markdown articles deciding on nothing,
 /// shipped with the engine as embedded resources.
 /// </summary>
 public sealed class HelpLibrary

@@ -173,8 +173,7 @@ public abstract class HttpAiProviderBase : IAiProviderAdapter
         {
             // Only the relative Retry-After form is used; an absolute date leaves the hint out.
             // Seconds round up, so 1.2 s becomes 2.
-            var retryAfter = response.Headers.RetryAfter?.Delta;
-            if (retryAfter is { } delta)
+            if (response.Headers.RetryAfter?.Delta is { } delta)
             {
                 context["retryAfterSeconds"] = (int)System.Math.Ceiling(delta.TotalSeconds);
             }

@@ -1,7 +1,7 @@
 namespace Garnorix.MailAi.Ai.Providers;
 
 /// <summary>
-/// Adapter for an external AI provider behind a stable internal abstraction (docs/ARCHITECTURE.md §7).
+/// Adapter for an external AI provider behind a stable internal abstraction.
 /// </summary>
 public interface IAiProviderAdapter
 {
@@ -21,7 +21,7 @@ public interface IAiProviderAdapter
     /// True when the adapter already recorded the operation's usage and cost itself — the
     /// Claude Agent SDK bridge runs its own tool loop (nested model calls plus tool round
     /// trips) and reports the honest run cost back. A single-shot provider leaves this
-    /// false and gets one operation priced by the Engine (ADR-0002, ADR-0045).
+    /// false and gets one operation priced by the Engine.
     /// </summary>
     public bool MetersUsageItself => false;
 }

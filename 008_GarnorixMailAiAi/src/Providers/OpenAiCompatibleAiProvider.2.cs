@@ -7,7 +7,7 @@ namespace Garnorix.MailAi.Ai.Providers;
 
 /// <summary>
 /// Provider that speaks the OpenAI chat-completions dialect, used by Ollama, LM Studio, vLLM,
-/// LocalAI, llama.cpp's server, OpenAI itself and Azure OpenAI (§5.14).
+/// LocalAI, llama.cpp's server, OpenAI itself and Azure OpenAI.
 /// </summary>
 public sealed class OpenAiCompatibleAiProvider : HttpAiProviderBase
 {

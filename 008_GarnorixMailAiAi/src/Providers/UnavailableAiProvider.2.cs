@@ -5,7 +5,7 @@ namespace Garnorix.MailAi.Ai.Providers;
 /// <summary>
 /// Stands in when a configured provider cannot be built (missing key, empty model): the
 /// Engine still starts, but every AI operation fails with the friendly reason instead of
-/// crashing at startup (ADR-0002, ADR-0011).
+/// crashing at startup.
 /// </summary>
 public sealed class UnavailableAiProvider : IAiProviderAdapter
 {
