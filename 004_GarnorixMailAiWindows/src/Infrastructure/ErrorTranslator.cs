@@ -3,7 +3,7 @@ using Garnorix.MailAi.Domain.Errors;
 
 namespace Garnorix.MailAi.Windows.Infrastructure;
 
-/// <summary>I-01, UX-FEEDBACK-STATES: techniczne błędy → polskie komunikaty z kodem błędu.</summary>
+/// <summary>Techniczne błędy → polskie komunikaty z kodem błędu.</summary>
 public static class ErrorTranslator
 {
     /// <summary>
@@ -52,8 +52,8 @@ public static class ErrorTranslator
 
     /// <summary>
     /// Field names are matched ignoring case, so each paired entry such as "Password" and
-    /// "password" is a duplicate key; the dictionary initializer would throw on it when the class
-    /// is first used.
+    /// "password" is one key; the indexer initializer lets the later entry overwrite the earlier
+    /// one.
     /// </summary>
     private static readonly Dictionary<string, string> Fields = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -104,7 +104,7 @@ public static class ErrorTranslator
     public static string UnexpectedMessage(Exception exception)
         => "Wystąpił nieoczekiwany błąd (" + exception.GetType().Name + "). Szczegóły techniczne zapisano w dzienniku; użyj zakładki Diagnostyka, aby zgłosić problem.";
 
-    /// <summary>Log-DI-Integration: log/diagnostyka = wyjątek zawsze przez SecretRedactor, nigdy surowo.</summary>
+    /// <summary>Log/diagnostyka = wyjątek zawsze przez SecretRedactor, nigdy surowo.</summary>
     public static string ForLog(Exception exception)
         => SecretRedactor.Describe(exception, 300);
 }

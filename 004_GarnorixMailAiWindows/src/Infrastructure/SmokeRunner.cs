@@ -208,8 +208,7 @@ public static class SmokeRunner
 
         // GetFullPath gives a relative path a parent directory to create. CreateDirectory does
         // nothing if it already exists.
-        string? dir = Path.GetDirectoryName(Path.GetFullPath(path));
-        Directory.CreateDirectory(dir!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         await File.WriteAllTextAsync(path, JsonSerializer.Serialize(report, JsonOptions)).ConfigureAwait(false);
     }
 

@@ -152,7 +152,7 @@ public sealed class AddMailboxViewModel : OverlayViewModel<MailAccount>
                 return;
             }
 
-            var account2 = await _core.Accounts.AddImapAccountAsync(
+            var imapAccount = await _core.Accounts.AddImapAccountAsync(
                 new ImapAccountInput
                 {
                     DisplayName = string.IsNullOrWhiteSpace(DisplayName) ? Email : DisplayName,
@@ -168,7 +168,7 @@ public sealed class AddMailboxViewModel : OverlayViewModel<MailAccount>
                 },
                 cancellationToken);
             Password = string.Empty; // hasło nie zostaje w pamięci formularza
-            Complete(account2);
+            Complete(imapAccount);
         }
         catch (DomainException ex)
         {

@@ -96,12 +96,12 @@ public sealed class DiagnosticsViewModel : ObservableObject
             // Progress<double> posts its callback to the context captured here, so UpdateProgress
             // is set on the UI thread.
             var installer = await _core.Updates!.DownloadAsync(update, new Progress<double>(p => UpdateProgress = p), ct);
-            var apps = AppContext.BaseDirectory;
+            var installDirectory = AppContext.BaseDirectory;
 
             // The presence of uninstall.ps1 next to the executable is taken as the sign of an
             // installed copy; any other copy only downloads and verifies the package and keeps
             // running.
-            if (!File.Exists(Path.Combine(apps, "uninstall.ps1")))
+            if (!File.Exists(Path.Combine(installDirectory, "uninstall.ps1")))
             {
                 // Not installed: just make the verified package available.
                 UpdateText = $"Pobrano i zweryfikowano: {installer}. Ta kopia aplikacji nie jest zainstalowana, więc instalator nie został uruchomiony.";
@@ -112,7 +112,7 @@ public sealed class DiagnosticsViewModel : ObservableObject
             // The install directory is passed without its trailing separator, because
             // AppContext.BaseDirectory normally ends with one. The expected hash goes along so the
             // installer can be checked again when it starts.
-            Application.Updates.UpdateService.LaunchInstaller(installer, apps.TrimEnd(Path.DirectorySeparatorChar), update.Sha256);
+            Application.Updates.UpdateService.LaunchInstaller(installer, installDirectory.TrimEnd(Path.DirectorySeparatorChar), update.Sha256);
             // The app exits right after launching the installer so the installed files are no
             // longer held open during the update.
             _host.Exit();

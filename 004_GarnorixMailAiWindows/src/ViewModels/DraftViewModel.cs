@@ -211,8 +211,7 @@ public sealed class DraftViewModel : ObservableObject
             "Wyślij teraz");
         if (!confirmed) return;
 
-        var draft = await _core.Drafts.SendAsync(_draft!.Id, userConfirmedSend: true, ct);
-        ReloadDraft(draft);
+        ReloadDraft(await _core.Drafts.SendAsync(_draft!.Id, userConfirmedSend: true, ct));
         // In sandbox mode nothing leaves the machine; the wording tells the user so.
         _host.Notify(_core.Options.IsSandbox
             ? "Odpowiedź „wysłana” w trybie testowym (nic nie opuściło komputera)."

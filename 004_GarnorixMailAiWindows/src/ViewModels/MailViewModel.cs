@@ -229,12 +229,11 @@ public sealed class MailViewModel : ObservableObject
         OnPropertyChanged(nameof(HasAccounts));
         SyncCommand.RaiseCanExecuteChanged();
 
-        var keep = keepFolderId;
         // An explicit folder id wins. Otherwise the first inbox is chosen only when asked for, or
         // nothing at all.
-        var current = keep is null
+        var current = keepFolderId is null
             ? (selectInbox ? Folders.FirstOrDefault(f => f.Folder?.Kind == FolderKind.Inbox) : null)
-            : Folders.FirstOrDefault(f => f.Folder?.Id == keep);
+            : Folders.FirstOrDefault(f => f.Folder?.Id == keepFolderId);
 
         // Cleared without notification so that reselecting the same folder still counts as a
         // change in SetProperty and reloads its messages from the first page. keepMessages keeps
@@ -262,8 +261,7 @@ public sealed class MailViewModel : ObservableObject
 
     private async Task AddMailboxAsync(CancellationToken ct)
     {
-        var vm = new AddMailboxViewModel(_core);
-        var account = await _host.ShowAsync<MailAccount>(vm);
+        var account = await _host.ShowAsync<MailAccount>(new AddMailboxViewModel(_core));
         if (account is null)
         {
             return;
