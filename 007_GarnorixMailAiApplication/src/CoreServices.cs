@@ -17,9 +17,9 @@ using Garnorix.MailAi.Storage.Settings;
 namespace Garnorix.MailAi.Application;
 
 /// <summary>
-/// The assembled core services (plan pages 30–31, reduced). Builds the one graph both the CLI and
+/// The assembled core services. Builds the one graph both the CLI and
 /// the Avalonia UI use — change the architecture here and both clients change together, which is
-/// what keeps every interface on the same behavior (plan §32).
+/// what keeps every interface on the same behavior.
 /// </summary>
 public sealed class CoreServices
 {
@@ -105,7 +105,7 @@ public sealed class CoreServices
         var options = overrides.App ?? AppConfigLoader.Load(paths, overrides.Environment);
 
         // "Sandbox costs nothing" holds only when the AI path is the mock — so as long as the config
-        // built from disk/env asked for a real provider, sandbox mode forces mock back (plan §3.2, §32.1).
+        // built from disk/env asked for a real provider, sandbox mode forces mock back.
         if (options.Mode == AppMode.Sandbox && !options.Ai.IsMock)
         {
             // The record is copied with only the Ai section replaced, which keeps Mode and every
@@ -116,10 +116,10 @@ public sealed class CoreServices
         var clock = overrides.Clock ?? TimeProvider.System;
 
         // Tests keep the real protector — the clients always build theirs through here, so this is
-        // what makes encryption-at-rest the standard rather than an opt-in (plan §22.5).
+        // what makes encryption-at-rest the standard rather than an opt-in.
         var protector = overrides.Protector ?? ContentProtector.CreateDefault();
 
-        // BYOK keys live in the OS secret store, keyed by where this data lives (plan §18).
+        // BYOK keys live in the OS secret store, keyed by where this data lives.
         var secrets = overrides.Secrets ?? SecretStore.CreateDefault(SecretStore.ScopeFor(paths));
 
         // The store opens with the protector, so content written through it goes through that
@@ -143,7 +143,7 @@ public sealed class CoreServices
         // backend branch replaces it with a real diagnostic run.
         Func<CancellationToken, Task<CheckResult>> diagnoseBackend = _ => Task.FromResult(CheckResult.Skipped("backend", "sandbox mode: no backend is used"));
 
-        // The claims check (plan §14) reads the device-claims endpoint and answers with the FIXED
+        // The claims check reads the device-claims endpoint and answers with the FIXED
         // preview-package bytes — it is not itself allowed to initiate a preview read. A late
         // binding (the service does not exist until assembly completes) so the delegate can hold it.
         Func<CancellationToken, Task<byte[]>> buildPackage = _ => Task.FromResult(Array.Empty<byte>());
@@ -153,7 +153,7 @@ public sealed class CoreServices
             connectivity = new ConnectivityService(new AlwaysOnlineProbe());
             // Sandbox mode uses an always-online probe and local entitlement and usage gates, so
             // nothing in this branch touches the network.
-            entitlements = new SandboxEntitlementProvider(store, options, clock);          // no backend, sandbox only (plan §4.1)
+            entitlements = new SandboxEntitlementProvider(store, options, clock);          // no backend, sandbox only
             usageGate = new SandboxUsageGate(operationLog, clock, options.SandboxMonthlyAiLimit);
             // Options were already forced to mock above, so this builds the mock adapter unless a
             // test supplied its own provider.
@@ -203,10 +203,10 @@ public sealed class CoreServices
             },
         });
 
-        var diagnosticLog = store.Events;                              // bounded, redacted log (plan §32)
+        var diagnosticLog = store.Events;                              // bounded, redacted log
         // When no controller is supplied, a null implementation stands in, so the Service property
         // is never null.
-        var serviceController = overrides.Service ?? (IBackgroundServiceController)new NullBackgroundServiceController();
+        var serviceController = overrides.Service ?? new NullBackgroundServiceController();
         var helpLibrary = HelpLibrary.LoadEmbedded();
         var accounts  = new AccountService(store, mailAdapters, secrets, clock, diagnosticLog);
         var mailbox   = new MailboxService(store, mailAdapters, clock);
@@ -253,7 +253,7 @@ public sealed class CoreServices
     private static SocketsHttpHandler CreateBackendHandler() => new SocketsHttpHandler
     {
         // Auto-follow would hide the bare 307 /v1/→/v1 the spec warns about, and would send the
-        // Authorization header to any Location the server sends — so it stays off (plan §37.11).
+        // Authorization header to any Location the server sends — so it stays off.
         AllowAutoRedirect = false,
         PooledConnectionLifetime = TimeSpan.FromMinutes(5),
         ConnectTimeout = TimeSpan.FromSeconds(10),
@@ -271,7 +271,7 @@ public sealed class CoreServices
         catch (DomainException ex)
         {
             // A missing key (or an unreachable proxy URL) is a user-visible state — diagnosis and the
-            // AI screen say so — not a reason to refuse to start (plan §29).
+            // AI screen say so — not a reason to refuse to start.
             return new UnavailableAiProvider(options, ex);
         }
     }

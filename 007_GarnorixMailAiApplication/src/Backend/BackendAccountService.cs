@@ -26,7 +26,7 @@ public sealed record AccountOverview
     public int PendingMeteringReports { get; init; }
 
     /// <summary>
-    /// Whether this backend serves the Backend-AI mailbox endpoints (ADDR-0005, Variant 2).
+    /// Whether this backend serves the Backend-AI mailbox endpoints.
     /// Reflects the server's current configuration; false when unreachable.
     /// </summary>
     public bool EmailFlowsEnabled { get; init; }
@@ -39,7 +39,7 @@ public sealed record AccountOverview
 ///
 /// <para>
 /// <b>Sign-out removes session and identifier only</b> — the site key, the
-/// update channel, and UI preferences stay (plan increment 10).
+/// update channel, and UI preferences stay.
 /// </para>
 /// </summary>
 public sealed class BackendAccountService
@@ -126,7 +126,7 @@ public sealed class BackendAccountService
             }
             catch (Domain.Errors.DomainException)
             {
-                // A failed refresh still shows the last known figures (plan rework (g)).
+                // A failed refresh still shows the last known figures.
                 entitlement = await _entitlements.GetCachedAsync(cancellationToken).ConfigureAwait(false);
             }
         }
@@ -141,7 +141,7 @@ public sealed class BackendAccountService
             }
             catch (Domain.Errors.DomainException)
             {
-                // unknown — the paid plans stay hidden for now (ADDR-0003 §13)
+                // unknown — the paid plans stay hidden for now
             }
         }
 
@@ -160,8 +160,8 @@ public sealed class BackendAccountService
     }
 
     /// <summary>
-    /// Whether the backend serves the Backend-AI mailbox endpoints (ADDR-0005, Variant 2),
-    /// from the server's current configuration flag — window gating reads this (ADDR-0005 §14.5).
+    /// Whether the backend serves the Backend-AI mailbox endpoints,
+    /// from the server's current configuration flag — window gating reads this.
     /// </summary>
     public async Task<bool> EmailFlowsAvailableAsync(CancellationToken cancellationToken = default)
     {
@@ -222,7 +222,7 @@ public sealed class BackendAccountService
 
     /// <summary>
     /// Sends a support request. A recent diagnostic package is attached only
-    /// with the explicit consent the caller passes (plan: "Support").
+    /// with the explicit consent the caller passes.
     /// </summary>
     public async Task<Domain.Contracts.TicketResponse> SubmitSupportTicketAsync(
         string subject, string description, bool attachDiagnostics,
@@ -272,11 +272,11 @@ public sealed class BackendAccountService
         }
         catch (Domain.Errors.DomainException)
         {
-            // sign-in succeeded; the rest retries at the next refresh (plan rework (e))
+            // sign-in succeeded; the rest retries at the next refresh
         }
     }
 
-    /// <summary>Handed-out links must be absolute HTTPS URLs (ADDR-0003 §6).</summary>
+    /// <summary>Handed-out links must be absolute HTTPS URLs.</summary>
     private static Uri RequireHttps(string url)
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) ||

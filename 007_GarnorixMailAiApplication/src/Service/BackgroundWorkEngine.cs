@@ -123,9 +123,9 @@ public sealed class BackgroundWorkEngine
                 // Only the first CandidateWindow messages of each Inbox are read, then filtered to
                 // NotAnalyzed, so older unanalysed messages beyond the window are not picked up
                 // here.
-                var unanalysed = await _store.Messages
+                var messages = await _store.Messages
                     .ListByFolderAsync(folder.Id, skip: 0, take: CandidateWindow, cancellationToken).ConfigureAwait(false);
-                candidates.AddRange(unanalysed
+                candidates.AddRange(messages
                     .Where(m => m.AnalysisStatus == Domain.Mail.AnalysisStatus.NotAnalyzed)
                     .Select(m => m.Id));
             }

@@ -53,8 +53,8 @@ public sealed class AiWorkflowService
     /// <summary>Which provider and model serve AI requests, and whether it is the deterministic mock.</summary>
     public AiProviderInfo Provider => new(_runner.Provider.ProviderName, _runner.Provider.Model, _runner.Provider.IsMock);
 
-    /// <summary>Fetch the message content, build the exact request and report what would leave the device
-    /// (design §10.1). Nothing is sent and nothing counts against the plan.</summary>
+    /// <summary>Fetch the message content, build the exact request and report what would leave the device.
+    /// Nothing is sent and nothing counts against the plan.</summary>
     public async Task<AiPreviewResult> PreviewAsync(AiRunRequest request,
         CancellationToken cancellationToken = default)
     {
@@ -71,7 +71,7 @@ public sealed class AiWorkflowService
         };
     }
 
-    /// <summary>Confirm, run, persist. Duplicate confirmations share one call (design §24.4).
+    /// <summary>Confirm, run, persist. Duplicate confirmations share one call.
     /// <see cref="AiRunRequest.UserConfirmedPreview"/> is the caller's promise that the user saw
     /// exactly this content in <see cref="PreviewAsync"/>.</summary>
     public Task<AiRunResult> RunAsync(AiRunRequest request,
@@ -106,7 +106,7 @@ public sealed class AiWorkflowService
         })).Value;
     }
 
-    /// <summary>Answer a question about how to use MailAI from the bundled help library (design §32).</summary>
+    /// <summary>Answer a question about how to use MailAI from the bundled help library.</summary>
     public async Task<AiTaskResult> AskSupportAsync(string question, HelpLibrary library, CancellationToken cancellationToken = default)
     {
         var privacy = await _store.Settings.GetPrivacyAsync(cancellationToken).ConfigureAwait(false);
@@ -125,7 +125,7 @@ public sealed class AiWorkflowService
     }
 
     /// <summary>Run the ladder's safe automatic steps for the given unanalysed messages: classify first, then
-    /// quick-summarise (design §09.2). Stops at the per-run budget or on an error that makes further calls pointless.</summary>
+    /// quick-summarise. Stops at the per-run budget or on an error that makes further calls pointless.</summary>
     public async Task<AutomationReport> RunAutomationAsync(IReadOnlyList<Guid> messageIds,
         CancellationToken cancellationToken = default)
     {

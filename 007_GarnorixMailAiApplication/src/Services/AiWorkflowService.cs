@@ -49,8 +49,8 @@ public sealed class AiWorkflowService
         // The fixed key "preview" is only a placeholder here, because a preview never reaches the
         // provider. BuildRequestAsync pads keys shorter than 8 characters, so this one becomes
         // "preview0".
-        var ai = await BuildRequestAsync(request, idempotencyKey: "preview", cancellationToken).ConfigureAwait(false);
-        var preview = runner.Preview(ai, privacy);
+        var taskRequest = await BuildRequestAsync(request, idempotencyKey: "preview", cancellationToken).ConfigureAwait(false);
+        var preview = runner.Preview(taskRequest, privacy);
         var entitlement = await entitlements.GetCachedAsync(cancellationToken).ConfigureAwait(false);
         return new AiPreviewResult
         {
@@ -220,14 +220,14 @@ public sealed class AiWorkflowService
     private async Task<AiRunResult> ExecuteAsync(AiRunRequest request, AiTriggerKind trigger, CancellationToken cancellationToken)
     {
         var privacy = await store.Settings.GetPrivacyAsync(cancellationToken).ConfigureAwait(false);
-        var ai = await BuildRequestAsync(request, Guid.NewGuid().ToString("N"), cancellationToken).ConfigureAwait(false);
+        var taskRequest = await BuildRequestAsync(request, Guid.NewGuid().ToString("N"), cancellationToken).ConfigureAwait(false);
 
         // Consent is bound to what was shown: if the text that would actually be sent has changed
         // since the preview, stop and make the user see it again. The comparison is over a fixed
         // length digest, so it cannot leak via timing which part of the text differed.
         if (trigger is AiTriggerKind.UserAction && request.ConfirmedPreviewHash is { } confirmed)
         {
-            var current = Fingerprint(runner.Preview(ai, privacy).Input);
+            var current = Fingerprint(runner.Preview(taskRequest, privacy).Input);
             if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
                 System.Text.Encoding.ASCII.GetBytes(current), System.Text.Encoding.ASCII.GetBytes(confirmed)))
             {
@@ -241,7 +241,7 @@ public sealed class AiWorkflowService
         AiTaskResult result;
         try
         {
-            result = await runner.RunAsync(ai, privacy, trigger, cancellationToken).ConfigureAwait(false);
+            result = await runner.RunAsync(taskRequest, privacy, trigger, cancellationToken).ConfigureAwait(false);
         }
         catch (DomainException ex)
         {

@@ -14,7 +14,7 @@ public sealed class AppOptions
     /// installed product may already use it).</summary>
     public int IngestionPort { get; set; }
 
-    /// <summary>Automation safety cap: never more than this many AI calls in one automation run (design §09).</summary>
+    /// <summary>Automation safety cap: never more than this many AI calls in one automation run.</summary>
     public int AutomationMaxOperationsPerRun { get; set; } = 30;
 
     /// <summary>Maximum conversation messages whose text is fetched when building a thread summary.</summary>

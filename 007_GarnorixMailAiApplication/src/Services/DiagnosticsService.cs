@@ -26,7 +26,7 @@ public sealed class DiagnosticsService
     private readonly IEntitlementProvider m_entitlements;
     private readonly IBackgroundServiceController m_service;
     private readonly Func<CancellationToken, Task<CheckResult>> m_backendCheck;
-    private readonly Func<CancellationToken, Task<string>> m_aiKeyAvailable;
+    private readonly Func<CancellationToken, Task<string>> m_aiKey;
     private readonly TimeProvider m_clock;
 
     public DiagnosticsService(
@@ -38,7 +38,7 @@ public sealed class DiagnosticsService
         IEntitlementProvider entitlements,
         IBackgroundServiceController service,
         Func<CancellationToken, Task<CheckResult>> backendCheck,
-        Func<CancellationToken, Task<string>> aiKeyAvailable,
+        Func<CancellationToken, Task<string>> aiKey,
         TimeProvider clock)
     {
         m_store = store;
@@ -49,7 +49,7 @@ public sealed class DiagnosticsService
         m_entitlements = entitlements;
         m_service = service;
         m_backendCheck = backendCheck;
-        m_aiKeyAvailable = aiKeyAvailable;
+        m_aiKey = aiKey;
         m_clock = clock;
     }
 
@@ -271,7 +271,7 @@ public sealed class DiagnosticsService
                 "backend_proxy: the server makes the AI calls with its own key (no key is needed on this computer)");
         }
 
-        string key = await m_aiKeyAvailable(ct).ConfigureAwait(false);
+        string key = await m_aiKey(ct).ConfigureAwait(false);
         // An empty key is a warning, not a failure, and no AI request is sent in either case.
         return string.IsNullOrEmpty(key)
             ? CheckResult.Warning("ai-config", $"{m_options.Ai.Kind}/{m_options.Ai.Model}: API key is not set")

@@ -4,14 +4,14 @@ namespace Garnorix.MailAi.Application.Services;
 
 /// <summary>
 /// <para>
-/// ENGLISH: The offline help center (US-012). Local documentation search must work without network
+/// ENGLISH: The offline help center. Local documentation search must work without network
 /// and without AI, so both the plain search and the "we found nothing" case live here; the AI
-/// assisted answer is an optional layer over the local articles (ADR 0014).
+/// assisted answer is an optional layer over the local articles.
 /// </para>
 /// <para>
-/// POLSKI: Lokalne centrum pomocy (US-012). Przeszukiwanie dokumentacji ma działać bez sieci i bez
+/// POLSKI: Lokalne centrum pomocy. Przeszukiwanie dokumentacji ma działać bez sieci i bez
 /// AI, więc zwykłe szukanie i komunikat "nie znalazłem" żyją tutaj; odpowiedź z AI to warstwa
-/// opcjonalna nakładana na lokalne artykuły (ADR 0014).
+/// opcjonalna nakładana na lokalne artykuły.
 /// </para>
 /// </summary>
 public sealed class HelpService
@@ -28,8 +28,8 @@ public sealed class HelpService
     public IReadOnlyList<HelpArticle> Articles => _library.Articles;
 
     /// <summary>
-    /// ENGLISH: Local, offline documentation search (US-012).
-    /// POLSKI: Lokalne, offline przeszukiwanie dokumentacji (US-012).
+    /// ENGLISH: Local, offline documentation search.
+    /// POLSKI: Lokalne, offline przeszukiwanie dokumentacji.
     /// </summary>
     public IReadOnlyList<HelpMatch> Search(string? query, int take = 3) =>
         _library.Search(query, take);
@@ -59,9 +59,9 @@ public sealed class HelpService
     }
 
     /// <summary>
-    /// ENGLISH: Optional AI-assisted answer grounded in the local articles (US-012), for a
+    /// ENGLISH: Optional AI-assisted answer grounded in the local articles, for a
     /// question not tied to a message.
-    /// POLSKI: Opcjonalna odpowiedź z AI na podstawie lokalnych artykułów (US-012), dla
+    /// POLSKI: Opcjonalna odpowiedź z AI na podstawie lokalnych artykułów, dla
     /// pytania niezwiązanego z wiadomością.
     /// </summary>
     public async Task<HelpAnswer> AskAssistantAsync(string? question, CancellationToken cancellationToken = default)

@@ -11,11 +11,11 @@ namespace Garnorix.MailAi.Application.Services;
 /// <para>
 /// ENGLISH: Read-side mailbox operations. The local cache is the source of truth
 /// for lists; the message body is taken from the cache when present and otherwise
-/// retrieved from the server (ADR 0005/0006).
+/// retrieved from the server.
 /// </para>
 /// <para>
 /// POLSKI: Odczyt skrzynki. Cache jest źródłem prawdy dla list; treść wiadomości
-/// bierzemy z cache, a gdy go nie ma — z serwera (ADR 0005/0006).
+/// bierzemy z cache, a gdy go nie ma — z serwera.
 /// </para>
 /// </summary>
 public sealed class MailboxService
@@ -94,9 +94,9 @@ public sealed class MailboxService
 
     /// <summary>
     /// ENGLISH: Returns the body for a message: from the cache, or - on a cache miss - by fetching
-    /// it from the server and caching it when allowed (ADR 0005 item 5, ADR 0018).
+    /// it from the server and caching it when allowed.
     /// POLSKI: Zwraca treść dla wiadomości: z cache'u, a przy cache-miss — pobiera z serwera
-    /// i jeśli dozwolone, zapisuje do cache'u (ADR 0005 pkt 5, ADR 0018).
+    /// i jeśli dozwolone, zapisuje do cache'u.
     /// </summary>
     public async Task<MessageBodyResult> GetBodyAsync(
         MailMessage message, MailFolder folder, CancellationToken cancellationToken = default)

@@ -148,14 +148,14 @@ public sealed class MailboxService
         {
             // Reuses the anchor's folder when possible. If a message's folder is not found, the
             // anchor's folder is used in its place.
-            MailFolder reply = message.FolderId == folder.Id
+            MailFolder messageFolder = message.FolderId == folder.Id
                 ? folder
                 : await store.Folders.GetAsync(message.FolderId, cancellationToken).ConfigureAwait(false) ?? folder;
 
             string text;
             if (fetches < maxFetches)
             {
-                MessageBodyResult body = await GetBodyAsync(message, reply, cancellationToken).ConfigureAwait(false);
+                MessageBodyResult body = await GetBodyAsync(message, messageFolder, cancellationToken).ConfigureAwait(false);
                 // Only server fetches use up the budget; cache hits and unavailable bodies do not.
                 // With maxFetches 2 and five uncached messages, the two newest get full bodies and
                 // the three oldest get snippets. A maxFetches of zero or less gives snippets only.

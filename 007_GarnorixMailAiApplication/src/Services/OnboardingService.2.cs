@@ -4,13 +4,13 @@ namespace Garnorix.MailAi.Application.Services;
 
 /// <summary>
 /// <para>
-/// ENGLISH: First-run onboarding (US-014). Records the initial privacy choices - in particular
-/// the ADR 0004 item 3 decision on whether data is sent to AI. "Completed" is a flag in the
+/// ENGLISH: First-run onboarding. Records the initial privacy choices - in particular
+/// the decision on whether data is sent to AI. "Completed" is a flag in the
 /// settings store, not a presence check.
 /// </para>
 /// <para>
-/// POLSKI: Pierwszy start (US-014). Zapisuje wstępne wybory prywatności - w szczególności decyzję
-/// ADR 0004 pkt 3 o tym, czy dane idą do AI. "Ukończone" to flaga w sklepie ustawień, nie sprawdzenie
+/// POLSKI: Pierwszy start. Zapisuje wstępne wybory prywatności - w szczególności decyzję
+/// o tym, czy dane idą do AI. "Ukończone" to flaga w sklepie ustawień, nie sprawdzenie
 /// obecności.
 /// </para>
 /// </summary>

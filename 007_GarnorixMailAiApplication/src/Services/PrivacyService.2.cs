@@ -7,12 +7,12 @@ namespace Garnorix.MailAi.Application.Services;
 
 /// <summary>
 /// <para>
-/// ENGLISH: Privacy settings, cache management and local-data deletion (US-009/010). "Delete
+/// ENGLISH: Privacy settings, cache management and local-data deletion. "Delete
 /// AI data" removes only <c>ai_artifacts</c> - mail, attachments, drafts and settings are
 /// untouched - and resets the analysis status so the pipeline can rebuild the artifacts.
 /// </para>
 /// <para>
-/// POLSKI: Ustawienia prywatności, zarządzanie cache'em i usuwanie danych lokalnych (US-009/010).
+/// POLSKI: Ustawienia prywatności, zarządzanie cache'em i usuwanie danych lokalnych.
 /// "Usuń dane AI" kasuje tylko <c>ai_artifacts</c> - poczta, załączniki, szkice i ustawienia zostają
 /// nietknięte - i resetuje status analizy, żeby pipeline mógł je przebudować.
 /// </para>
@@ -56,7 +56,7 @@ public sealed class PrivacyService
                 _clock, cancellationToken).ConfigureAwait(false);
         }
 
-        // Turning body caching off drops what is already on disk (US-010).
+        // Turning body caching off drops what is already on disk.
         if (!settings.CacheMessageBodies && previous.CacheMessageBodies)
         {
             await _store.Bodies.ClearAllAsync(cancellationToken).ConfigureAwait(false);
@@ -65,9 +65,8 @@ public sealed class PrivacyService
 
     /// <summary>
     /// ENGLISH: Removes AI artifacts and resets the analysis status so the background pipeline
-    /// can rebuild them (US-010).
-    /// POLSKI: Usuwa artefakty AI i resetuje status analizy, żeby pipeline mógł je odbudować
-    /// (US-010).
+    /// can rebuild them.
+    /// POLSKI: Usuwa artefakty AI i resetuje status analizy, żeby pipeline mógł je odbudować.
     /// </summary>
     public async Task<ClearResult> ClearAiCacheAsync(CancellationToken cancellationToken = default)
     {

@@ -27,7 +27,7 @@ public sealed record UsageOverview
     /// <summary>Approaching the included allowance.</summary>
     public bool LimitWarning { get; init; }
 
-    /// <summary>The allowance is reached; AI calls are disabled (ADR 0003 §10).</summary>
+    /// <summary>The allowance is reached; AI calls are disabled.</summary>
     public bool LimitReached { get; init; }
 
     /// <summary>The backend is not configured — enforcement is off, everything is unlimited.</summary>
