@@ -43,8 +43,7 @@ public static class DiagnosticPackage
         foreach (var entry in zip.Entries)
         {
             using var reader = new StreamReader(entry.Open(), Encoding.UTF8);
-            string text = reader.ReadToEnd();
-            findings.AddRange(SecretRedactor.Find(text).Select(kind => $"{entry.FullName}: {kind}"));
+            findings.AddRange(SecretRedactor.Find(reader.ReadToEnd()).Select(kind => $"{entry.FullName}: {kind}"));
         }
 
         return findings;
