@@ -5,7 +5,7 @@ using Garnorix.MailAi.Domain.Validation;
 namespace Garnorix.MailAi.Domain.Mail;
 
 /// <summary>
-/// Adapters proponowane dla MVP. Kolejność enumu jest stabilna (FR-51) — dodawanie nowych
+/// Adapters proponowane dla MVP. Kolejność enumu jest stabilna — dodawanie nowych
 /// wartości tylko na końcu.
 /// </summary>
 public enum MailProviderKind

@@ -5,8 +5,7 @@ using Garnorix.MailAi.Domain.Validation;
 namespace Garnorix.MailAi.Domain.Mail;
 
 /// <summary>
-/// Ustawienia połączenia IMAP/SMTP. Hasło NIE jest tutaj — trafia do <c>SecretRef</c> konta
-/// (docs/architecture/05-bezpieczenstwo-i-zgodnosc.md, sekcja 7).
+/// Ustawienia połączenia IMAP/SMTP. Hasło NIE jest tutaj — trafia do <c>SecretRef</c> konta.
 /// </summary>
 public sealed partial record MailConnectionSettings
 {
