@@ -122,7 +122,7 @@ public sealed class ImapMailProvider(MailAccount account, ISecretStore secrets) 
             FromEmail = from?.Address ?? string.Empty,
             Subject = envelope.Subject ?? string.Empty,
             ReceivedAt = summary.InternalDate ?? envelope.Date ?? DateTimeOffset.UnixEpoch,
-            Snippet = MailText.Snippet(summary.PreviewText, 500),
+            Snippet = MailText.Snippet(summary.PreviewText, MailMessage.MaxSnippetLength),
             HasAttachments = summary.Attachments.Any(),
         };
     }

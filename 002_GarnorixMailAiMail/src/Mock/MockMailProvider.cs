@@ -150,7 +150,7 @@ public sealed class MockMailProvider(MailAccount account) : IMailProvider
             FromEmail = fromSelf ? account.EmailAddress : seed.FromEmail,
             Subject = seed.Subject,
             ReceivedAt = MockMailData.Anchor.AddMinutes(-seed.MinutesBeforeAnchor),
-            Snippet = MailText.Snippet(seed.Body, 500),
+            Snippet = MailText.Snippet(seed.Body, MailMessage.MaxSnippetLength),
             HasAttachments = seed.HasAttachments,
         };
     }
