@@ -139,7 +139,7 @@ public sealed class ServiceRuntime
 }
 
 /// <summary>
-/// The status file: what ServiceRuntime writes, and what a failed start writes (Status, At, Code only).
+/// The status file: what ServiceRuntime writes, and what a failed start writes (Status, At, Code and ProcessId only).
 /// </summary>
 public sealed record ServiceStatusFile(
     string? Status, DateTimeOffset? At, string? Code, int ProcessId, string? Version,

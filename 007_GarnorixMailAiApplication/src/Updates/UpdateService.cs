@@ -29,7 +29,7 @@ public sealed class UpdateService
     private readonly AppPaths _paths;
     private readonly TimeProvider _clock;
     private readonly IDiagnosticSink _diagnostics;
-    private readonly string _currentVersion;
+    private readonly AppVersion _currentVersion;
 
     public UpdateService(
         IBackendApi api,
@@ -43,7 +43,9 @@ public sealed class UpdateService
         _paths = paths;
         _clock = clock;
         _diagnostics = diagnostics;
-        _currentVersion = currentVersion;
+        // An unparsable installed version counts as 0.0.0, so any valid minimum or latest version
+        // offers an update.
+        _currentVersion = AppVersion.TryParse(currentVersion, out var parsedCurrent) ? parsedCurrent : AppVersion.Parse("0.0.0");
         // Redirects are off, so a download comes only from the URL that passed IsAcceptableUrl; a
         // 3xx answer is not a success status and fails the download.
         _http = downloader ?? new HttpClient(new SocketsHttpHandler
@@ -61,9 +63,7 @@ public sealed class UpdateService
     /// <summary>Check the backend for a newer version and build an <see cref="UpdateInfo"/>.</summary>
     public async Task<UpdateInfo> CheckAsync(CancellationToken cancellationToken = default)
     {
-        // An unparsable installed version counts as 0.0.0, so any valid minimum or latest version
-        // offers an update.
-        var current = AppVersion.TryParse(_currentVersion, out var parsedCurrent) ? parsedCurrent : AppVersion.Parse("0.0.0");
+        var current = _currentVersion;
         var config = await _api.GetAppConfigAsync(cancellationToken).ConfigureAwait(false);
 
         // An unparsable or missing server version becomes null and is then ignored, so bad config
@@ -124,10 +124,9 @@ public sealed class UpdateService
         }
 
         // This repeats the version check against the installed version, so a stale UpdateInfo
-        // can't download an older or equal package. As in CheckAsync, an unparsable installed
-        // version counts as 0.0.0.
+        // can't download an older or equal package.
         if (!AppVersion.TryParse(update.LatestVersion, out var latest)
-            || latest <= (AppVersion.TryParse(_currentVersion, out var current) ? current : AppVersion.Parse("0.0.0")))
+            || latest <= _currentVersion)
         {
             throw new DomainException(AppErrorCode.UpdateVerificationFailed, "The published version is not newer than the installed one.");
         }
