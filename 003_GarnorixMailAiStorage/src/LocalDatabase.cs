@@ -145,7 +145,7 @@ public sealed class LocalDatabase : IDisposable
         if (!Directory.Exists(_options.BackupDirectory))
             return;
 
-        foreach (var backup in Directory.EnumerateFiles(_options.BackupDirectory, "garnorix-v*.db"))
+        foreach (var backup in Directory.EnumerateFiles(_options.BackupDirectory, MigrationRunner.BackupSearchPattern))
             File.Delete(backup);
     }
 

@@ -18,6 +18,9 @@ public sealed class MigrationRunner
 {
     private const string MigrationTable = "schema_migrations";
 
+    /// <summary>Matches every backup BackupAsync names, whatever its version and stamp.</summary>
+    internal const string BackupSearchPattern = "garnorix-v*.db";
+
     private readonly IReadOnlyList<Migration> _migrations;
     private readonly TimeProvider _clock;
     private readonly ILogger _logger;
@@ -193,7 +196,7 @@ public sealed class MigrationRunner
         // Sorting on the stamp rather than the full name keeps the newest files across versions,
         // so "v9" sorting above "v10" does not matter. At least one backup is always kept, even
         // when maxBackups is 0 or negative.
-        foreach (var stale in Directory.EnumerateFiles(backupDirectory, "garnorix-v*.db").OrderByDescending(BackupStamp, StringComparer.Ordinal).Skip(Math.Max(1, maxBackups)))
+        foreach (var stale in Directory.EnumerateFiles(backupDirectory, BackupSearchPattern).OrderByDescending(BackupStamp, StringComparer.Ordinal).Skip(Math.Max(1, maxBackups)))
         {
             // Only IOException is swallowed, so other failures, such as a permissions error, still
             // propagate.
