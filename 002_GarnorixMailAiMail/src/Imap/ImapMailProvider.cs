@@ -86,8 +86,9 @@ public sealed class ImapMailProvider(MailAccount account, ISecretStore secrets) 
             }
 
             var message = await folder.GetMessageAsync(uid, cancellationToken);
-            var text = message.TextBody ?? (message.HtmlBody is { } html ? HtmlText(html) : string.Empty);
-            return new ProviderMessageBody(text.ReplaceLineEndings("\n").Trim(), message.HtmlBody is not null);
+            var html = message.HtmlBody;
+            var text = message.TextBody ?? (html is null ? string.Empty : HtmlText(html));
+            return new ProviderMessageBody(text.ReplaceLineEndings("\n").Trim(), html is not null);
         }, cancellationToken);
 
     private static async Task<IMailFolder> OpenAsync(ImapClient client, string providerFolderId, CancellationToken ct)
@@ -132,11 +133,9 @@ public sealed class ImapMailProvider(MailAccount account, ISecretStore secrets) 
         try
         {
             var settings = account.Connection!;
-            var password = await secrets.GetAsync(account.SecretRef!, ct)
-                ?? throw new DomainException("PROVIDER_AUTH_FAILED", "No password is stored for this mailbox.");
+            var password = await MailLogin.PasswordAsync(account, secrets, ct);
             using var client = new ImapClient();
-            await client.ConnectAsync(settings.ImapHost, settings.ImapPort,
-                settings.ImapSecurity == ConnectionSecurity.StartTls ? SecureSocketOptions.StartTls : SecureSocketOptions.SslOnConnect, ct);
+            await client.ConnectAsync(settings.ImapHost, settings.ImapPort, MailLogin.SocketOptions(settings.ImapSecurity), ct);
             await client.AuthenticateAsync(settings.Username, password, ct);
             var result = await action(client);
             await client.DisconnectAsync(true, ct);

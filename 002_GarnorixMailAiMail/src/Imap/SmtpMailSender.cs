@@ -19,8 +19,7 @@ public sealed class SmtpMailSender(MailAccount account, ISecretStore secrets) : 
             var settings = account.Connection!;
             var host = settings.SmtpHost
                 ?? throw DomainException.Validation(nameof(settings.SmtpHost), "No SMTP server is set for this mailbox.");
-            var password = await secrets.GetAsync(account.SecretRef!, cancellationToken)
-                ?? throw new DomainException("PROVIDER_AUTH_FAILED", "No password is stored for this mailbox.");
+            var password = await MailLogin.PasswordAsync(account, secrets, cancellationToken);
 
             var mime = new MimeMessage { Subject = message.Subject, Body = new TextPart("plain") { Text = message.PlainTextBody } };
             mime.From.Add(new MailboxAddress(account.DisplayName, account.EmailAddress));
@@ -32,8 +31,7 @@ public sealed class SmtpMailSender(MailAccount account, ISecretStore secrets) : 
             }
 
             using var client = new SmtpClient();
-            await client.ConnectAsync(host, settings.SmtpPort,
-                settings.SmtpSecurity == ConnectionSecurity.StartTls ? SecureSocketOptions.StartTls : SecureSocketOptions.SslOnConnect, cancellationToken);
+            await client.ConnectAsync(host, settings.SmtpPort, MailLogin.SocketOptions(settings.SmtpSecurity), cancellationToken);
             await client.AuthenticateAsync(settings.Username, password, cancellationToken);
             await client.SendAsync(mime, cancellationToken);
             await client.DisconnectAsync(true, cancellationToken);
