@@ -10,24 +10,28 @@ public sealed class StubServer : IAsyncDisposable
 {
     private readonly WebApplication _app;
 
-    private StubServer(WebApplication app, Uri baseAddress)
+    private StubServer(WebApplication app, Uri baseAddress, BackendStubState backend)
     {
         _app = app;
         BaseAddress = baseAddress;
+        Backend = backend;
     }
 
     public Uri BaseAddress { get; }
+
+    /// <summary>The backend stand-in's state, for a test to read or set.</summary>
+    public BackendStubState Backend { get; }
 
     public static async Task<StubServer> StartAsync(int port = 0)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         var app = builder.Build();
-        BackendStub.Map(app);
+        var backend = BackendStub.Map(app);
         AiProviderStub.Map(app);
         await app.StartAsync();
         var address = app.Urls.First();
-        return new StubServer(app, new Uri(address.EndsWith('/') ? address : address + "/"));
+        return new StubServer(app, new Uri(address.EndsWith('/') ? address : address + "/"), backend);
     }
 
     public async ValueTask DisposeAsync()

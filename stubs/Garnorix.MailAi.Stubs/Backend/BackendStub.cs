@@ -3,7 +3,6 @@
 // free plan (AI not allowed, reservations refused with LIMIT_EXCEEDED, checkout refused); only a test's own
 // in-process call (BackendStubState.SetPaidPlan) gives one a paid plan. No update is offered unless a test calls OfferUpdate;
 // usage reports are refused only while a test sets UsageReportsUnavailable.
-using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Garnorix.MailAi.Domain.Contracts;
@@ -13,24 +12,15 @@ using Garnorix.MailAi.Domain.Serialization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Hosting;
 
 namespace Garnorix.MailAi.Stubs;
 
 public static class BackendStub
 {
-    private static readonly ConcurrentDictionary<int, BackendStubState> States = new();
-
-    /// <summary>The state of the stand-in listening at <paramref name="server"/>, for a test to read or set.</summary>
-    public static BackendStubState For(StubServer server) => States[server.BaseAddress.Port];
-
-    public static void Map(WebApplication app)
+    /// <summary>Maps the endpoints; the state they keep is returned for a test to read or set.</summary>
+    public static BackendStubState Map(WebApplication app)
     {
         var s = new BackendStubState();
-        app.Lifetime.ApplicationStarted.Register(() =>
-        {
-            foreach (var url in app.Urls) States[new Uri(url).Port] = s;
-        });
 
         var v1 = app.MapGroup("/v1").AddEndpointFilter(async (context, next) =>
         {
@@ -248,6 +238,8 @@ public static class BackendStub
                 return Json(ticket);
             }
         });
+
+        return s;
     }
 
     private static HealthResponse Health() => new() { Status = "ready", Version = "stand-in", ServerTime = DateTimeOffset.UtcNow };

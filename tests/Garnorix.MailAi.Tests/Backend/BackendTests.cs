@@ -55,7 +55,7 @@ public sealed class BackendTests
     {
         await using var stub = await StubServer.StartAsync();
         using var test = await ProductionAsync(stub);
-        var state = BackendStub.For(stub);
+        var state = stub.Backend;
         var account = test.Core.BackendAccount!;
         var form = new MainViewModel(test.Core).Account;
         (form.Email, form.Password) = ("jan", Password);
@@ -103,7 +103,7 @@ public sealed class BackendTests
     {
         await using var stub = await StubServer.StartAsync();
         using var test = await RegisteredAsync(stub);
-        var state = BackendStub.For(stub);
+        var state = stub.Backend;
         var request = await SummaryRequestAsync(test);
         state.SetPaidPlan(Email, monthlyAiOperations: 5);
         state.UsageReportsUnavailable = true;
@@ -127,7 +127,7 @@ public sealed class BackendTests
     {
         await using var stub = await StubServer.StartAsync();
         using var test = await RegisteredAsync(stub);
-        var state = BackendStub.For(stub);
+        var state = stub.Backend;
         var account = test.Core.BackendAccount!;
 
         await account.RequestEmailVerificationAsync();
@@ -154,7 +154,7 @@ public sealed class BackendTests
 
         var ticket = await test.Core.BackendAccount!.SubmitSupportTicketAsync("Synchronizacja", "Skrzynka przestała się synchronizować.", attachDiagnostics: true);
 
-        var (stored, package) = Assert.Single(BackendStub.For(stub).Tickets);
+        var (stored, package) = Assert.Single(stub.Backend.Tickets);
         Assert.True(ticket.HasDiagnosticPackage);
         Assert.Equal(ticket.Id, stored.Id);
         Assert.Empty(DiagnosticPackage.Scan(package!));
@@ -182,7 +182,7 @@ public sealed class BackendTests
     {
         await using var stub = await StubServer.StartAsync();
         using var test = await ProductionAsync(stub);
-        var state = BackendStub.For(stub);
+        var state = stub.Backend;
         var updates = test.Core.Updates!;
         var package = RandomNumberGenerator.GetBytes(4096);
 
