@@ -47,8 +47,8 @@ public sealed class AiTaskRunnerTests
         Assert.Equal((status, code, calls), (record.Status, record.ErrorCode, provider.Calls));
     }
 
-    private static AiTaskRunner Runner(IAiProviderAdapter provider, MemoryLog log, IAiUsageGate? gate = null) =>
-        new(provider, new AiPolicy(), gate ?? new UnlimitedUsageGate(), log, TimeProvider.System, new AiRunnerOptions
+    private static AiTaskRunner Runner(IAiProviderAdapter provider, MemoryLog log, IAiUsageGate gate) =>
+        new(provider, new AiPolicy(), gate, log, TimeProvider.System, new AiRunnerOptions
         {
             Retry = new RetryOptions { MaxAttempts = 2, AttemptTimeout = TimeSpan.FromSeconds(10), BaseDelay = TimeSpan.FromMilliseconds(1) },
         });

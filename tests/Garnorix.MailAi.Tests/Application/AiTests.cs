@@ -66,7 +66,7 @@ public sealed class AiTests
         var edited = await test.Core.Drafts.SaveEditAsync(draft.Id, "Dzień dobry,\n\npotwierdzam otrzymanie faktury.\n\nPozdrawiam");
         await test.Core.Drafts.ApproveAsync(edited.Id, confirmedByUser: true);
         var sent = await test.Core.Drafts.SendAsync(edited.Id, userConfirmedSend: true);
-        var outbox = ((MailAdapterFactory)test.Core.MailAdapters).GetMockOutbox(account.Id);
+        var outbox = test.MockOutbox(account.Id);
 
         Assert.Contains("[UZUPEŁNIJ", draft.Content);
         Assert.Equal((DraftAuthor.Ai, DraftStatus.Proposed), (draft.CreatedBy, draft.Status));
@@ -91,7 +91,7 @@ public sealed class AiTests
 
         Assert.Equal(("CONFLICT", "CONSENT_REQUIRED"), (unapproved.Code, unconfirmed.Code));
         Assert.Null(await test.Core.Drafts.GetActiveAsync(invoice.Id));
-        Assert.Empty(((MailAdapterFactory)test.Core.MailAdapters).GetMockOutbox(account.Id));
+        Assert.Empty(test.MockOutbox(account.Id));
     }
 
     [Fact]
@@ -144,12 +144,12 @@ public sealed class AiTests
         await core.Onboarding.CompleteAsync(new OnboardingChoices { EnableAi = true });
         var account = await core.Accounts.AddSandboxAccountAsync();
         await core.Accounts.AddSandboxAccountAsync("Zepsuta", "fail-auth@zepsuta.example");
-        var engine = new BackgroundWorkEngine(core.Sync, core.Ai, core.MeteringSync!, core.Connectivity, core.Store, core.Clock, core.Store.Events);
+        var engine = test.WorkEngine();
 
         var first = await engine.RunCycleAsync(CancellationToken.None);
         await core.Privacy.SaveAsync((await core.Privacy.GetAsync()) with { AutoAnalysisEnabled = true });
         var second = await engine.RunCycleAsync(CancellationToken.None);
-        var inbox = (await core.Mailbox.ListFoldersAsync(account.Id)).First(f => f.Folder.Kind == FolderKind.Inbox).Folder;
+        var inbox = (await test.InboxAsync(account.Id)).Folder;
         var analysed = (await core.Mailbox.ListMessagesAsync(inbox.Id)).Where(m => m.AnalysisStatus == AnalysisStatus.Completed).ToList();
 
         Assert.Equal((1, 1, 19, 0), (first.AccountsSynced, first.AccountsFailed, first.NewMessages, first.AutoAnalysisOperations));

@@ -49,7 +49,7 @@ public sealed class MailboxTests(MailServerFixture server)
         using var test = await TestCore.CreateAsync();
         var account = await test.Core.Accounts.AddSandboxAccountAsync("Duża", "big@firma.example");
         await test.Core.Sync.SyncAccountAsync(account.Id);
-        var inbox = (await test.Core.Mailbox.ListFoldersAsync(account.Id)).First(f => f.Folder.Kind == FolderKind.Inbox);
+        var inbox = await test.InboxAsync(account.Id);
 
         var older = await test.Core.Sync.LoadOlderAsync(inbox.Folder.Id, 200);
         var rest = await test.Core.Sync.LoadOlderAsync(inbox.Folder.Id, 1000);
@@ -75,7 +75,7 @@ public sealed class MailboxTests(MailServerFixture server)
         var draft = await test.Core.Drafts.CreateManualAsync(invoice.Id, "Dziękuję, faktura przyjęta. " + token);
         await test.Core.Drafts.ApproveAsync(draft.Id, confirmedByUser: true);
         await test.Core.Drafts.SendAsync(draft.Id, userConfirmedSend: true);
-        var reply = (await server.ReadInboxAsync(m => m.TextBody?.Contains(token) == true)).Single(m => m.TextBody?.Contains(token) == true);
+        var reply = Assert.Single(await server.ReadInboxAsync(m => m.TextBody?.Contains(token) == true));
 
         Assert.Equal((0, true), (sync.FoldersFailed, sync.MessagesInserted >= 7));
         Assert.Equal(MailServerFixture.BodyOf(invoice.Subject), (await test.Core.Mailbox.GetDetailAsync(invoice.Id)).Body.Text);

@@ -1,7 +1,10 @@
 using Garnorix.MailAi.Application;
+using Garnorix.MailAi.Application.Service;
 using Garnorix.MailAi.Application.Services;
 using Garnorix.MailAi.Domain.Mail;
+using Garnorix.MailAi.Mail;
 using Garnorix.MailAi.Storage;
+using Garnorix.MailAi.Storage.Repositories;
 using Garnorix.MailAi.Stubs;
 
 namespace Garnorix.MailAi.Tests.Application;
@@ -52,12 +55,23 @@ public sealed class TestCore : IDisposable
         return account;
     }
 
+    /// <summary>The account's Inbox with its message count.</summary>
+    public async Task<FolderWithCount> InboxAsync(Guid accountId) =>
+        (await Core.Mailbox.ListFoldersAsync(accountId)).First(f => f.Folder.Kind == FolderKind.Inbox);
+
     /// <summary>A message of the account's Inbox by a part of its subject.</summary>
     public async Task<MailMessage> InboxMessageAsync(Guid accountId, string subjectPart)
     {
-        var inbox = (await Core.Mailbox.ListFoldersAsync(accountId)).First(f => f.Folder.Kind == FolderKind.Inbox).Folder;
+        var inbox = (await InboxAsync(accountId)).Folder;
         return (await Core.Mailbox.ListMessagesAsync(inbox.Id)).First(m => m.Subject.Contains(subjectPart, StringComparison.Ordinal));
     }
+
+    /// <summary>The work engine as the background service builds it.</summary>
+    public BackgroundWorkEngine WorkEngine() =>
+        new(Core.Sync, Core.Ai, Core.MeteringSync!, Core.Connectivity, Core.Store, Core.Clock, Core.Store.Events);
+
+    /// <summary>What the mock mailbox of the account has sent.</summary>
+    public IReadOnlyList<OutgoingMessage> MockOutbox(Guid accountId) => ((MailAdapterFactory)Core.MailAdapters).GetMockOutbox(accountId);
 
     public void Dispose()
     {

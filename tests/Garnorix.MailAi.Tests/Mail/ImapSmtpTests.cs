@@ -96,7 +96,7 @@ public sealed class ImapSmtpTests(MailServerFixture server)
             To = [original.FromEmail], Subject = "Re: Awaria drukarki", PlainTextBody = "Serwisant będzie jutro.",
             InReplyToThreadId = original.ThreadId,
         });
-        var reply = (await server.ReadInboxAsync(m => m.MessageId == sent.ProviderMessageId)).Single(m => m.MessageId == sent.ProviderMessageId);
+        var reply = Assert.Single(await server.ReadInboxAsync(m => m.MessageId == sent.ProviderMessageId));
         var listed = (await provider.ListMessagesAsync("INBOX", 50, null)).Messages;
 
         Assert.Equal(("Re: Awaria drukarki", "fault-001@example.test"), (reply.Subject, reply.InReplyTo));

@@ -104,8 +104,8 @@ public sealed class MailServerFixture : IAsyncLifetime
         await client.DisconnectAsync(true);
     }
 
-    /// <summary>INBOX as the server holds it; with <paramref name="until"/>, read again (up to 15 s) until a message matches.</summary>
-    public async Task<IReadOnlyList<MimeMessage>> ReadInboxAsync(Func<MimeMessage, bool>? until = null)
+    /// <summary>The INBOX messages that match, read again (up to 15 s) until one does.</summary>
+    public async Task<IReadOnlyList<MimeMessage>> ReadInboxAsync(Func<MimeMessage, bool> match)
     {
         for (var attempt = 0; ; attempt++)
         {
@@ -114,7 +114,7 @@ public sealed class MailServerFixture : IAsyncLifetime
             var messages = new List<MimeMessage>();
             for (var i = 0; i < client.Inbox.Count; i++) messages.Add(await client.Inbox.GetMessageAsync(i));
             await client.DisconnectAsync(true);
-            if (until is null || messages.Any(until) || attempt == 30) return messages;
+            if (messages.Any(match) || attempt == 30) return messages.Where(match).ToList();
             await Task.Delay(500);
         }
     }

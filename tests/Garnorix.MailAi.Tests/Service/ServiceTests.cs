@@ -122,8 +122,7 @@ public sealed class ServiceTests
                 Test = test,
                 Controller = new WindowsServiceController(test.Paths, TimeProvider.System, new NoLauncher(), new NoAutostart()),
             };
-            var work = new BackgroundWorkEngine(core.Sync, core.Ai, core.MeteringSync, core.Connectivity, core.Store, core.Clock, core.Store.Events);
-            host._runtime = new ServiceRuntime(work, test.Paths, core.Clock, TimeSpan.FromHours(1), "test", Environment.ProcessId);
+            host._runtime = new ServiceRuntime(test.WorkEngine(), test.Paths, core.Clock, TimeSpan.FromHours(1), "test", Environment.ProcessId);
             host._serving = new ServicePipeServer(host._runtime, ServiceNaming.PipeName(test.Paths)).RunAsync(host._shutdown.Token);
             host.Run = Task.Run(async () =>
             {

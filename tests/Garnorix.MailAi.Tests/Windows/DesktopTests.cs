@@ -183,7 +183,7 @@ public sealed class DesktopTests
         NoError(main);
 
         var account = Assert.Single(await test.Core.Accounts.ListAsync());
-        var sent = Assert.Single(((MailAdapterFactory)test.Core.MailAdapters).GetMockOutbox(account.Id));
+        var sent = Assert.Single(test.MockOutbox(account.Id));
         Assert.Contains("potwierdzam otrzymanie faktury", sent.PlainTextBody);
         Assert.False(draft.IsEditable);
     });
